@@ -52,4 +52,8 @@ public sealed class AppSettings
     public bool PreviewBeforePrint { get; set; } = true;
     public string ServerDeviceName { get; set; } = string.Empty;
     public string ServerSharedPath { get; set; } = string.Empty;
+    /// <summary>
+    /// Name of the program edition this install runs as.
+    /// </summary>
+    public string AppName { get; set; } = "Peltalix";
 }

@@ -78,4 +78,62 @@ public sealed class SalesInvoiceLineRecord
     /// </summary>
     public decimal BaseCost => SafeFactor == 0m ? Cost : Cost / SafeFactor;
     public decimal BaseTotal => BaseQuantity * BaseCost;
+
+    // Other names the point-of-sale save code fills the line with. They are views of the fields
+    // above and are left out of the saved JSON, so nothing is stored twice.
+    [System.Text.Json.Serialization.JsonIgnore]
+    public decimal AvailableQuantity
+    {
+        get => AvailableQuantityUnit;
+        set => AvailableQuantityUnit = value;
+    }
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public decimal Price
+    {
+        get => Cost;
+        set => Cost = value;
+    }
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Note
+    {
+        get => ItemNote;
+        set => ItemNote = value ?? string.Empty;
+    }
+
+    /// <summary>
+    /// The totals below are always worked out from quantity, price, discount and factor; a value
+    /// assigned to them is not kept.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public decimal GrossTotal
+    {
+        get => Gross;
+        set { }
+    }
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public decimal NetAfterDiscount
+    {
+        get => NetBeforeTax;
+        set { }
+    }
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public decimal NetValue
+    {
+        get => NetAfterTax;
+        set { }
+    }
+
+    /// <summary>
+    /// The quantity in base units, the same as BaseQuantity.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public decimal Quantity2
+    {
+        get => BaseQuantity;
+        set { }
+    }
 }

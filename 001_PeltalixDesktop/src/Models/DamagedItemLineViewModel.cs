@@ -1,0 +1,134 @@
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace Peltalix.Desktop.Models
+{
+    /// <summary>
+    /// A damaged-items grid line. The totals and base values follow DamagedQuantityUnit, CostUnit and
+    /// Factor, and change notification is raised for them whenever one of those changes.
+    /// </summary>
+    public sealed class DamagedItemLineViewModel : INotifyPropertyChanged
+    {
+        private string _arabicName = string.Empty;
+        private decimal _factor = 1m;
+        private decimal _availableQuantityUnit;
+        private decimal _damagedQuantityUnit;
+        private decimal _costUnit;
+
+        public DamagedItemLineViewModel()
+        {
+            TrackingEntries.CollectionChanged += TrackingEntries_CollectionChanged;
+        }
+
+        public string ItemId { get; set; } = string.Empty;
+        public string ItemCode { get; set; } = string.Empty;
+        public string ItemType { get; set; } = string.Empty;
+
+        public string ArabicName
+        {
+            get => _arabicName;
+            set
+            {
+                if (_arabicName == value) return;
+                _arabicName = value;
+                OnPropertyChanged();
+                OnPropertyChanged(nameof(DisplayArabicName));
+            }
+        }
+
+        public string DisplayArabicName => TrackingDisplayNameHelper.BuildItemName(ArabicName, TrackingEntries);
+        public string GroupId { get; set; } = string.Empty;
+        public string GroupName { get; set; } = string.Empty;
+        public string BrandId { get; set; } = string.Empty;
+        public string BrandName { get; set; } = string.Empty;
+        public string Variant1Id { get; set; } = string.Empty;
+        public string Variant1Name { get; set; } = string.Empty;
+        public string Variant1ValueId { get; set; } = string.Empty;
+        public string Variant1ValueName { get; set; } = string.Empty;
+        public string Variant2Id { get; set; } = string.Empty;
+        public string Variant2Name { get; set; } = string.Empty;
+        public string Variant2ValueId { get; set; } = string.Empty;
+        public string Variant2ValueName { get; set; } = string.Empty;
+        public string Barcode { get; set; } = string.Empty;
+        public string UnitId { get; set; } = string.Empty;
+        public string UnitCode { get; set; } = string.Empty;
+        public string UnitName { get; set; } = string.Empty;
+
+        public decimal Factor
+        {
+            get => _factor;
+            set
+            {
+                if (_factor == value) return;
+                _factor = value;
+                OnPropertyChanged();
+                OnPropertyChanged(nameof(DamagedQuantityBase));
+                OnPropertyChanged(nameof(CostBase));
+                OnPropertyChanged(nameof(TotalCostBase));
+            }
+        }
+
+        public decimal AvailableQuantityUnit
+        {
+            get => _availableQuantityUnit;
+            set
+            {
+                if (_availableQuantityUnit == value) return;
+                _availableQuantityUnit = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public decimal DamagedQuantityUnit
+        {
+            get => _damagedQuantityUnit;
+            set
+            {
+                if (_damagedQuantityUnit == value) return;
+                _damagedQuantityUnit = value;
+                OnPropertyChanged();
+                OnPropertyChanged(nameof(TotalCostUnit));
+                OnPropertyChanged(nameof(DamagedQuantityBase));
+                OnPropertyChanged(nameof(TotalCostBase));
+            }
+        }
+
+        public decimal CostUnit
+        {
+            get => _costUnit;
+            set
+            {
+                if (_costUnit == value) return;
+                _costUnit = value;
+                OnPropertyChanged();
+                OnPropertyChanged(nameof(TotalCostUnit));
+                OnPropertyChanged(nameof(CostBase));
+                OnPropertyChanged(nameof(TotalCostBase));
+            }
+        }
+
+        /// <summary>
+        /// A zero or negative factor is treated as 1.
+        /// </summary>
+        private decimal SafeFactor => Factor <= 0m ? 1m : Factor;
+        public decimal TotalCostUnit => DamagedQuantityUnit * CostUnit;
+        /// <summary>
+        /// Example: 2 boxes with Factor 12 give 24 base units at CostUnit / 12 each.
+        /// </summary>
+        public decimal DamagedQuantityBase => DamagedQuantityUnit * SafeFactor;
+        public decimal CostBase => CostUnit / SafeFactor;
+        public decimal TotalCostBase => DamagedQuantityBase * CostBase;
+
+        public ObservableCollection<BeginningInventoryTrackingRecord> TrackingEntries { get; } = new();
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+
+        private void TrackingEntries_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
+            => OnPropertyChanged(nameof(DisplayArabicName));
+
+        private void OnPropertyChanged([CallerMemberName] string propertyName = "")
+            => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+}

@@ -59,6 +59,17 @@ namespace Peltalix.Desktop
             // Base startup runs before the timers and the login window, after the global class
             // handlers and styles are in place.
             base.OnStartup(e);
+
+            // The connection window may open before sign-in; the application must outlive it, and
+            // ends when the user leaves it without a database.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            if (!EnsureSqlDatabaseIsReady())
+            {
+                Shutdown();
+                return;
+            }
+
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
             ConfigureAutomaticBackupTimer();
             ConfigureRemoteBackupTimer();
 
@@ -161,7 +172,7 @@ namespace Peltalix.Desktop
             if (setupService.TryAutoConnectExistingDatabase(settings, out _))
                 return true;
 
-            var window = new DatabaseConnectionWindow(errorMode: true);
+            var window = new DatabaseConnectionWindow(isStartupRequired: true);
             var result = window.ShowDialog();
             if (result != true)
                 return false;

@@ -227,6 +227,57 @@ namespace Peltalix.Desktop
                 || text.Contains("provider:", StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// An expired trial on an inactive copy stops here at the activation dialog. A database
+        /// failure opens the connection window in its required mode; a right pair fills the session,
+        /// records the sign-in and hands over to the main window.
+        /// </summary>
+        private void LoginButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (_activationService.IsTrialExpired(_settings) && !_activationService.IsActive(_settings))
+            {
+                ShowActivationDialog(true);
+                return;
+            }
+
+            var isArabic = _settings.Language == "ar";
+            var userName = UsernameTextBox.Text.Trim();
+            var password = PasswordInput.Password;
+            if (string.IsNullOrWhiteSpace(userName) || string.IsNullOrEmpty(password))
+            {
+                StatusMessageText.Text = isArabic ? "من فضلك أدخل اسم المستخدم وكلمة المرور." : "Please enter the user name and password.";
+                return;
+            }
+
+            AppUserRecord? user;
+            try
+            {
+                user = new UserPermissionService().ValidateUser(userName, password);
+            }
+            catch (Exception ex) when (IsDatabaseConnectionFailure(ex))
+            {
+                StatusMessageText.Text = isArabic ? "تعذر الاتصال بقاعدة البيانات." : "Could not connect to the database.";
+                OpenDatabaseConnectionWindow(true);
+                return;
+            }
+
+            if (user == null)
+            {
+                StatusMessageText.Text = isArabic ? "اسم المستخدم أو كلمة المرور غير صحيحة." : "The user name or password is incorrect.";
+                return;
+            }
+
+            UserSessionService.CurrentUserName = string.IsNullOrWhiteSpace(user.DisplayName) ? user.UserName : user.DisplayName;
+            UserSessionService.CurrentUserLogin = user.UserName;
+            UserSessionService.CurrentPermissionGroup = user.PermissionGroupName;
+            UserActivityService.LogLogin();
+
+            var mainWindow = new MainWindow();
+            Application.Current.MainWindow = mainWindow;
+            mainWindow.Show();
+            Close();
+        }
+
         private void ForgotPasswordButton_Click(object sender, RoutedEventArgs e)
         {
             ShowOverlay(SupportDialog);

@@ -1,0 +1,81 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using Peltalix.Desktop.Services;
+
+namespace Peltalix.Desktop;
+
+/// <summary>
+/// The window that opens after sign-in: one menu for each module of
+/// UserPermissionService.CreateAllPermissions' tree, each entry opening its screen when the
+/// signed-in user may view it.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private readonly UserPermissionService _permissionService = new();
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        CurrentUserText.Text = $"المستخدم: {UserSessionService.CurrentUserName}    |    {UserSessionService.CurrentPermissionGroup}";
+        BuildMenu();
+    }
+
+    private void BuildMenu()
+    {
+        AddEntry(SettingsMenu, "رخصة البرنامج", () => ShowOwnedDialog(new ProgramLicenseWindow()));
+        AddEntry(SettingsMenu, "الاتصال بقاعدة البيانات", OpenDatabaseConnection);
+        SettingsMenu.Items.Add(new Separator());
+        AddEntry(SettingsMenu, "تسجيل الخروج", SignOut, inPermissionTree: false);
+    }
+
+    /// <summary>
+    /// An entry that the permission tree does not name (inPermissionTree false) opens for every
+    /// user; the others open only when the user may view the screen.
+    /// </summary>
+    private void AddEntry(MenuItem module, string screen, Action open, bool inPermissionTree = true)
+    {
+        var item = new MenuItem { Header = screen };
+        item.Click += (_, _) =>
+        {
+            if (inPermissionTree && !_permissionService.CanAccessCurrentUser((string)module.Header, screen))
+            {
+                MessageBox.Show($"غير مسموح لك بفتح شاشة {screen}.", "الصلاحيات", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            open();
+        };
+        module.Items.Add(item);
+    }
+
+    private void ShowOwned(Window window)
+    {
+        window.Owner = this;
+        window.Show();
+    }
+
+    private void ShowOwnedDialog(Window window)
+    {
+        window.Owner = this;
+        window.ShowDialog();
+    }
+
+    private void OpenDatabaseConnection()
+    {
+        if (!PasswordPromptService.VerifyActivationPassword(new AppSettingsService().Load(), "إعدادات قاعدة البيانات"))
+            return;
+
+        ShowOwnedDialog(new DatabaseConnectionWindow(false));
+    }
+
+    private void SignOut()
+    {
+        try { UserActivityService.LogLogout(); } catch { }
+
+        var loginWindow = new LoginWindow();
+        Application.Current.MainWindow = loginWindow;
+        loginWindow.Show();
+        Close();
+    }
+}

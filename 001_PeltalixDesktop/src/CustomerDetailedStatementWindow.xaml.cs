@@ -616,20 +616,22 @@ public partial class CustomerDetailedStatementWindow : Window
     }
 
     /// <summary>
-    /// Period totals are summed over the rows already filtered. The debit and credit balance boxes
-    /// split the net debit-minus-credit by sign. For example, a net of -250 shows 0 as debit and
-    /// 250 as credit.
+    /// Period totals are summed over the rows already filtered; the previous totals over the
+    /// account's rows before the From date. The debit and credit balance boxes split the net
+    /// debit-minus-credit of both by sign. For example, a net of -250 shows 0 as debit and 250 as
+    /// credit.
     /// </summary>
     private void UpdateSummary(List<GeneralJournalRowRecord> rows)
     {
-        var previousRows = rows.Where(row => FromDatePicker.SelectedDate.HasValue && row.MovementDate.Date < FromDatePicker.SelectedDate.Value.Date).ToList();
+        var accountId = ResolveAccountFilterId();
+        var previousRows = _generalRows.Where(row => (string.IsNullOrWhiteSpace(accountId) || row.AccountId == accountId) && FromDatePicker.SelectedDate.HasValue && row.MovementDate.Date < FromDatePicker.SelectedDate.Value.Date).ToList();
 
         var previousDebit = previousRows.Sum(x => x.Debit);
         var previousCredit = previousRows.Sum(x => x.Credit);
         var periodDebit = rows.Sum(x => x.Debit);
         var periodCredit = rows.Sum(x => x.Credit);
 
-        var balance = periodDebit - periodCredit;
+        var balance = previousDebit + periodDebit - previousCredit - periodCredit;
         PreviousDebitTotalTextBox.Text = AccountingNumberFormatter.Format(previousDebit);
         PreviousCreditTotalTextBox.Text = AccountingNumberFormatter.Format(previousCredit);
         PeriodDebitTotalTextBox.Text = AccountingNumberFormatter.Format(periodDebit);

@@ -23,6 +23,20 @@ public partial class MainWindow : Window
 
     private void BuildMenu()
     {
+        AddEntry(AccountsMenu, "ميزان المراجعة", () => ShowOwned(new TrialBalanceWindow()));
+        AddEntry(AccountsMenu, "دفتر الأستاذ", () => ShowOwned(new LedgerWindow()));
+        AddEntry(AccountsMenu, "قائمة الدخل", () => ShowOwned(new IncomeStatementWindow()));
+        AddEntry(AccountsMenu, "قائمة المركز المالي", () => ShowOwned(new BalanceSheetWindow()));
+        AddEntry(AccountsMenu, "أرصدة الحسابات", () => ShowOwned(new AccountBalancesWindow()), inPermissionTree: false);
+        AddEntry(AccountsMenu, "قائمة المصاريف", () => ShowOwned(new CashExpensesReportWindow()));
+        AddEntry(AccountsMenu, "مصاريف النقدية", () => ShowOwned(new CashExpensesReportWindow()));
+        AddEntry(AccountsMenu, "قائمة المقبوضات", () => ShowOwned(new CashReceiptsReportWindow()));
+        AddEntry(AccountsMenu, "كشف حساب عميل مفصل", () => ShowOwned(new CustomerDetailedStatementWindow()));
+        AddEntry(AccountsMenu, "كشف حساب مورد مفصل", () => ShowOwned(new SupplierDetailedStatementWindow()));
+        AddEntry(AccountsMenu, "كشف حساب نقدية", () => ShowOwned(new CashStatementWindow()));
+        AddEntry(AccountsMenu, "أرصدة الخزائن والبنوك", () => ShowOwned(new CashBalancesReportWindow()));
+        AddEntry(AccountsMenu, "كشف حساب موظف", () => ShowOwned(new EmployeeStatementWindow()));
+
         AddEntry(SettingsMenu, "رخصة البرنامج", () => ShowOwnedDialog(new ProgramLicenseWindow()));
         AddEntry(SettingsMenu, "الاتصال بقاعدة البيانات", OpenDatabaseConnection);
         SettingsMenu.Items.Add(new Separator());

@@ -556,17 +556,17 @@ public partial class SupplierDetailedStatementWindow : Window
 
     private void UpdateSummary(List<GeneralJournalRowRecord> rows)
     {
-        // Only rows already in the filtered set are counted, and a row counts only when a From
-        // date is set and the row falls before that date.
-        var previousRows = rows.Where(row => FromDatePicker.SelectedDate.HasValue && row.MovementDate.Date < FromDatePicker.SelectedDate.Value.Date).ToList();
+        // The previous totals count the account's rows before the From date, when one is set.
+        var accountId = AccountFilterComboBox.SelectedValue?.ToString() ?? string.Empty;
+        var previousRows = _generalRows.Where(row => (string.IsNullOrWhiteSpace(accountId) || row.AccountId == accountId) && FromDatePicker.SelectedDate.HasValue && row.MovementDate.Date < FromDatePicker.SelectedDate.Value.Date).ToList();
         var previousDebit = previousRows.Sum(x => x.Debit);
         var previousCredit = previousRows.Sum(x => x.Credit);
         var debit = rows.Sum(x => x.Debit);
         var credit = rows.Sum(x => x.Credit);
-        // The net is split by sign across the two balance boxes, so exactly one of them is
-        // nonzero. For example, debit 1,000 and credit 1,250 give 0 in the debit box and 250 in
-        // the credit box.
-        var balance = debit - credit;
+        // The net, previous rows included, is split by sign across the two balance boxes, so
+        // exactly one of them is nonzero. For example, debit 1,000 and credit 1,250 give 0 in the
+        // debit box and 250 in the credit box.
+        var balance = previousDebit + debit - previousCredit - credit;
 
         PreviousDebitTotalTextBox.Text = AccountingNumberFormatter.Format(previousDebit);
         PreviousCreditTotalTextBox.Text = AccountingNumberFormatter.Format(previousCredit);

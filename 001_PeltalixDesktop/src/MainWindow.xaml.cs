@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using Peltalix.Desktop.Pages.Manufacturing;
 using Peltalix.Desktop.Services;
 
 namespace Peltalix.Desktop;
@@ -36,6 +37,12 @@ public partial class MainWindow : Window
         AddEntry(AccountsMenu, "كشف حساب نقدية", () => ShowOwned(new CashStatementWindow()));
         AddEntry(AccountsMenu, "أرصدة الخزائن والبنوك", () => ShowOwned(new CashBalancesReportWindow()));
         AddEntry(AccountsMenu, "كشف حساب موظف", () => ShowOwned(new EmployeeStatementWindow()));
+
+        AddEntry(ManufacturingMenu, "لوحة التصنيع", () => ShowOwned(new ManufacturingDashboardWindow()));
+        AddEntry(ManufacturingMenu, "تركيبات التصنيع", () => ShowOwned(new ManufacturingRecipesWindow()));
+        AddEntry(ManufacturingMenu, "أوامر التصنيع", () => ShowOwned(new ManufacturingOrdersWindow()));
+        AddEntry(ManufacturingMenu, "تنفيذ أوامر التصنيع", () => ShowOwned(new ManufacturingExecutionWindow()));
+        AddEntry(ManufacturingMenu, "تقارير التصنيع", () => ShowOwned(new ManufacturingReportsWindow()));
 
         AddEntry(SettingsMenu, "رخصة البرنامج", () => ShowOwnedDialog(new ProgramLicenseWindow()));
         AddEntry(SettingsMenu, "الاتصال بقاعدة البيانات", OpenDatabaseConnection);

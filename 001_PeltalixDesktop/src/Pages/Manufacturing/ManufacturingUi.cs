@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Peltalix.Desktop.Models;
 using Peltalix.Desktop.Services;
-using Peltalix.Desktop.Pages.Accounting;
 
 namespace Peltalix.Desktop.Pages.Manufacturing;
 

@@ -56,6 +56,11 @@ namespace Peltalix.Desktop
 
             ApplyDefaultTypography();
 
+            // The saved design and language are applied before the first window opens.
+            var startupSettings = new AppSettingsService().Load();
+            AppThemeService.Apply(startupSettings.ThemeName);
+            AppLanguageService.Apply(startupSettings.Language);
+
             // Base startup runs before the timers and the login window, after the global class
             // handlers and styles are in place.
             base.OnStartup(e);

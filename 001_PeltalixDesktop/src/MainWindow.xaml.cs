@@ -20,6 +20,26 @@ public partial class MainWindow : Window
         InitializeComponent();
         CurrentUserText.Text = $"المستخدم: {UserSessionService.CurrentUserName}    |    {UserSessionService.CurrentPermissionGroup}";
         BuildMenu();
+        Loaded += async (_, _) => await OfferUpdateAsync();
+    }
+
+    /// <summary>
+    /// Asks the update server once, when the main window opens, and offers a newer version. An
+    /// unreachable server leaves the program as it is.
+    /// </summary>
+    private async Task OfferUpdateAsync()
+    {
+        try
+        {
+            var updateService = new UpdateService();
+            var update = await updateService.CheckForUpdateAsync();
+            if (update != null)
+                ShowOwnedDialog(new UpdateAvailableWindow(update, updateService));
+        }
+        catch (Exception)
+        {
+            // No update is offered while the server cannot be reached.
+        }
     }
 
     private void BuildMenu()
@@ -45,7 +65,22 @@ public partial class MainWindow : Window
         AddEntry(ManufacturingMenu, "تقارير التصنيع", () => ShowOwned(new ManufacturingReportsWindow()));
 
         AddEntry(SettingsMenu, "رخصة البرنامج", () => ShowOwnedDialog(new ProgramLicenseWindow()));
+        AddEntry(SettingsMenu, "سجل التحديثات", () => ShowOwned(new UpdateLogWindow()));
+        AddEntry(SettingsMenu, "المستخدمين", () => ShowOwned(new AppUsersWindow()));
+        AddEntry(SettingsMenu, "صلاحيات المستخدمين", () => ShowOwned(new UserPermissionsWindow()));
+        AddEntry(SettingsMenu, "بيانات المستخدم", () => ShowOwned(new UserProfileWindow()), inPermissionTree: false);
+        AddEntry(SettingsMenu, "النسخ الاحتياطي", () => ShowOwned(new BackupWindow()));
+        AddEntry(SettingsMenu, "استرجاع النسخ الاحتياطي", () => ShowOwned(new RestoreBackupWindow()));
         AddEntry(SettingsMenu, "الاتصال بقاعدة البيانات", OpenDatabaseConnection);
+        AddEntry(SettingsMenu, "تقرير تتبع المستخدم", () => ShowOwned(new UserActivityReportWindow()));
+        AddEntry(SettingsMenu, "تقرير سجل العمليات", () => ShowOwned(new AuditTrailReportWindow()), inPermissionTree: false);
+        AddEntry(SettingsMenu, "اللغة", () => ShowOwned(new LanguageWindow()));
+        AddEntry(SettingsMenu, "تصميم البرنامج", () => ShowOwned(new ThemeDesignWindow()));
+        AddEntry(SettingsMenu, "البيانات الافتراضية", () => ShowOwned(new DefaultDataSettingsWindow()));
+        AddEntry(SettingsMenu, "إخفاء وإظهار الحقول", () => ShowOwned(new FieldVisibilitySettingsWindow()));
+        AddEntry(SettingsMenu, "إعدادات الفاتورة الإلكترونية", () => ShowOwned(new ElectronicInvoiceSettingsWindow()));
+        AddEntry(SettingsMenu, "الإشعارات", () => ShowOwned(new NotificationsWindow()), inPermissionTree: false);
+        AddEntry(SettingsMenu, "مواقيت الصلاة", () => ShowOwned(new PrayerTimesWindow()), inPermissionTree: false);
         SettingsMenu.Items.Add(new Separator());
         AddEntry(SettingsMenu, "تسجيل الخروج", SignOut, inPermissionTree: false);
     }

@@ -281,8 +281,7 @@ public partial class CommercialPaperWindow : Window
                 AddedTime = dailyRecord.AddedTime,
                 AddedBy = dailyRecord.AddedBy
             });
-            // Both accounts are marked as having transactions only in the in-memory _accounts
-            // list; nothing here saves the chart.
+            // Both accounts are marked as having transactions; each call saves the chart.
             _chartService.MarkAccountHasTransactions(_accounts, line.AccountId);
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using Peltalix.Desktop.Models;
 using Peltalix.Desktop.Pages.Manufacturing;
 using Peltalix.Desktop.Services;
 
@@ -44,6 +45,27 @@ public partial class MainWindow : Window
 
     private void BuildMenu()
     {
+        AddEntry(AccountsMenu, "الدليل المحاسبي", () => ShowOwned(new AccountingGuideWindow()));
+        AddEntry(AccountsMenu, "القيود اليومية", () => ShowOwned(new DailyJournalWindow(JournalEntryMode.DailyJournal)));
+        AddEntry(AccountsMenu, "جدول القيود اليومية", () => ShowOwned(new DailyJournalTableWindow()), inPermissionTree: false);
+        AddEntry(AccountsMenu, "سند قبض", () => ShowOwned(new DailyJournalWindow(JournalEntryMode.ReceiptVoucher)));
+        AddEntry(AccountsMenu, "سند صرف", () => ShowOwned(new DailyJournalWindow(JournalEntryMode.PaymentVoucher)));
+        AddEntry(AccountsMenu, "اليومية العامة", () => ShowOwned(new GeneralJournalWindow()));
+        AddEntry(AccountsMenu, "تحويل نقدية", () => ShowOwned(new CashTransferWindow()));
+        AddEntry(AccountsMenu, "تحويلات النقدية", () => ShowOwned(new CashTransferTableWindow()));
+        AddEntry(AccountsMenu, "النقدية", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.CashBanks)));
+        AddEntry(AccountsMenu, "أنواع المصاريف", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.ExpenseTypes)));
+        AddEntry(AccountsMenu, "الضرائب", () => ShowOwned(new TaxesWindow()));
+        AddEntry(AccountsMenu, "الضرائب المرتبطة بالحسابات", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.Taxes)), inPermissionTree: false);
+        AddEntry(AccountsMenu, "حذف ضريبة", OpenTaxDelete, inPermissionTree: false);
+        AddEntry(AccountsMenu, "مراكز التكلفة", () => ShowOwned(new CostCentersWindow()));
+        AddEntry(AccountsMenu, "الشيكات الصادرة", () => ShowOwned(new CommercialPaperWindow("شيك صادر")), inPermissionTree: false);
+        AddEntry(AccountsMenu, "الشيكات الواردة", () => ShowOwned(new CommercialPaperWindow("شيك وارد")), inPermissionTree: false);
+        AddEntry(AccountsMenu, "وصلات الأمانة", () => ShowOwned(new CommercialPaperWindow("وصل أمانة")), inPermissionTree: false);
+        AddEntry(SupplyMenu, "الموردين", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.Suppliers)));
+        AddEntry(SupplyMenu, "المخازن", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.Stores)));
+        AddEntry(StoresMenu, "المخازن", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.Stores)));
+
         AddEntry(AccountsMenu, "ميزان المراجعة", () => ShowOwned(new TrialBalanceWindow()));
         AddEntry(AccountsMenu, "دفتر الأستاذ", () => ShowOwned(new LedgerWindow()));
         AddEntry(AccountsMenu, "قائمة الدخل", () => ShowOwned(new IncomeStatementWindow()));
@@ -115,6 +137,27 @@ public partial class MainWindow : Window
     {
         window.Owner = this;
         window.ShowDialog();
+    }
+
+    /// <summary>
+    /// TaxDeleteWindow offers the taxes that may be deleted and returns the one chosen; the delete
+    /// itself needs the taxes screen's delete permission.
+    /// </summary>
+    private void OpenTaxDelete()
+    {
+        if (!_permissionService.CanAccessCurrentUser("الحسابات", "الضرائب", "حذف"))
+        {
+            MessageBox.Show("غير مسموح لك بحذف الضرائب.", "الصلاحيات", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        var taxes = new TaxesService();
+        var dialog = new TaxDeleteWindow(taxes.LoadTaxes().Where(taxes.CanDeleteTax).ToList()) { Owner = this };
+        if (dialog.ShowDialog() == true && dialog.SelectedTaxId is { } id)
+        {
+            taxes.DeleteTax(id);
+            MessageBox.Show("تم الحذف بنجاح.", "الضرائب", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
     }
 
     private void OpenDatabaseConnection()

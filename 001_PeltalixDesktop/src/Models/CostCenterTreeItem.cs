@@ -15,7 +15,7 @@ namespace Peltalix.Desktop.Models
         public ObservableCollection<CostCenterTreeItem> Children { get; init; } = new();
 
         /// <summary>
-        /// The cost centers tree has no item template, so each node shows this text.
+        /// The cost centers tree's item template shows this text for each node.
         /// </summary>
         public override string ToString() => string.IsNullOrWhiteSpace(Code)
             ? ArabicName

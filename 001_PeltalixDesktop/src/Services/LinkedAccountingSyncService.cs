@@ -463,9 +463,8 @@ public sealed class LinkedAccountingSyncService
 
     /// <summary>
     /// Walks the whole subtree depth-first, with each parent placed before its own children and
-    /// siblings in account-code order. Only the first level is matched on the given id. Below that,
-    /// a child is found by its ParentId being equal to its parent's AccountCode, so deeper accounts
-    /// must point at their parent's code.
+    /// siblings in account-code order. Every level is matched on the parent's Id, which is what
+    /// ParentId holds.
     /// </summary>
     private static List<AccountingAccount> GetAccountDescendants(List<AccountingAccount> accounts, string parentId)
     {
@@ -478,7 +477,7 @@ public sealed class LinkedAccountingSyncService
         foreach (var child in children)
         {
             result.Add(child);
-            result.AddRange(GetAccountDescendants(accounts, child.AccountCode));
+            result.AddRange(GetAccountDescendants(accounts, child.Id));
         }
 
         return result;

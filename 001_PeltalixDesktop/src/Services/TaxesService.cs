@@ -172,12 +172,22 @@ public sealed class TaxesService
         }
 
         var account = FindLinkedAccount(accounts, tax);
+        taxes.Remove(tax);
         if (account is not null)
         {
+            // Deleting an account renumbers its later siblings, so the other taxes take their own
+            // accounts' new codes.
+            var links = taxes
+                .Select(x => (Tax: x, Account: FindLinkedAccount(accounts, x)))
+                .Where(x => x.Account is not null && x.Account != account)
+                .ToList();
             _chartService.DeleteAccountAndChildren(accounts, account.Id);
+            foreach (var (other, linked) in links)
+            {
+                other.AccountCode = linked!.AccountCode;
+            }
         }
 
-        taxes.Remove(tax);
         _storeService.SaveList(TaxesFileName, taxes);
     }
 

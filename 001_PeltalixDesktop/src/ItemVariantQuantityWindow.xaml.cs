@@ -117,10 +117,6 @@ public partial class ItemVariantQuantityWindow : Window
         RefreshVariant2Values();
     }
 
-    private void Variant1ValueComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
-    {
-    }
-
     private void AddFilteredVariantButton_Click(object sender, RoutedEventArgs e)
     {
         var v1 = Variant1ValueComboBox.SelectedItem as ItemVariantValueRecord;

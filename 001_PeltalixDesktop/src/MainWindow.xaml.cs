@@ -66,6 +66,26 @@ public partial class MainWindow : Window
         AddEntry(SupplyMenu, "المخازن", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.Stores)));
         AddEntry(StoresMenu, "المخازن", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.Stores)));
 
+        AddEntry(SupplyMenu, "إضافة الأصناف", () => ShowOwned(new ItemsWindow()));
+        AddEntry(SupplyMenu, "جدول الأصناف", () => ShowOwned(new ItemsTableWindow()));
+        AddEntry(SupplyMenu, "دليل الأصناف", () => ShowOwned(new ItemGuideWindow()));
+        AddEntry(SupplyMenu, "استعلام العميل عن صنف", () => ShowOwned(new CustomerBarcodeLookupWindow()));
+        AddEntry(SupplyMenu, "استعلام عن صنف", () => ShowOwned(new ItemInquiryWindow()), inPermissionTree: false);
+        AddEntry(SupplyMenu, "وحدات القياس", () => ShowOwned(new MeasurementUnitsWindow()));
+        AddEntry(SupplyMenu, "المجموعات", () => ShowOwned(new ProductGroupsWindow()));
+        AddEntry(SupplyMenu, "الماركات", () => ShowOwned(new BrandsWindow()));
+        AddEntry(SupplyMenu, "المتغيرات", () => ShowOwned(new ItemVariantsWindow()));
+        AddEntry(SupplyMenu, "إعدادات طباعة الباركود", () => ShowOwned(new BarcodePrintSettingsWindow()));
+        AddEntry(SupplyMenu, "طباعة الباركود", () => ShowOwned(new BarcodePrintingWindow()));
+        AddEntry(SupplyMenu, "ميزان الباركود", () => ShowOwned(new BarcodeScaleSettingsWindow()));
+        AddEntry(StoresMenu, "إضافة الأصناف", () => ShowOwned(new ItemsWindow()));
+        AddEntry(StoresMenu, "جدول الأصناف", () => ShowOwned(new ItemsTableWindow()));
+        AddEntry(StoresMenu, "دليل الأصناف", () => ShowOwned(new ItemGuideWindow()));
+        AddEntry(StoresMenu, "المجموعات", () => ShowOwned(new ProductGroupsWindow()));
+        AddEntry(StoresMenu, "الماركات", () => ShowOwned(new BrandsWindow()));
+        AddEntry(StoresMenu, "وحدات القياس", () => ShowOwned(new MeasurementUnitsWindow()));
+        AddEntry(StoresMenu, "طباعة الباركود", () => ShowOwned(new BarcodePrintingWindow()));
+
         AddEntry(AccountsMenu, "ميزان المراجعة", () => ShowOwned(new TrialBalanceWindow()));
         AddEntry(AccountsMenu, "دفتر الأستاذ", () => ShowOwned(new LedgerWindow()));
         AddEntry(AccountsMenu, "قائمة الدخل", () => ShowOwned(new IncomeStatementWindow()));

@@ -86,6 +86,22 @@ public partial class MainWindow : Window
         AddEntry(StoresMenu, "وحدات القياس", () => ShowOwned(new MeasurementUnitsWindow()));
         AddEntry(StoresMenu, "طباعة الباركود", () => ShowOwned(new BarcodePrintingWindow()));
 
+        AddEntry(SupplyMenu, "إذن استلام بضاعة", () => ShowOwned(new ItemPermitTableWindow("استلام")));
+        AddEntry(SupplyMenu, "جدول إذن استلام بضاعة", () => ShowOwned(new ItemPermitTableWindow("استلام")));
+        AddEntry(SupplyMenu, "تحويلات المخازن", () => ShowOwned(new WarehouseTransferWindow()));
+        AddEntry(SupplyMenu, "جدول تحويلات المخازن", () => ShowOwned(new WarehouseTransferTableWindow()));
+        AddEntry(SupplyMenu, "تالف", () => ShowOwned(new DamagedItemsWindow()));
+        AddEntry(SupplyMenu, "جدول التوالف", () => ShowOwned(new DamagedItemsTableWindow()));
+        AddEntry(SupplyMenu, "أصناف بداية الفترة", () => ShowOwned(new BeginningInventoryTableWindow()));
+        AddEntry(SupplyMenu, "جدول بداية الفترة", () => ShowOwned(new BeginningInventoryTableWindow()));
+        AddEntry(SalesMenu, "إذن صرف بضاعة", () => ShowOwned(new ItemPermitTableWindow("صرف")));
+        AddEntry(SalesMenu, "جدول إذن صرف بضاعة", () => ShowOwned(new ItemPermitTableWindow("صرف")));
+        AddEntry(StoresMenu, "تحويلات المخازن", () => ShowOwned(new WarehouseTransferWindow()));
+        AddEntry(StoresMenu, "تالف", () => ShowOwned(new DamagedItemsWindow()));
+        AddEntry(StoresMenu, "بداية الفترة", () => ShowOwned(new BeginningInventoryTableWindow()));
+        AddEntry(StoresMenu, "تقرير تحويلات المخازن", () => ShowOwned(new WarehouseTransferReportWindow()), inPermissionTree: false);
+        AddEntry(StoresMenu, "تقرير بداية فترة", () => ShowOwned(new BeginningInventoryReportWindow()), inPermissionTree: false);
+
         AddEntry(AccountsMenu, "ميزان المراجعة", () => ShowOwned(new TrialBalanceWindow()));
         AddEntry(AccountsMenu, "دفتر الأستاذ", () => ShowOwned(new LedgerWindow()));
         AddEntry(AccountsMenu, "قائمة الدخل", () => ShowOwned(new IncomeStatementWindow()));

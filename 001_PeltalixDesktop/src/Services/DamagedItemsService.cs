@@ -135,7 +135,7 @@ public sealed class DamagedItemsService
         {
             VoucherCode = record.VoucherCode,
             EntryCode = record.EntryCode,
-            VoucherType = "طلب ",
+            VoucherType = "تالف",
             EntryDate = record.EntryDate,
             MovementDate = record.MovementDate,
             CostCenterId = record.CostCenterId,

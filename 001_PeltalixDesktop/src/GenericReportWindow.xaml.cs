@@ -51,7 +51,10 @@ public partial class GenericReportWindow : Window
     /// </summary>
     private bool IsDailyClosingDetailed => _reportTitle.Contains("تقفيل اليومية بالتفصيل");
     private bool IsBestSelling => _reportTitle.Contains("الأصناف الأكثر مبيع");
-    private bool IsMostProfitable => _reportTitle.Contains("الأصناف الأكثر ربح");
+    /// <summary>
+    /// The item profits report ("أرباح الأصناف") lists the same per-item net sale and profit rows.
+    /// </summary>
+    private bool IsMostProfitable => _reportTitle.Contains("الأصناف الأكثر ربح") || _reportTitle == "أرباح الأصناف";
     private bool IsGroupSales => _reportTitle.Contains("مبيعات المجموعات");
     private bool IsBrandSales => _reportTitle.Contains("مبيعات الماركات");
     private bool IsBestItemReport => IsBestSelling || IsMostProfitable;
@@ -500,9 +503,9 @@ public partial class GenericReportWindow : Window
 
         var itemColumns = new List<InventoryQuantityDetailColumn>
         {
-            new() { Header = "الصنف", BindingPath = nameof(InvoiceItemLine.Name), Width = 240 },
-            new() { Header = "الكمية", BindingPath = nameof(InvoiceItemLine.Quantity), Width = 100 },
-            new() { Header = "القيمة", BindingPath = nameof(InvoiceItemLine.Total), Width = 120 }
+            new() { Header = "الصنف", BindingPath = nameof(ReportItemRow.Name), Width = 240 },
+            new() { Header = "الكمية", BindingPath = nameof(ReportItemRow.Quantity), Width = 100 },
+            new() { Header = "القيمة", BindingPath = nameof(ReportItemRow.Total), Width = 120 }
         };
         new InventoryQuantityDetailsWindow("أصناف " + row.VoucherCode, itemColumns, row.Items, $"عدد الأصناف: {row.Items.Count}") { Owner = this }.ShowDialog();
     }

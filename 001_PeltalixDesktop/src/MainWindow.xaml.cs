@@ -14,6 +14,9 @@ namespace Peltalix.Desktop;
 /// </summary>
 public partial class MainWindow : Window
 {
+    private static readonly string[] DailyClosingFiles =
+        ["sales-invoices.json", "sales-returns.json", "purchase-invoices.json", "purchase-returns.json", "daily-journals.json", "cash-transfers.json"];
+
     private readonly UserPermissionService _permissionService = new();
 
     public MainWindow()
@@ -115,6 +118,33 @@ public partial class MainWindow : Window
         AddEntry(AccountsMenu, "كشف حساب نقدية", () => ShowOwned(new CashStatementWindow()));
         AddEntry(AccountsMenu, "أرصدة الخزائن والبنوك", () => ShowOwned(new CashBalancesReportWindow()));
         AddEntry(AccountsMenu, "كشف حساب موظف", () => ShowOwned(new EmployeeStatementWindow()));
+
+        AddEntry(SupplyMenu, "مشتريات الموردين", () => ShowOwned(new GenericReportWindow("مشتريات الموردين", "purchase-invoices.json", "suppliers.json")));
+        AddEntry(SupplyMenu, "صافي المشتريات", () => ShowOwned(new GenericReportWindow("صافي المشتريات", "purchase-invoices.json", "purchase-returns.json")));
+        AddEntry(SalesMenu, "مبيعات العملاء", () => ShowOwned(new GenericReportWindow("مبيعات العملاء", "sales-invoices.json", "customers.json")));
+        AddEntry(SalesMenu, "مبيعات المناديب", () => ShowOwned(new GenericReportWindow("مبيعات المناديب", "sales-invoices.json", "employees.json")));
+        AddEntry(SalesMenu, "صافي المبيعات", () => ShowOwned(new GenericReportWindow("صافي المبيعات", "sales-invoices.json", "sales-returns.json")));
+        AddEntry(ReportsMenu, "رصيد الأصناف", () => ShowOwned(new StockBalancesWindow("رصيد الأصناف", "stock")));
+        AddEntry(ReportsMenu, "رصيد المخازن", () => ShowOwned(new StockBalancesWindow("رصيد المخازن", "warehouse-stock")));
+        AddEntry(ReportsMenu, "تكلفة الأصناف", () => ShowOwned(new StockBalancesWindow("تكلفة الأصناف", "item-cost")));
+        AddEntry(ReportsMenu, "تكلفة المخازن", () => ShowOwned(new StockBalancesWindow("تكلفة المخازن", "warehouse-cost")));
+        AddEntry(ReportsMenu, "الأصناف الأكثر مبيعاً", () => ShowOwned(new GenericReportWindow("الأصناف الأكثر مبيعاً", "sales-invoices.json", "sales-returns.json")));
+        AddEntry(ReportsMenu, "الأصناف الأكثر ربحية", () => ShowOwned(new GenericReportWindow("الأصناف الأكثر ربحية", "sales-invoices.json", "sales-returns.json")));
+        AddEntry(ReportsMenu, "مبيعات المجموعات", () => ShowOwned(new GenericReportWindow("مبيعات المجموعات", "sales-invoices.json")));
+        AddEntry(ReportsMenu, "مبيعات الماركات", () => ShowOwned(new GenericReportWindow("مبيعات الماركات", "sales-invoices.json")));
+        AddEntry(ReportsMenu, "أرباح الأصناف", () => ShowOwned(new GenericReportWindow("أرباح الأصناف", "sales-invoices.json", "sales-returns.json")));
+        AddEntry(ReportsMenu, "تقفيل اليومية", () => ShowOwned(new GenericReportWindow("تقفيل اليومية", DailyClosingFiles)));
+        AddEntry(ReportsMenu, "تقفيل اليومية بالتفصيل", () => ShowOwned(new GenericReportWindow("تقفيل اليومية بالتفصيل", DailyClosingFiles)));
+        AddEntry(ReportsMenu, "حركة صنف", () => ShowOwned(new ItemMovementWindow()), inPermissionTree: false);
+        AddEntry(ReportsMenu, "تقرير مفصل عن الأصناف", () => ShowOwned(new DetailedItemReportWindow()), inPermissionTree: false);
+        AddEntry(ReportsMenu, "تقرير التوالف", () => ShowOwned(new InventoryAdjustmentReportWindow()), inPermissionTree: false);
+        AddEntry(ReportsMenu, "تقرير حد الطلب", () => ShowOwned(new ReorderLimitReportWindow()), inPermissionTree: false);
+        AddEntry(ReportsMenu, "تقرير أصناف راكدة", () => ShowOwned(new StagnantItemsReportWindow()), inPermissionTree: false);
+        AddEntry(ReportsMenu, "تقرير أسعار البيع", () => ShowOwned(new SalesPricesReportWindow()), inPermissionTree: false);
+        AddEntry(ReportsMenu, "الرسومات البيانية للحسابات", () => ShowOwned(new ChartsDashboardWindow(ChartsDashboardKind.Accounts)), inPermissionTree: false);
+        AddEntry(ReportsMenu, "الرسومات البيانية للمخازن", () => ShowOwned(new ChartsDashboardWindow(ChartsDashboardKind.Inventory)), inPermissionTree: false);
+        AddEntry(ReportsMenu, "الرسومات البيانية للمشتريات", () => ShowOwned(new ChartsDashboardWindow(ChartsDashboardKind.Purchases)), inPermissionTree: false);
+        AddEntry(ReportsMenu, "الرسومات البيانية للمبيعات", () => ShowOwned(new ChartsDashboardWindow(ChartsDashboardKind.Sales)), inPermissionTree: false);
 
         AddEntry(ManufacturingMenu, "لوحة التصنيع", () => ShowOwned(new ManufacturingDashboardWindow()));
         AddEntry(ManufacturingMenu, "تركيبات التصنيع", () => ShowOwned(new ManufacturingRecipesWindow()));

@@ -69,6 +69,9 @@ public partial class MainWindow : Window
         AddEntry(SupplyMenu, "المخازن", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.Stores)));
         AddEntry(StoresMenu, "المخازن", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.Stores)));
 
+        AddEntry(SupplyMenu, "فاتورة المشتريات", () => ShowOwned(new PurchaseInvoiceWindow()));
+        AddEntry(SupplyMenu, "جدول فواتير المشتريات", () => ShowOwned(new PurchaseInvoicesTableWindow()));
+        AddEntry(SupplyMenu, "مرتجع المشتريات", () => ShowOwned(new PurchaseReturnsTableWindow()));
         AddEntry(SupplyMenu, "إضافة الأصناف", () => ShowOwned(new ItemsWindow()));
         AddEntry(SupplyMenu, "جدول الأصناف", () => ShowOwned(new ItemsTableWindow()));
         AddEntry(SupplyMenu, "دليل الأصناف", () => ShowOwned(new ItemGuideWindow()));

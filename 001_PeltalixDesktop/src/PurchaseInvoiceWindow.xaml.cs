@@ -725,9 +725,9 @@ public partial class PurchaseInvoiceWindow : Window
             line.AvailableUnits.Add(unit);
         }
 
-        foreach (var tax in _taxes)
+        foreach (var availableTax in _taxes)
         {
-            line.AvailableTaxes.Add(tax);
+            line.AvailableTaxes.Add(availableTax);
         }
 
         var store = StoreComboBox.SelectedValue?.ToString() ?? string.Empty;
@@ -1440,6 +1440,8 @@ public partial class PurchaseInvoiceWindow : Window
                 TaxType = record.TaxType,
                 TaxRate = record.TaxRate,
                 TaxAmount = record.TaxAmount,
+                WithholdingTaxRate = record.WithholdingTaxRate,
+                AvailableQuantityUnit = record.AvailableQuantityUnit,
                 Variant1Id = record.Variant1Id,
                 Variant1Name = record.Variant1Name,
                 Variant1ValueId = record.Variant1ValueId,

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Peltalix.Desktop.Helpers;
 using Peltalix.Desktop.Models;
 using Peltalix.Desktop.Services;
 namespace Peltalix.Desktop

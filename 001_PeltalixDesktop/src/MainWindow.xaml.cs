@@ -100,6 +100,12 @@ public partial class MainWindow : Window
         AddEntry(SupplyMenu, "جدول التوالف", () => ShowOwned(new DamagedItemsTableWindow()));
         AddEntry(SupplyMenu, "أصناف بداية الفترة", () => ShowOwned(new BeginningInventoryTableWindow()));
         AddEntry(SupplyMenu, "جدول بداية الفترة", () => ShowOwned(new BeginningInventoryTableWindow()));
+        AddEntry(SalesMenu, "العملاء", () => ShowOwned(new CustomersWindow()));
+        AddEntry(SalesMenu, "فاتورة المبيعات", () => ShowOwned(new SalesInvoiceWindow()));
+        AddEntry(SalesMenu, "جدول فواتير المبيعات", () => ShowOwned(new SalesInvoicesTableWindow("فاتورة مبيعات")));
+        AddEntry(SalesMenu, "مرتجع المبيعات", () => ShowOwned(new SalesReturnsTableWindow()));
+        AddEntry(SalesMenu, "عرض السعر", () => ShowOwned(new SalesQuoteWindow()));
+        AddEntry(SalesMenu, "جدول عروض الأسعار", () => ShowOwned(new SalesQuotesTableWindow()));
         AddEntry(SalesMenu, "إذن صرف بضاعة", () => ShowOwned(new ItemPermitTableWindow("صرف")));
         AddEntry(SalesMenu, "جدول إذن صرف بضاعة", () => ShowOwned(new ItemPermitTableWindow("صرف")));
         AddEntry(StoresMenu, "تحويلات المخازن", () => ShowOwned(new WarehouseTransferWindow()));

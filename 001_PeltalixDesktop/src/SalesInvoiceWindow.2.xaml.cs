@@ -1,14 +1,12 @@
 using System;
 using System.Linq;
 using System.Windows;
-using Peltalix.Desktop.Constants;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Peltalix.Desktop.Models;
 using Peltalix.Desktop.Services;
 using ClosedXML.Excel;
 using System.Text.Json;
-using Peltalix.Desktop.UI.Shell;
 
 namespace Peltalix.Desktop
 {

@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.ComponentModel;
 using Peltalix.Desktop.Models;
-using Peltalix.Desktop.Controls;
-using Peltalix.Desktop.Logging;
 using Peltalix.Desktop.Services;
 
 namespace Peltalix.Desktop;

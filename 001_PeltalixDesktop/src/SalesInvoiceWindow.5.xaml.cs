@@ -100,7 +100,8 @@ public partial class SalesInvoiceWindow : Window
                 Variant2Id = line.Variant2Id,
                 Variant2Name = line.Variant2Name,
                 Variant2ValueId = line.Variant2ValueId,
-                Variant2ValueName = line.Variant2ValueName
+                Variant2ValueName = line.Variant2ValueName,
+                TrackingEntries = line.TrackingEntries.ToList()
             }).ToList()
         };
 

@@ -108,8 +108,48 @@ namespace Peltalix.Desktop.Models
                 TaxType = TaxType,
                 TaxRate = TaxRate,
                 TaxAmount = TaxAmount,
-                TrackingEntries = TrackingEntries.ToList()
+                TrackingEntries = BuildReturnedTracking()
             };
+        }
+
+        /// <summary>
+        /// Takes the sold tracking entries in order until the returned quantity is covered, cutting
+        /// the last one down, so the incoming movement brings back no more tracked quantity than is
+        /// returned. An entry without a quantity covers whatever is still left.
+        /// </summary>
+        private List<BeginningInventoryTrackingRecord> BuildReturnedTracking()
+        {
+            var result = new List<BeginningInventoryTrackingRecord>();
+            var left = ReturnedQuantity;
+            foreach (var entry in TrackingEntries)
+            {
+                if (left <= 0m)
+                {
+                    break;
+                }
+
+                var quantity = entry.Quantity > 0m ? Math.Min(entry.Quantity, left) : left;
+                result.Add(new BeginningInventoryTrackingRecord
+                {
+                    TrackingType = entry.TrackingType,
+                    SerialNumber = entry.SerialNumber,
+                    OperationNumber = entry.OperationNumber,
+                    ExpiryDate = entry.ExpiryDate,
+                    Quantity = quantity,
+                    Variant1Id = entry.Variant1Id,
+                    Variant1Name = entry.Variant1Name,
+                    Variant1ValueId = entry.Variant1ValueId,
+                    Variant1ValueName = entry.Variant1ValueName,
+                    Variant2Id = entry.Variant2Id,
+                    Variant2Name = entry.Variant2Name,
+                    Variant2ValueId = entry.Variant2ValueId,
+                    Variant2ValueName = entry.Variant2ValueName,
+                    Barcode = entry.Barcode
+                });
+                left -= quantity;
+            }
+
+            return result;
         }
 
         private void OnPropertyChanged([CallerMemberName] string? propertyName = null)

@@ -1,0 +1,72 @@
+using Peltalix.Desktop;
+using Peltalix.Desktop.Models;
+using Xunit;
+
+namespace Peltalix.Tests;
+
+public class SalesTests
+{
+    [Theory]
+    [InlineData(-1, 0)]
+    [InlineData(4, 4)]
+    [InlineData(9, 6)]
+    public void ReturnLine_ReturnsNoMoreThanIsLeftOfTheSoldQuantity(decimal entered, decimal expected)
+    {
+        // 10 sold, 4 already taken back by an earlier return.
+        var line = new SalesReturnLineViewModel { OriginalQuantity = 10m, RemainingQuantity = 6m, Price = 10m };
+
+        line.ReturnedQuantity = entered;
+
+        Assert.Equal(expected, line.ReturnedQuantity);
+        Assert.Equal(expected, line.ToRecord().ReturnedQuantity);
+    }
+
+    [Fact]
+    public void ReturnLine_TaxesTheReturnedGrossAndCarriesOnlyTheReturnedTrackedQuantity()
+    {
+        var line = new SalesReturnLineViewModel
+        {
+            RemainingQuantity = 7m,
+            Price = 10m,
+            DiscountPerUnit = 1m,
+            TaxId = "vat",
+            TaxName = "ضريبة القيمة المضافة",
+            TaxType = "نسبة",
+            TaxRate = 14m,
+            TrackingEntries = new() { new() { OperationNumber = "A", Quantity = 2m }, new() { OperationNumber = "B", Quantity = 5m } },
+            ReturnedQuantity = 3m
+        };
+
+        var record = line.ToRecord();
+
+        Assert.Equal(27m, record.BeforeTaxTotal);
+        Assert.Equal(4.2m, record.TaxAmount);
+        Assert.Equal(31.2m, record.ReturnLineTotal);
+        Assert.Equal(new[] { ("A", 2m), ("B", 1m) }, record.TrackingEntries.Select(x => (x.OperationNumber, x.Quantity)));
+
+        line.TaxType = "مبلغ ثابت";
+        line.TaxRate = 5m;
+        Assert.Equal(5m, line.ToRecord().TaxAmount);
+
+        line.TaxName = "بدون ضريبة";
+        Assert.Equal(0m, line.ToRecord().TaxAmount);
+    }
+
+    [Fact]
+    public void CustomerRow_FallsBackToTheArabicNameAndTaxCard_AndOnlyACustomerWithoutMovementsCanBeDeleted()
+    {
+        var record = new CustomerRecord { ArabicName = "شركة النور", TradeName = " ", TaxNumber = "", TaxCard = "123-456" };
+
+        var row = new CustomerViewModel(record, hasMovements: true);
+
+        Assert.Equal("شركة النور", row.TradeName);
+        Assert.Equal("123-456", row.TaxNumber);
+        Assert.False(row.CanDelete);
+        Assert.True(new CustomerViewModel(record, hasMovements: false).CanDelete);
+
+        record.TradeName = "النور للتجارة";
+        record.TaxNumber = "999";
+        Assert.Equal("النور للتجارة", row.TradeName);
+        Assert.Equal("999", row.TaxNumber);
+    }
+}

@@ -106,6 +106,14 @@ public partial class MainWindow : Window
         AddEntry(SalesMenu, "مرتجع المبيعات", () => ShowOwned(new SalesReturnsTableWindow()));
         AddEntry(SalesMenu, "عرض السعر", () => ShowOwned(new SalesQuoteWindow()));
         AddEntry(SalesMenu, "جدول عروض الأسعار", () => ShowOwned(new SalesQuotesTableWindow()));
+        AddEntry(SalesMenu, "نقطة البيع", () => ShowOwned(new PointOfSaleWindow()));
+        AddEntry(SalesMenu, "مبيعات المطاعم", () => ShowOwned(new PointOfSaleWindow("مبيعات مطعم", "مبيعات المطاعم")));
+        AddEntry(SalesMenu, "جدول المبيعات", () => ShowOwned(new SalesInvoicesTableWindow("نقطة بيع")));
+        AddEntry(SalesMenu, "جدول مبيعات المطاعم", () => ShowOwned(new SalesInvoicesTableWindow("مبيعات مطعم")));
+        AddEntry(SalesMenu, "مبيعات التوصيل", () => ShowOwned(new DeliverySalesWindow()));
+        AddEntry(SalesMenu, "الطاولات", () => ShowOwned(new RestaurantTablesWindow()));
+        AddEntry(SalesMenu, "الملاحظات", () => ShowOwned(new SalesNotesWindow()));
+        AddEntry(SalesMenu, "مبيعات الصالة", () => ShowOwned(new RestaurantHallSalesReportWindow()), inPermissionTree: false);
         AddEntry(SalesMenu, "إذن صرف بضاعة", () => ShowOwned(new ItemPermitTableWindow("صرف")));
         AddEntry(SalesMenu, "جدول إذن صرف بضاعة", () => ShowOwned(new ItemPermitTableWindow("صرف")));
         AddEntry(StoresMenu, "تحويلات المخازن", () => ShowOwned(new WarehouseTransferWindow()));

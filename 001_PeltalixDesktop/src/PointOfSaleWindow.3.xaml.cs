@@ -362,14 +362,19 @@ public partial class PointOfSaleWindow
         line.PropertyChanged -= Line_PropertyChanged;
         _lines.Remove(line);
         RecalculateSummary();
-        UpdateDeliveryPanelVisibility();
-        UpdateFooterNavigationVisibility();
         UpdateSaveButtonsVisibility();
     }
 
     private void LineUnitComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if ((sender as ComboBox)?.DataContext is not SalesInvoiceLineViewModel line || (sender as ComboBox)?.SelectedItem is not ItemUnitLookupOption unitOption)
+        {
+            return;
+        }
+
+        // The combo box selects the line's own unit when its row is shown; that is no change, so
+        // the price and quantity are kept.
+        if (string.Equals(line.UnitId, unitOption.UnitId, StringComparison.OrdinalIgnoreCase))
         {
             return;
         }
@@ -393,10 +398,7 @@ public partial class PointOfSaleWindow
         ValidateLineQuantity(line);
 
         // Unit change only changes display, not quantity
-        var unitPrice = ResolveUnitSalePrice(unitOption);
-        // When the unit has no sale price above zero, the price falls back to the one for the
-        // current invoice type.
-        line.Cost = unitPrice > 0 ? unitPrice : ResolvePriceForInvoiceType(GetSelectedInvoiceType(), line);
+        line.Cost = ResolveUnitSalePrice(unitOption);
         var selectedItemForBarcode = _items.FirstOrDefault(x => x.ItemId == line.ItemId);
         if (selectedItemForBarcode is not null)
         {

@@ -8,7 +8,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using ClosedXML.Excel;
 using Microsoft.Win32;
-using Peltalix.Desktop.Data;
 using Peltalix.Desktop.Models;
 using Peltalix.Desktop.Services;
 
@@ -179,6 +178,15 @@ namespace Peltalix.Desktop
         private static Visibility GetColumnVisibility(string value)
         {
             return FieldVisibilitySettingsService.IsVisible(value) ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// The restaurant screen follows the restaurant setting of a field, every other screen the
+        /// point-of-sale one.
+        /// </summary>
+        private string GetEffectiveValue(string posValue, string restaurantValue)
+        {
+            return IsRestaurantScreen ? restaurantValue : posValue;
         }
 
         /// <summary>
@@ -397,32 +405,7 @@ namespace Peltalix.Desktop
                 AddedBy = UserSessionService.CurrentUserName,
                 AddedDate = DateTime.Today.ToString("yyyy-MM-dd"),
                 AddedTime = DateTime.Now.ToString("HH:mm:ss"),
-                Lines = _lines.Select(x => new SalesInvoiceLineRecord
-                {
-                    ItemId = x.ItemId,
-                    ItemCode = x.ItemCode,
-                    ArabicName = x.ArabicName,
-                    UnitName = x.UnitName,
-                    Barcode = x.Barcode,
-                    AvailableQuantity = x.AvailableQuantity,
-                    Quantity = x.Quantity,
-                    Price = x.Price,
-                    GrossTotal = x.GrossTotal,
-                    DiscountPercent = x.DiscountPercent,
-                    DiscountAmount = x.DiscountAmount,
-                    NetAfterDiscount = x.NetAfterDiscount,
-                    TaxType = x.TaxType,
-                    TaxRate = x.TaxRate,
-                    TaxAmount = x.TaxAmount,
-                    WithholdingTaxRate = x.WithholdingTaxRate,
-                    WithholdingTaxAmount = x.WithholdingTaxAmount,
-                    NetAfterTax = x.NetAfterTax,
-                    Cost = x.Cost,
-                    NetValue = x.NetValue,
-                    Quantity2 = x.Quantity2,
-                    Note = x.Note,
-                    ItemType = x.ItemType
-                }).ToList()
+                Lines = _lines.Select(x => x.ToRecord()).ToList()
             };
 
             // The invoice is saved before the open hall order is deleted. If saving throws, the

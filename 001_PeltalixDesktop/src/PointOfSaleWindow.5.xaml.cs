@@ -70,10 +70,7 @@ public partial class PointOfSaleWindow : Window
             AddedBy = UserSessionService.CurrentUserName,
             AddedDate = DateTime.Today.ToString("yyyy-MM-dd"),
             AddedTime = DateTime.Now.ToString("HH:mm:ss"),
-            Lines = _lines.Select(line => new SalesInvoiceLineRecord
-            {
-                ItemId = line.ItemId, ItemCode = line.ItemCode, ItemType = line.ItemType, ArabicName = line.ArabicName, GroupId = line.GroupId, GroupName = line.GroupName, BrandId = line.BrandId, BrandName = line.BrandName, Quantity = line.Quantity, Cost = line.Cost, DiscountAmount = line.DiscountAmount, DiscountPercent = line.DiscountPercent, Barcode = line.Barcode, UnitId = line.UnitId, UnitCode = line.UnitCode, UnitName = line.UnitName, Factor = line.Factor, AvailableQuantityUnit = line.AvailableQuantityUnit, TaxId = line.TaxId, TaxName = line.TaxName, TaxType = line.TaxType, TaxRate = line.TaxRate, TaxAmount = line.TaxAmount
-            }).ToList()
+            Lines = _lines.Select(line => line.ToRecord()).ToList()
         };
     }
 
@@ -138,7 +135,7 @@ public partial class PointOfSaleWindow : Window
         {
             var viewModel = new SalesInvoiceLineViewModel
             {
-                ItemId = line.ItemId, ItemCode = line.ItemCode, ItemType = line.ItemType, ArabicName = line.ArabicName, GroupId = line.GroupId, GroupName = line.GroupName, BrandId = line.BrandId, BrandName = line.BrandName, Quantity = line.Quantity, Cost = line.Cost, DiscountAmount = line.DiscountAmount, DiscountPercent = line.DiscountPercent, Barcode = line.Barcode, UnitId = line.UnitId, UnitCode = line.UnitCode, UnitName = line.UnitName, Factor = line.Factor, AvailableQuantityUnit = line.AvailableQuantityUnit,
+                ItemId = line.ItemId, ItemCode = line.ItemCode, ItemType = line.ItemType, ArabicName = line.ArabicName, ItemNote = line.ItemNote, GroupId = line.GroupId, GroupName = line.GroupName, BrandId = line.BrandId, BrandName = line.BrandName, Quantity = line.Quantity, Cost = line.Cost, DiscountAmount = line.DiscountAmount, DiscountPercent = line.DiscountPercent, Barcode = line.Barcode, UnitId = line.UnitId, UnitCode = line.UnitCode, UnitName = line.UnitName, Factor = line.Factor, AvailableQuantityUnit = line.AvailableQuantityUnit,
                 TaxId = line.TaxId, TaxName = line.TaxName, TaxType = line.TaxType, TaxRate = line.TaxRate, TaxAmount = line.TaxAmount
             };
             foreach (var tax in _taxes)

@@ -28,7 +28,7 @@ namespace Peltalix.Desktop
                 // The flag is raised only for the duration of the save and is reset in finally, so
                 // a failing save still leaves it false for later saves.
                 _finalizingHallOrder = true;
-                SaveInvoice(closeSourceOrderFromHall: true, restaurantFinalPaidInvoice: true);
+                SaveInvoice(printAfterSave: false, smallPaper: false);
             }
             finally
             {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Peltalix.Desktop.Infrastructure;
 using Peltalix.Desktop.Models;
 using Peltalix.Desktop.Services;
 

@@ -3,7 +3,7 @@ using Peltalix.Desktop.Models;
 namespace Peltalix.Desktop.Services;
 
 /// <summary>
-/// Reads the restaurant hall tables from the local data store, ordered by table number.
+/// Keeps the restaurant hall tables in the local data store; they load ordered by table number.
 /// </summary>
 public sealed class RestaurantTablesService
 {
@@ -15,4 +15,16 @@ public sealed class RestaurantTablesService
             .OrderBy(item => item.TableNumber)
             .ThenBy(item => item.ArabicName)
             .ToList();
+
+    /// <summary>
+    /// Inserts the table, or replaces the saved one with the same Id.
+    /// </summary>
+    public void Save(RestaurantTableRecord table) => _dataStore.UpsertItem(FileName, table);
+
+    public void Delete(string id)
+    {
+        // A blank id would resolve no key, so nothing is removed.
+        if (string.IsNullOrWhiteSpace(id)) return;
+        _dataStore.DeleteItem(FileName, new RestaurantTableRecord { Id = id });
+    }
 }

@@ -163,6 +163,11 @@ public partial class MainWindow : Window
         AddEntry(ReportsMenu, "الرسومات البيانية للمشتريات", () => ShowOwned(new ChartsDashboardWindow(ChartsDashboardKind.Purchases)), inPermissionTree: false);
         AddEntry(ReportsMenu, "الرسومات البيانية للمبيعات", () => ShowOwned(new ChartsDashboardWindow(ChartsDashboardKind.Sales)), inPermissionTree: false);
 
+        AddEntry(HumanResourcesMenu, "سلف الموظفين", () => ShowOwned(new EmployeeLoanWindow()));
+        AddEntry(HumanResourcesMenu, "رواتب الموظفين", () => ShowOwned(new EmployeeSalaryWindow()));
+        AddEntry(AccountsMenu, "تقرير سلف الموظفين", () => ShowOwned(new EmployeeLoanReportWindow()));
+        AddEntry(AccountsMenu, "تقرير رواتب الموظفين", () => ShowOwned(new EmployeeSalaryReportWindow()));
+
         AddEntry(ManufacturingMenu, "لوحة التصنيع", () => ShowOwned(new ManufacturingDashboardWindow()));
         AddEntry(ManufacturingMenu, "تركيبات التصنيع", () => ShowOwned(new ManufacturingRecipesWindow()));
         AddEntry(ManufacturingMenu, "أوامر التصنيع", () => ShowOwned(new ManufacturingOrdersWindow()));

@@ -209,7 +209,7 @@ public static class VoucherPrintService
         };
     }
 
-    private static void ShowPreview(FlowDocument document, string jobName)
+    internal static void ShowPreview(FlowDocument document, string jobName)
     {
         var preview = new PrintPreviewWindow(document, jobName);
         preview.ShowDialog();
@@ -271,7 +271,7 @@ public static class VoucherPrintService
     /// and the company name on the other side. The builders below append their blocks after this
     /// header.
     /// </summary>
-    private static FlowDocument CreateVoucherLikeDocument(string title, string printMode)
+    internal static FlowDocument CreateVoucherLikeDocument(string title, string printMode)
     {
         var defaults = new DefaultDataSettingsService().Load();
         var company = defaults.Company;
@@ -467,7 +467,7 @@ public static class VoucherPrintService
     /// Works like AddThreeInfoCells but takes explicit star weights. The values are not dashed
     /// here, so callers pass them through EmptyAsDash themselves.
     /// </summary>
-    private static void AddWeightedInfoRow(FlowDocument doc, params (string Label, string Value, double Width)[] items)
+    internal static void AddWeightedInfoRow(FlowDocument doc, params (string Label, string Value, double Width)[] items)
     {
         var table = new Table
         {
@@ -494,7 +494,7 @@ public static class VoucherPrintService
     /// <summary>
     /// A blank value skips the whole row, so optional fields leave no empty labeled line.
     /// </summary>
-    private static void AddSingleInfoRow(FlowDocument doc, string label, string value)
+    internal static void AddSingleInfoRow(FlowDocument doc, string label, string value)
     {
         if (string.IsNullOrWhiteSpace(value))
         {
@@ -522,7 +522,7 @@ public static class VoucherPrintService
     /// count, the last row is padded with an empty pair, so 3 items also make 2 rows. Empty cells
     /// then print as "-" through AddCell.
     /// </summary>
-    private static void AddTotalsTable(FlowDocument doc, params (string Label, string Value)[] items)
+    internal static void AddTotalsTable(FlowDocument doc, params (string Label, string Value)[] items)
     {
         var table = new Table
         {
@@ -645,7 +645,7 @@ public static class VoucherPrintService
     /// There is one column per header. Each row is expected to have the same number of cells as the
     /// headers; extra or missing cells are added as given.
     /// </summary>
-    private static void AddLinesTable(FlowDocument doc, string[] headers, IEnumerable<string[]> rows)
+    internal static void AddLinesTable(FlowDocument doc, string[] headers, IEnumerable<string[]> rows)
     {
         var table = new Table
         {
@@ -1684,7 +1684,7 @@ public static class VoucherPrintService
     /// <summary>
     /// Null, empty and whitespace-only values all print as "-"; any other value is trimmed.
     /// </summary>
-    private static string EmptyAsDash(string? value)
+    internal static string EmptyAsDash(string? value)
     {
         return string.IsNullOrWhiteSpace(value) ? "-" : value.Trim();
     }

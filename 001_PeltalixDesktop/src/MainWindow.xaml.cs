@@ -178,7 +178,7 @@ public partial class MainWindow : Window
         AddEntry(SettingsMenu, "سجل التحديثات", () => ShowOwned(new UpdateLogWindow()));
         AddEntry(SettingsMenu, "المستخدمين", () => ShowOwned(new AppUsersWindow()));
         AddEntry(SettingsMenu, "صلاحيات المستخدمين", () => ShowOwned(new UserPermissionsWindow()));
-        AddEntry(SettingsMenu, "بيانات المستخدم", () => ShowOwned(new UserProfileWindow()), inPermissionTree: false);
+        AddEntry(SettingsMenu, "بيانات المستخدم", () => ShowOwnedDialog(new UserProfileWindow()), inPermissionTree: false);
         AddEntry(SettingsMenu, "النسخ الاحتياطي", () => ShowOwned(new BackupWindow()));
         AddEntry(SettingsMenu, "استرجاع النسخ الاحتياطي", () => ShowOwned(new RestoreBackupWindow()));
         AddEntry(SettingsMenu, "الاتصال بقاعدة البيانات", OpenDatabaseConnection);

@@ -143,6 +143,12 @@ namespace Peltalix.Desktop
             var isNew = _itemId == null;
             Title = isNew ? "إضافة الأصناف" : "تعديل صنف";
             WindowTitleText.Text = isNew ? "إضافة صنف جديد" : $"تعديل الصنف - {item.ArabicName}";
+            // Opening stock is taken only when adding, and only where the items field shows it.
+            OpeningBalancePanel.Visibility = isNew && FieldVisibilitySettingsService.IsVisible(new FieldVisibilitySettingsService().Load().Items.OpeningBalanceWithItemAdd)
+                ? Visibility.Visible
+                : Visibility.Collapsed;
+            OpeningQuantityTextBox.Clear();
+            OpeningCostTextBox.Clear();
 
             CodeTextBox.Text = item.Code;
             // A saved type missing from the list (an older spelling) is offered too, so it is kept
@@ -317,6 +323,9 @@ namespace Peltalix.Desktop
                 item.AddedBy = UserSessionService.CurrentUserName;
             }
 
+            if (!TryPrepareOpeningBalance(item, out var openingBalance))
+                return;
+
             try
             {
                 _service.SaveItem(item);
@@ -325,6 +334,16 @@ namespace Peltalix.Desktop
             {
                 MessageBox.Show("تعذر حفظ الصنف." + Environment.NewLine + ex.Message, WindowCaption, MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
+            }
+
+            try
+            {
+                if (openingBalance != null)
+                    new BeginningInventoryService().Save(openingBalance);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("تم حفظ الصنف وتعذر حفظ بداية الفترة." + Environment.NewLine + ex.Message, WindowCaption, MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
             if (_itemId != null)
@@ -340,6 +359,41 @@ namespace Peltalix.Desktop
             MessageBox.Show("تم حفظ الصنف بنجاح.", WindowCaption, MessageBoxButton.OK, MessageBoxImage.Information);
             _allItems = _service.LoadItems();
             StartNewItem();
+        }
+
+        /// <summary>
+        /// The opening stock typed with a new item, as a voucher for the default opening-balance
+        /// store, a tracked item with its entries. False stops the save: a wrong number, no store,
+        /// or a cancelled tracking editor. No quantity gives true and no voucher.
+        /// </summary>
+        private bool TryPrepareOpeningBalance(ItemRecord item, out BeginningInventoryRecord? record)
+        {
+            record = null;
+            if (!TryReadDecimal(OpeningQuantityTextBox, "كمية بداية الفترة", out var quantity)
+                || !TryReadDecimal(OpeningCostTextBox, "تكلفة بداية الفترة", out var cost))
+                return false;
+            if (quantity <= 0)
+                return true;
+
+            var beginningService = new BeginningInventoryService();
+            var store = beginningService.FindOpeningBalanceStore(beginningService.LoadStoreAccounts());
+            if (store == null)
+            {
+                ShowWarning("لا يوجد مخزن لبداية الفترة.");
+                return false;
+            }
+
+            var tracking = new List<BeginningInventoryTrackingRecord>();
+            if (BeginningInventoryWindow.UsesTrackingWindow(item.ItemType))
+            {
+                var trackingWindow = new InventoryTrackingWindow(TrackingTypeHelper.Normalize(item.ItemType), quantity) { Owner = this };
+                if (trackingWindow.ShowDialog() != true)
+                    return false;
+                tracking = trackingWindow.SavedEntries.ToList();
+            }
+
+            record = beginningService.CreateItemOpeningBalance(item, store, quantity, cost, tracking);
+            return true;
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();

@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         AddEntry(SupplyMenu, "جدول تحويلات المخازن", () => ShowOwned(new WarehouseTransferTableWindow()));
         AddEntry(SupplyMenu, "تالف", () => ShowOwned(new DamagedItemsWindow()));
         AddEntry(SupplyMenu, "جدول التوالف", () => ShowOwned(new DamagedItemsTableWindow()));
-        AddEntry(SupplyMenu, "أصناف بداية الفترة", () => ShowOwned(new BeginningInventoryTableWindow()));
+        AddEntry(SupplyMenu, "أصناف بداية الفترة", () => ShowOwned(new BeginningInventoryWindow()));
         AddEntry(SupplyMenu, "جدول بداية الفترة", () => ShowOwned(new BeginningInventoryTableWindow()));
         AddEntry(SalesMenu, "العملاء", () => ShowOwned(new CustomersWindow()));
         AddEntry(SalesMenu, "فاتورة المبيعات", () => ShowOwned(new SalesInvoiceWindow()));
@@ -118,7 +118,7 @@ public partial class MainWindow : Window
         AddEntry(SalesMenu, "جدول إذن صرف بضاعة", () => ShowOwned(new ItemPermitTableWindow("صرف")));
         AddEntry(StoresMenu, "تحويلات المخازن", () => ShowOwned(new WarehouseTransferWindow()));
         AddEntry(StoresMenu, "تالف", () => ShowOwned(new DamagedItemsWindow()));
-        AddEntry(StoresMenu, "بداية الفترة", () => ShowOwned(new BeginningInventoryTableWindow()));
+        AddEntry(StoresMenu, "بداية الفترة", () => ShowOwned(new BeginningInventoryWindow()));
         AddEntry(StoresMenu, "تقرير تحويلات المخازن", () => ShowOwned(new WarehouseTransferReportWindow()), inPermissionTree: false);
         AddEntry(StoresMenu, "تقرير بداية فترة", () => ShowOwned(new BeginningInventoryReportWindow()), inPermissionTree: false);
 

@@ -43,4 +43,23 @@ public class TrackedLineSplitTests
         Assert.Equal(8m, split[2].TaxAmount);
         Assert.Equal(2m, split[3].TaxAmount);
     }
+
+    [Fact]
+    public void SplitBeginningLines_KeepsTheCostOnEachEntryLine_SoTheVoucherTotalsStayTheSame()
+    {
+        var line = new BeginningInventoryLineRecord
+        {
+            ItemType = "صلاحية",
+            Quantity = 5m,
+            Cost = 4m,
+            TrackingEntries = new() { Entry(2m, "A"), Entry(3m, "B") }
+        };
+
+        var split = TrackedLineSplitHelper.SplitBeginningLines(new[] { line });
+
+        Assert.Equal(new[] { 2m, 3m }, split.Select(x => x.Quantity));
+        Assert.All(split, x => Assert.Equal(4m, x.Cost));
+        Assert.Equal(line.Total, split.Sum(x => x.Total));
+        Assert.Equal(new[] { "A", "B" }, split.Select(x => Assert.Single(x.TrackingEntries).SerialNumber));
+    }
 }

@@ -11,9 +11,10 @@ namespace Peltalix.Desktop
 {
     /// <summary>
     /// One screen for the master lists that are tied to sub-accounts of the chart of accounts:
-    /// stores, suppliers, cash boxes and banks, expense types and taxes. Adding a record creates its
-    /// sub-account under the list's node, renaming renames the account, and deleting removes both;
-    /// a record left without its account would come back from the chart on the next sync.
+    /// stores, suppliers, cash boxes and banks, expense types, taxes, employees and delivery apps.
+    /// Adding a record creates its sub-account under the list's node, renaming renames the account,
+    /// and deleting removes both; a record left without its account would come back from the chart
+    /// on the next sync.
     /// </summary>
     public partial class LinkedEntityWindow : Window
     {
@@ -21,6 +22,8 @@ namespace Peltalix.Desktop
         private const string SuppliersFileName = "suppliers.json";
         private const string CashBanksFileName = "cashbanks.json";
         private const string ExpenseTypesFileName = "expense-types.json";
+        private const string EmployeesFileName = "employees.json";
+        private const string DeliveryAppsFileName = "delivery-apps.json";
 
         private readonly LinkedEntityMode _mode;
         private readonly LinkedAccountingSyncService _syncService = new();
@@ -33,6 +36,8 @@ namespace Peltalix.Desktop
         private List<CashBankRecord> _cashBanks = new();
         private List<ExpenseTypeRecord> _expenseTypes = new();
         private List<TaxRecord> _taxes = new();
+        private List<EmployeeRecord> _employees = new();
+        private List<DeliveryAppRecord> _deliveryApps = new();
 
         public LinkedEntityWindow(LinkedEntityMode mode)
         {
@@ -44,6 +49,8 @@ namespace Peltalix.Desktop
                 LinkedEntityMode.Suppliers => "الموردين",
                 LinkedEntityMode.CashBanks => "النقدية",
                 LinkedEntityMode.ExpenseTypes => "أنواع المصاريف",
+                LinkedEntityMode.Employees => "الموظفين",
+                LinkedEntityMode.DeliveryApps => "تطبيقات التوصيل",
                 _ => "الضرائب"
             };
 
@@ -61,6 +68,8 @@ namespace Peltalix.Desktop
             LinkedEntityMode.Suppliers => "suppliers",
             LinkedEntityMode.CashBanks => "cash-equivalent",
             LinkedEntityMode.ExpenseTypes => "operating-expenses",
+            LinkedEntityMode.Employees => "salaries",
+            LinkedEntityMode.DeliveryApps => "delivery-apps",
             _ => "taxes"
         };
 
@@ -82,10 +91,13 @@ namespace Peltalix.Desktop
             ContactFieldsPanel.Visibility = _mode is LinkedEntityMode.Stores or LinkedEntityMode.Suppliers ? Visibility.Visible : Visibility.Collapsed;
             NotesFieldsPanel.Visibility = _mode == LinkedEntityMode.CashBanks ? Visibility.Visible : Visibility.Collapsed;
             TaxFieldsPanel.Visibility = _mode == LinkedEntityMode.Taxes ? Visibility.Visible : Visibility.Collapsed;
+            EmployeeFieldsPanel.Visibility = _mode == LinkedEntityMode.Employees ? Visibility.Visible : Visibility.Collapsed;
             // Only stores have a details window.
             DetailsColumn.Visibility = _mode == LinkedEntityMode.Stores ? Visibility.Visible : Visibility.Collapsed;
             PriceLevelComboBox.SelectedIndex = 0;
             TaxTypeComboBox.SelectedIndex = 0;
+            EmployeeTypeComboBox.ItemsSource = EmployeeEditDialog.EmployeeTypes;
+            EmployeeTypeComboBox.SelectedIndex = 0;
 
             var columns = _mode switch
             {
@@ -105,10 +117,15 @@ namespace Peltalix.Desktop
                     ("الكود", "Code"), ("الاسم العربي", "ArabicName"), ("الاسم الإنجليزي", "EnglishName"), ("كود الحساب", "AccountCode"),
                     ("ملاحظات", "Notes"), ("تاريخ الإضافة", "AddedDate"), ("وقت الإضافة", "AddedTime"), ("أضيف بواسطة", "AddedBy")
                 },
-                LinkedEntityMode.ExpenseTypes => new[]
+                LinkedEntityMode.ExpenseTypes or LinkedEntityMode.DeliveryApps => new[]
                 {
                     ("الكود", "Code"), ("الاسم العربي", "ArabicName"), ("الاسم الإنجليزي", "EnglishName"), ("كود الحساب", "AccountCode"),
                     ("تاريخ الإضافة", "AddedDate"), ("وقت الإضافة", "AddedTime"), ("أضيف بواسطة", "AddedBy")
+                },
+                LinkedEntityMode.Employees => new[]
+                {
+                    ("الكود", "Code"), ("الاسم العربي", "ArabicName"), ("الاسم الإنجليزي", "EnglishName"), ("نوع الموظف", "EmployeeType"),
+                    ("الراتب", "Salary"), ("كود الحساب", "AccountCode"), ("تاريخ الإضافة", "AddedDate"), ("وقت الإضافة", "AddedTime"), ("أضيف بواسطة", "AddedBy")
                 },
                 _ => new[]
                 {
@@ -122,7 +139,7 @@ namespace Peltalix.Desktop
             {
                 var (header, path) = columns[i];
                 var binding = new Binding(path);
-                if (path == "Rate")
+                if (path is "Rate" or "Salary")
                 {
                     binding.StringFormat = "0.##";
                 }
@@ -152,8 +169,8 @@ namespace Peltalix.Desktop
                 return;
             }
 
-            // The sync runs before the chart is read, because syncing expense types may add
-            // sub-accounts to it.
+            // The sync runs before the chart is read, because syncing expense types or employees may
+            // add sub-accounts to it.
             switch (_mode)
             {
                 case LinkedEntityMode.Stores:
@@ -167,6 +184,12 @@ namespace Peltalix.Desktop
                     break;
                 case LinkedEntityMode.ExpenseTypes:
                     _expenseTypes = _syncService.SyncExpenseTypes();
+                    break;
+                case LinkedEntityMode.Employees:
+                    _employees = _syncService.SyncEmployees();
+                    break;
+                case LinkedEntityMode.DeliveryApps:
+                    _deliveryApps = _syncService.SyncDeliveryApps();
                     break;
             }
 
@@ -213,6 +236,33 @@ namespace Peltalix.Desktop
                     AddedBy = r.AddedBy,
                     CanDelete = CanDeleteLinked(accounts, r.AccountCode, r.ArabicName)
                 }).ToList(),
+                LinkedEntityMode.Employees => _employees.Select(r => new EmployeeGridRow
+                {
+                    Id = r.Id,
+                    Code = r.Code,
+                    ArabicName = r.ArabicName,
+                    EnglishName = r.EnglishName,
+                    EmployeeType = r.EmployeeType,
+                    Salary = r.Salary,
+                    AccountCode = r.AccountCode,
+                    AddedDate = r.AddedDate,
+                    AddedTime = r.AddedTime,
+                    AddedBy = r.AddedBy,
+                    CanDelete = CanDeleteLinked(accounts, r.AccountCode, r.ArabicName)
+                }).ToList(),
+                // Delivery apps have the same columns as expense types, so they share its row.
+                LinkedEntityMode.DeliveryApps => _deliveryApps.Select(r => new ExpenseTypeGridRow
+                {
+                    Id = r.Id,
+                    Code = r.Code,
+                    ArabicName = r.ArabicName,
+                    EnglishName = r.EnglishName,
+                    AccountCode = r.AccountCode,
+                    AddedDate = r.AddedDate,
+                    AddedTime = r.AddedTime,
+                    AddedBy = r.AddedBy,
+                    CanDelete = CanDeleteLinked(accounts, r.AccountCode, r.ArabicName)
+                }).ToList(),
                 _ => (System.Collections.IEnumerable)_expenseTypes.Select(r => new ExpenseTypeGridRow
                 {
                     Id = r.Id,
@@ -254,6 +304,12 @@ namespace Peltalix.Desktop
                         break;
                     case LinkedEntityMode.ExpenseTypes:
                         AddExpenseType(arabic, english);
+                        break;
+                    case LinkedEntityMode.Employees:
+                        AddEmployee(arabic, english);
+                        break;
+                    case LinkedEntityMode.DeliveryApps:
+                        AddDeliveryApp(arabic, english);
                         break;
                     default:
                         // The tax service parses the rate text and refuses a bad or negative rate.
@@ -337,6 +393,36 @@ namespace Peltalix.Desktop
             _storeService.SaveList(ExpenseTypesFileName, expenseTypes);
         }
 
+        private void AddEmployee(string arabic, string english)
+        {
+            var employees = _storeService.LoadList<EmployeeRecord>(EmployeesFileName);
+            EnsureUniqueName(employees.Select(x => (x.Id, x.ArabicName)), arabic, null);
+            employees.Add(Stamp(new EmployeeRecord
+            {
+                Code = LocalDataStoreService.NextCode(employees.Select(x => x.Code), 4),
+                ArabicName = arabic,
+                EnglishName = english,
+                EmployeeType = EmployeeTypeComboBox.SelectedItem as string ?? string.Empty,
+                Salary = ParseSalary(SalaryTextBox.Text),
+                AccountCode = CreateLinkedAccount(arabic, english)
+            }));
+            _storeService.SaveList(EmployeesFileName, employees);
+        }
+
+        private void AddDeliveryApp(string arabic, string english)
+        {
+            var deliveryApps = _storeService.LoadList<DeliveryAppRecord>(DeliveryAppsFileName);
+            EnsureUniqueName(deliveryApps.Select(x => (x.Id, x.ArabicName)), arabic, null);
+            deliveryApps.Add(Stamp(new DeliveryAppRecord
+            {
+                Code = LocalDataStoreService.NextCode(deliveryApps.Select(x => x.Code), 4),
+                ArabicName = arabic,
+                EnglishName = english,
+                AccountCode = CreateLinkedAccount(arabic, english)
+            }));
+            _storeService.SaveList(DeliveryAppsFileName, deliveryApps);
+        }
+
         private void DetailsButton_Click(object sender, RoutedEventArgs e)
         {
             var store = _stores.FirstOrDefault(x => x.Id == RowId(sender));
@@ -360,6 +446,8 @@ namespace Peltalix.Desktop
                     LinkedEntityMode.Suppliers => EditSupplier(id),
                     LinkedEntityMode.CashBanks => EditCashBank(id),
                     LinkedEntityMode.ExpenseTypes => EditExpenseType(id),
+                    LinkedEntityMode.Employees => EditEmployee(id),
+                    LinkedEntityMode.DeliveryApps => EditDeliveryApp(id),
                     _ => EditTax(id)
                 };
 
@@ -478,6 +566,57 @@ namespace Peltalix.Desktop
             return true;
         }
 
+        /// <summary>
+        /// The account is renamed too: the employee sync copies the chart's names over the local
+        /// ones.
+        /// </summary>
+        private bool EditEmployee(string id)
+        {
+            var shown = _employees.FirstOrDefault(x => x.Id == id);
+            if (shown is null)
+                return false;
+
+            var dialog = new EmployeeEditDialog(shown) { Owner = this };
+            if (dialog.ShowDialog() != true)
+                return false;
+
+            var arabic = RequireArabicName(dialog.ArabicName);
+            var english = string.IsNullOrWhiteSpace(dialog.EnglishName) ? arabic : dialog.EnglishName;
+            var salary = ParseSalary(dialog.SalaryText);
+            var employees = _storeService.LoadList<EmployeeRecord>(EmployeesFileName);
+            var employee = FindById(employees, x => x.Id, id);
+            EnsureUniqueName(employees.Select(x => (x.Id, x.ArabicName)), arabic, id);
+            employee.AccountCode = RenameLinkedAccount(employee.AccountCode, employee.ArabicName, arabic, english);
+            employee.ArabicName = arabic;
+            employee.EnglishName = english;
+            employee.EmployeeType = dialog.EmployeeType;
+            employee.Salary = salary;
+            _storeService.SaveList(EmployeesFileName, employees);
+            return true;
+        }
+
+        private bool EditDeliveryApp(string id)
+        {
+            var shown = _deliveryApps.FirstOrDefault(x => x.Id == id);
+            if (shown is null)
+                return false;
+
+            var dialog = new InlineEditDialog(shown.ArabicName, shown.EnglishName) { Owner = this };
+            if (dialog.ShowDialog() != true)
+                return false;
+
+            var arabic = RequireArabicName(dialog.ArabicName);
+            var english = string.IsNullOrWhiteSpace(dialog.EnglishName) ? arabic : dialog.EnglishName;
+            var deliveryApps = _storeService.LoadList<DeliveryAppRecord>(DeliveryAppsFileName);
+            var deliveryApp = FindById(deliveryApps, x => x.Id, id);
+            EnsureUniqueName(deliveryApps.Select(x => (x.Id, x.ArabicName)), arabic, id);
+            deliveryApp.AccountCode = RenameLinkedAccount(deliveryApp.AccountCode, deliveryApp.ArabicName, arabic, english);
+            deliveryApp.ArabicName = arabic;
+            deliveryApp.EnglishName = english;
+            _storeService.SaveList(DeliveryAppsFileName, deliveryApps);
+            return true;
+        }
+
         private bool EditTax(string id)
         {
             var tax = _taxes.FirstOrDefault(x => x.Id == id);
@@ -501,6 +640,8 @@ namespace Peltalix.Desktop
                 LinkedEntityMode.Suppliers => _suppliers.FirstOrDefault(x => x.Id == id)?.ArabicName,
                 LinkedEntityMode.CashBanks => _cashBanks.FirstOrDefault(x => x.Id == id)?.ArabicName,
                 LinkedEntityMode.ExpenseTypes => _expenseTypes.FirstOrDefault(x => x.Id == id)?.ArabicName,
+                LinkedEntityMode.Employees => _employees.FirstOrDefault(x => x.Id == id)?.ArabicName,
+                LinkedEntityMode.DeliveryApps => _deliveryApps.FirstOrDefault(x => x.Id == id)?.ArabicName,
                 _ => _taxes.FirstOrDefault(x => x.Id == id)?.ArabicName
             };
             if (id is null || name is null)
@@ -525,6 +666,12 @@ namespace Peltalix.Desktop
                         break;
                     case LinkedEntityMode.ExpenseTypes:
                         DeleteLinkedRecord<ExpenseTypeRecord>(ExpenseTypesFileName, id, x => x.Id, x => x.ArabicName, x => x.AccountCode, (x, code) => x.AccountCode = code);
+                        break;
+                    case LinkedEntityMode.Employees:
+                        DeleteLinkedRecord<EmployeeRecord>(EmployeesFileName, id, x => x.Id, x => x.ArabicName, x => x.AccountCode, (x, code) => x.AccountCode = code);
+                        break;
+                    case LinkedEntityMode.DeliveryApps:
+                        DeleteLinkedRecord<DeliveryAppRecord>(DeliveryAppsFileName, id, x => x.Id, x => x.ArabicName, x => x.AccountCode, (x, code) => x.AccountCode = code);
                         break;
                     default:
                         _taxesService.DeleteTax(id);
@@ -685,6 +832,22 @@ namespace Peltalix.Desktop
             return arabicName.Trim();
         }
 
+        /// <summary>
+        /// A blank salary is 0; text that is not a number, or a negative amount, is refused.
+        /// </summary>
+        private static decimal ParseSalary(string salaryText)
+        {
+            if (string.IsNullOrWhiteSpace(salaryText))
+                return 0m;
+
+            if (!EnglishDigitsService.TryParseDecimal(salaryText, out var salary) || salary < 0m)
+            {
+                throw new InvalidOperationException("الراتب غير صحيح.");
+            }
+
+            return salary;
+        }
+
         private static T FindById<T>(List<T> records, Func<T, string> getId, string id)
             where T : class
         {
@@ -717,6 +880,8 @@ namespace Peltalix.Desktop
             AddressTextBox.Clear();
             NotesTextBox.Clear();
             TaxTypeComboBox.SelectedIndex = 0;
+            EmployeeTypeComboBox.SelectedIndex = 0;
+            SalaryTextBox.Clear();
             RateTextBox.Clear();
             MainCodeTextBox.Clear();
             SubCodeTextBox.Clear();

@@ -111,6 +111,7 @@ public partial class MainWindow : Window
         AddEntry(SalesMenu, "جدول المبيعات", () => ShowOwned(new SalesInvoicesTableWindow("نقطة بيع")));
         AddEntry(SalesMenu, "جدول مبيعات المطاعم", () => ShowOwned(new SalesInvoicesTableWindow("مبيعات مطعم")));
         AddEntry(SalesMenu, "مبيعات التوصيل", () => ShowOwned(new DeliverySalesWindow()));
+        AddEntry(SalesMenu, "تطبيقات التوصيل", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.DeliveryApps)), inPermissionTree: false);
         AddEntry(SalesMenu, "الطاولات", () => ShowOwned(new RestaurantTablesWindow()));
         AddEntry(SalesMenu, "الملاحظات", () => ShowOwned(new SalesNotesWindow()));
         AddEntry(SalesMenu, "مبيعات الصالة", () => ShowOwned(new RestaurantHallSalesReportWindow()), inPermissionTree: false);
@@ -163,6 +164,7 @@ public partial class MainWindow : Window
         AddEntry(ReportsMenu, "الرسومات البيانية للمشتريات", () => ShowOwned(new ChartsDashboardWindow(ChartsDashboardKind.Purchases)), inPermissionTree: false);
         AddEntry(ReportsMenu, "الرسومات البيانية للمبيعات", () => ShowOwned(new ChartsDashboardWindow(ChartsDashboardKind.Sales)), inPermissionTree: false);
 
+        AddEntry(HumanResourcesMenu, "الموظفين", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.Employees)));
         AddEntry(HumanResourcesMenu, "سلف الموظفين", () => ShowOwned(new EmployeeLoanWindow()));
         AddEntry(HumanResourcesMenu, "رواتب الموظفين", () => ShowOwned(new EmployeeSalaryWindow()));
         AddEntry(AccountsMenu, "تقرير سلف الموظفين", () => ShowOwned(new EmployeeLoanReportWindow()));

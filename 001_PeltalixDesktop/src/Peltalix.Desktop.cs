@@ -73,6 +73,20 @@ namespace Peltalix.Desktop
         public string AddedBy { get; set; } = string.Empty;
         public bool CanDelete { get; set; }
     }
+    public sealed class EmployeeGridRow
+    {
+        public string Id { get; set; } = string.Empty;
+        public string Code { get; set; } = string.Empty;
+        public string ArabicName { get; set; } = string.Empty;
+        public string EnglishName { get; set; } = string.Empty;
+        public string EmployeeType { get; set; } = string.Empty;
+        public decimal Salary { get; set; }
+        public string AccountCode { get; set; } = string.Empty;
+        public string AddedDate { get; set; } = string.Empty;
+        public string AddedTime { get; set; } = string.Empty;
+        public string AddedBy { get; set; } = string.Empty;
+        public bool CanDelete { get; set; }
+    }
     public sealed class TaxGridRow
     {
         public string Id { get; set; } = string.Empty;
@@ -283,6 +297,64 @@ namespace Peltalix.Desktop
             grid.Children.Add(_englishBox);
             grid.Children.Add(okButton);
             Content = grid;
+        }
+    }
+
+    public sealed class EmployeeEditDialog : Window
+    {
+        /// <summary>
+        /// The types that the sales, point-of-sale and delivery screens pick their representatives,
+        /// delivery staff, drivers and waiters by. The blank one is an employee in none of those
+        /// lists.
+        /// </summary>
+        public static readonly string[] EmployeeTypes = ["", "مندوب مبيعات", "توصيل", "سائق", "نادل"];
+
+        public string ArabicName => _arabicBox.Text.Trim();
+        public string EnglishName => _englishBox.Text.Trim();
+        public string EmployeeType => _typeBox.SelectedItem as string ?? string.Empty;
+        /// <summary>
+        /// Left as typed; the caller parses it with the same rule as a new employee's salary.
+        /// </summary>
+        public string SalaryText => _salaryBox.Text.Trim();
+
+        private readonly TextBox _arabicBox;
+        private readonly TextBox _englishBox;
+        private readonly ComboBox _typeBox = new() { Height = 36, Margin = new Thickness(0, 4, 0, 12), ItemsSource = EmployeeTypes };
+        private readonly TextBox _salaryBox;
+
+        public EmployeeEditDialog(Peltalix.Desktop.Models.EmployeeRecord employee)
+        {
+            Title = "تعديل موظف";
+            Width = 480;
+            SizeToContent = SizeToContent.Height;
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            FlowDirection = FlowDirection.RightToLeft;
+            ResizeMode = ResizeMode.NoResize;
+
+            _arabicBox = SupplierEditDialog.MakeBox(employee.ArabicName);
+            _englishBox = SupplierEditDialog.MakeBox(employee.EnglishName);
+            _salaryBox = SupplierEditDialog.MakeBox(Peltalix.Desktop.Services.EnglishDigitsService.FormatDecimal(employee.Salary, "0.##"));
+            _typeBox.SelectedIndex = Math.Max(0, Array.IndexOf(EmployeeTypes, employee.EmployeeType));
+
+            var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
+            var okButton = new System.Windows.Controls.Button { Content = "حفظ", Width = 120, Height = 38, Background = System.Windows.Media.Brushes.DarkGreen, Foreground = System.Windows.Media.Brushes.White, BorderThickness = new Thickness(0), Margin = new Thickness(0, 0, 10, 0) };
+            okButton.Click += (_, _) => { DialogResult = true; };
+            var cancelButton = new System.Windows.Controls.Button { Content = "إلغاء", Width = 100, Height = 38, BorderThickness = new Thickness(1) };
+            cancelButton.Click += (_, _) => { DialogResult = false; };
+            buttons.Children.Add(okButton);
+            buttons.Children.Add(cancelButton);
+
+            var panel = new StackPanel { Margin = new Thickness(20) };
+            panel.Children.Add(SupplierEditDialog.MakeLabel("الاسم العربي"));
+            panel.Children.Add(_arabicBox);
+            panel.Children.Add(SupplierEditDialog.MakeLabel("الاسم الإنجليزي"));
+            panel.Children.Add(_englishBox);
+            panel.Children.Add(SupplierEditDialog.MakeLabel("نوع الموظف"));
+            panel.Children.Add(_typeBox);
+            panel.Children.Add(SupplierEditDialog.MakeLabel("الراتب"));
+            panel.Children.Add(_salaryBox);
+            panel.Children.Add(buttons);
+            Content = panel;
         }
     }
 

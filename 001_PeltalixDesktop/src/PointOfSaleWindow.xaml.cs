@@ -181,7 +181,8 @@ public partial class PointOfSaleWindow : Window
 
         try
         {
-            _deliveryApps = _restaurantDataStore.LoadList<DeliveryAppRecord>("delivery-apps.json")
+            // The sync brings in apps whose sub-accounts were added in the chart.
+            _deliveryApps = _linkedAccountingSyncService.SyncDeliveryApps()
                 .OrderBy(app => app.ArabicName)
                 .ThenBy(app => app.Code)
                 .ToList();

@@ -10,6 +10,8 @@ namespace Peltalix.Desktop.Models
         Suppliers,
         CashBanks,
         ExpenseTypes,
-        Taxes
+        Taxes,
+        Employees,
+        DeliveryApps
     }
 }

@@ -11,6 +11,7 @@ namespace Peltalix.Desktop
     public partial class CustomersWindow : Window
     {
         private const string CustomersFileName = "customers.json";
+        private const string RegionsFileName = "regions.json";
         private const string CustomersParentAccountId = "customers";
         private const string DefaultPriceLevel = "المستوى الأول";
 
@@ -59,12 +60,72 @@ namespace Peltalix.Desktop
             RefreshGrid();
         }
 
-        private void LoadRegions()
+        private void LoadRegions(string selectedRegionId = "")
         {
             // The blank first entry lets a customer be saved without a region.
             var regions = new List<LookupRecord> { new() { Id = string.Empty, ArabicName = string.Empty } };
-            regions.AddRange(_storeService.LoadList<LookupRecord>("regions.json").OrderBy(x => x.ArabicName));
+            regions.AddRange(_storeService.LoadList<LookupRecord>(RegionsFileName).OrderBy(x => x.ArabicName));
             RegionComboBox.ItemsSource = regions;
+            RegionComboBox.SelectedItem = regions.FirstOrDefault(x => x.Id == selectedRegionId);
+        }
+
+        private void AddRegionButton_Click(object sender, RoutedEventArgs e)
+        {
+            SaveRegion(new LookupRecord(), "إضافة منطقة");
+        }
+
+        private void EditRegionButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (RegionComboBox.SelectedItem is LookupRecord region && !string.IsNullOrEmpty(region.Id))
+            {
+                SaveRegion(region, "تعديل منطقة");
+            }
+        }
+
+        /// <summary>
+        /// Saves the region with its delivery value, which prices the delivery of its customers'
+        /// sales, and selects it in the region box. A new region, or one deleted meanwhile, is
+        /// added under its Id.
+        /// </summary>
+        private void SaveRegion(LookupRecord shown, string title)
+        {
+            var dialog = new LookupQuickAddWindow(title, string.Empty, region: shown) { Owner = this };
+            if (dialog.ShowDialog() != true) return;
+
+            var regions = _storeService.LoadList<LookupRecord>(RegionsFileName);
+            var region = regions.FirstOrDefault(x => x.Id == shown.Id);
+            if (region is null)
+            {
+                region = new LookupRecord { Id = shown.Id, Code = LocalDataStoreService.NextCode(regions.Select(x => x.Code), 4) };
+                regions.Add(region);
+            }
+
+            region.ArabicName = dialog.ArabicName;
+            region.EnglishName = string.IsNullOrWhiteSpace(dialog.EnglishName) ? dialog.ArabicName : dialog.EnglishName;
+            region.DeliveryValue = dialog.DeliveryValue;
+            _storeService.SaveList(RegionsFileName, regions);
+            LoadRegions(region.Id);
+        }
+
+        /// <summary>
+        /// A region that a customer is in stays, because that customer's delivery is priced by it.
+        /// </summary>
+        private void DeleteRegionButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (RegionComboBox.SelectedItem is not LookupRecord region || string.IsNullOrEmpty(region.Id)) return;
+            if (_rows.Any(x => x.Record.RegionId == region.Id))
+            {
+                MessageBox.Show("لا يمكن حذف المنطقة لأنها مرتبطة بعملاء.", "العملاء", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            var result = MessageBox.Show($"هل أنت متأكد من حذف المنطقة \"{region.ArabicName}\"؟", "تأكيد الحذف", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+            if (result != MessageBoxResult.Yes) return;
+
+            var regions = _storeService.LoadList<LookupRecord>(RegionsFileName);
+            regions.RemoveAll(x => x.Id == region.Id);
+            _storeService.SaveList(RegionsFileName, regions);
+            LoadRegions();
         }
 
         private void RefreshGrid()

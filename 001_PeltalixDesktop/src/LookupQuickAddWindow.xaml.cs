@@ -3,12 +3,17 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using Peltalix.Desktop.Models;
+using Peltalix.Desktop.Services;
 
 namespace Peltalix.Desktop
 {
     public partial class LookupQuickAddWindow : Window
     {
-        public LookupQuickAddWindow(string title, string parentLabel, IEnumerable<QuickAddOption>? parentOptions = null)
+        /// <summary>
+        /// A region, new or to be edited, fills the names and shows its delivery value to edit
+        /// with them.
+        /// </summary>
+        public LookupQuickAddWindow(string title, string parentLabel, IEnumerable<QuickAddOption>? parentOptions = null, LookupRecord? region = null)
         {
             InitializeComponent();
             Title = title;
@@ -25,6 +30,14 @@ namespace Peltalix.Desktop
                 }.Concat(parentOptions).ToList();
                 ParentComboBox.SelectedIndex = 0;
             }
+
+            if (region != null)
+            {
+                DeliveryValuePanel.Visibility = Visibility.Visible;
+                ArabicNameTextBox.Text = region.ArabicName;
+                EnglishNameTextBox.Text = region.EnglishName;
+                DeliveryValueTextBox.Text = EnglishDigitsService.FormatDecimal(region.DeliveryValue, "0.##");
+            }
         }
 
         /// <summary>
@@ -40,6 +53,11 @@ namespace Peltalix.Desktop
         /// </summary>
         public string ParentId => ParentComboBox.SelectedValue?.ToString() ?? string.Empty;
 
+        /// <summary>
+        /// Set by a save with a region; a blank value is 0.
+        /// </summary>
+        public decimal DeliveryValue { get; private set; }
+
         private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
             if (string.IsNullOrWhiteSpace(ArabicName))
@@ -49,7 +67,19 @@ namespace Peltalix.Desktop
                 return;
             }
 
-            // Setting DialogResult closes the window; an empty Arabic name keeps it open.
+            var deliveryValue = 0m;
+            if (DeliveryValuePanel.Visibility == Visibility.Visible
+                && !string.IsNullOrWhiteSpace(DeliveryValueTextBox.Text)
+                && (!EnglishDigitsService.TryParseDecimal(DeliveryValueTextBox.Text, out deliveryValue) || deliveryValue < 0m))
+            {
+                MessageBox.Show("قيمة التوصيل غير صحيحة.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                DeliveryValueTextBox.Focus();
+                return;
+            }
+
+            DeliveryValue = deliveryValue;
+            // Setting DialogResult closes the window; an empty Arabic name or a bad delivery value
+            // keeps it open.
             DialogResult = true;
         }
 

@@ -27,6 +27,15 @@ public partial class CloseShiftWindow : Window
     private void SaveButton_Click(object sender, RoutedEventArgs e)
     {
         _service.CloseShift(_shift.Id, CloseDatePicker.SelectedDate ?? DateTime.Today, ParseDecimal(ClosingAmountTextBox.Text), NotesTextBox.Text.Trim());
+        if (MessageBox.Show("تم غلق الوردية. هل تريد طباعة الوردية وأصنافها؟", Title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+        {
+            // The shift is reloaded so the print shows the saved close date and amount. Cancelled
+            // invoices, including the old copies of edited ones, are left out of the totals.
+            var closed = _service.LoadShifts().FirstOrDefault(x => x.Id == _shift.Id) ?? _shift;
+            var invoices = new SalesInvoiceService().LoadRecords().Where(x => x.ShiftId == _shift.Id && !x.IsCancelled).ToList();
+            ShiftPrintService.PrintShift(closed, invoices, "80mm");
+            ShiftPrintService.PrintShiftItems(closed, invoices, "80mm");
+        }
         // This is set only after CloseShift returns, so a save that throws keeps the dialog open.
         DialogResult = true;
     }

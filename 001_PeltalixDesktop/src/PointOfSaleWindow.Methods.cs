@@ -220,11 +220,20 @@ public partial class PointOfSaleWindow
 
         // Matching on any barcode or on the item code happens only when quick-add is enabled.
         // Otherwise a typed code just filters the tiles.
-        if (barcodeMatch is null && new AppSettingsService().Load().QuickAddSales)
+        var settings = new AppSettingsService().Load();
+        if (barcodeMatch is null && settings.QuickAddSales)
         {
             barcodeMatch = _items.FirstOrDefault(item =>
                 item.AllBarcodes.Any(barcode => string.Equals(barcode, search, StringComparison.OrdinalIgnoreCase))
                 || string.Equals(item.Code, search, StringComparison.OrdinalIgnoreCase));
+        }
+
+        // A scale label is found by its item barcode part and added with its weight as quantity.
+        var weightLabel = barcodeMatch is null ? AppSettingsService.ReadWeightBarcode(settings, search) : null;
+        if (weightLabel is not null)
+        {
+            search = weightLabel.Value.Barcode;
+            barcodeMatch = _items.FirstOrDefault(item => item.AllBarcodes.Any(barcode => string.Equals(barcode, search, StringComparison.OrdinalIgnoreCase)));
         }
 
         if (barcodeMatch is not null)
@@ -238,6 +247,7 @@ public partial class PointOfSaleWindow
                 // This must run after ApplySelectedItem, because that call resets the pending
                 // tracking that this fills in.
                 TrySelectVariantTrackingByBarcode(search);
+                if (weightLabel is not null) QuantityTextBox.Text = weightLabel.Value.Quantity.ToString(CultureInfo.InvariantCulture);
                 AddCurrentSelectionToCart();
                 ItemSearchTextBox.Clear();
             }

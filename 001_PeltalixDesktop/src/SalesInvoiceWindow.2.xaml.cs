@@ -27,13 +27,15 @@ namespace Peltalix.Desktop
             if (!string.Equals(currentText, scannedBarcode, StringComparison.OrdinalIgnoreCase))
                 return;
             var filtered = FilterItemsForPicker();
-            // A barcode may belong to the item, to one of its units or to a variant. Each side is
-            // digit-normalized and trimmed, and case is ignored, so typed and scanned input match
-            // the same way.
-            var item = filtered.FirstOrDefault(x =>
-                x.AllBarcodes.Any(value => string.Equals(EnglishDigitsService.NormalizeDigits(value).Trim(), scannedBarcode, StringComparison.OrdinalIgnoreCase)) ||
-                x.Units.Any(unit => unit.GetBarcodes().Any(value => string.Equals(EnglishDigitsService.NormalizeDigits(value).Trim(), scannedBarcode, StringComparison.OrdinalIgnoreCase))) ||
-                x.VariantBarcodes.Any(value => string.Equals(EnglishDigitsService.NormalizeDigits(value).Trim(), scannedBarcode, StringComparison.OrdinalIgnoreCase)));
+            var item = FindItemByBarcode(filtered, scannedBarcode);
+            // A scale label is found by its item barcode part and added with its weight as the
+            // quantity.
+            var weightLabel = item is null ? AppSettingsService.ReadWeightBarcode(new AppSettingsService().Load(), scannedBarcode) : null;
+            if (weightLabel is not null)
+            {
+                scannedBarcode = weightLabel.Value.Barcode;
+                item = FindItemByBarcode(filtered, scannedBarcode);
+            }
             if (item is null)
                 return;
             try
@@ -51,7 +53,7 @@ namespace Peltalix.Desktop
                 // This runs last because ApplySelectedItem empties the pending tracking that this
                 // call fills.
                 TrySelectVariantTrackingByBarcode(scannedBarcode);
-                QuantityTextBox.Text = "1";
+                QuantityTextBox.Text = weightLabel?.Quantity.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "1";
                 AddLineButton_Click(ItemSearchComboBox, new RoutedEventArgs());
             }
             finally
@@ -209,10 +211,17 @@ namespace Peltalix.Desktop
             var filtered = FilterItemsForPicker();
             // An exact barcode match comes before the current selection and text search, so a scan
             // wins over whatever the dropdown had highlighted.
-            var exactBarcodeItem = filtered.FirstOrDefault(x =>
-                x.AllBarcodes.Any(barcode => string.Equals(EnglishDigitsService.NormalizeDigits(barcode).Trim(), search, StringComparison.OrdinalIgnoreCase)) ||
-                x.Units.Any(unit => unit.GetBarcodes().Any(barcode => string.Equals(EnglishDigitsService.NormalizeDigits(barcode).Trim(), search, StringComparison.OrdinalIgnoreCase))) ||
-                x.VariantBarcodes.Any(barcode => string.Equals(EnglishDigitsService.NormalizeDigits(barcode).Trim(), search, StringComparison.OrdinalIgnoreCase)));
+            var exactBarcodeItem = FindItemByBarcode(filtered, search);
+            // A scale label whose item barcode part is found is added below with its weight as the
+            // quantity.
+            var weightLabel = exactBarcodeItem is null ? AppSettingsService.ReadWeightBarcode(new AppSettingsService().Load(), search) : null;
+            if (weightLabel is not null && FindItemByBarcode(filtered, weightLabel.Value.Barcode) is { } weighedItem)
+            {
+                exactBarcodeItem = weighedItem;
+                search = weightLabel.Value.Barcode;
+            }
+            else
+                weightLabel = null;
             // The chosen item falls back in order: exact barcode, the selected dropdown entry, a
             // text match, then the first filtered item. Enter therefore picks something whenever
             // the filtered list is not empty.
@@ -232,15 +241,27 @@ namespace Peltalix.Desktop
             // uses.
             var autoAddEnabled = new AppSettingsService().Load().QuickAddSales;
             // A variant barcode match always adds a line with quantity 1. A plain barcode match
-            // adds only when quick add is on. A name search moves focus to quantity instead.
-            if (trackingMatchedBarcode || (autoAddEnabled && exactBarcodeItem is not null))
+            // adds only when quick add is on. A scale label always adds, with its weight as the
+            // quantity. A name search moves focus to quantity instead.
+            if (trackingMatchedBarcode || weightLabel is not null || (autoAddEnabled && exactBarcodeItem is not null))
             {
-                QuantityTextBox.Text = "1";
+                QuantityTextBox.Text = weightLabel?.Quantity.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "1";
                 AddLineButton_Click(sender, e);
                 return;
             }
             FocusAndClearTextBox(QuantityTextBox);
         }
+
+        /// <summary>
+        /// A barcode may belong to the item, to one of its units or to a variant. Each side is
+        /// digit-normalized and trimmed, and case is ignored, so typed and scanned input match the
+        /// same way.
+        /// </summary>
+        private static BeginningInventoryItemLookup? FindItemByBarcode(IEnumerable<BeginningInventoryItemLookup> items, string barcode) =>
+            items.FirstOrDefault(x =>
+                x.AllBarcodes.Any(value => string.Equals(EnglishDigitsService.NormalizeDigits(value).Trim(), barcode, StringComparison.OrdinalIgnoreCase)) ||
+                x.Units.Any(unit => unit.GetBarcodes().Any(value => string.Equals(EnglishDigitsService.NormalizeDigits(value).Trim(), barcode, StringComparison.OrdinalIgnoreCase))) ||
+                x.VariantBarcodes.Any(value => string.Equals(EnglishDigitsService.NormalizeDigits(value).Trim(), barcode, StringComparison.OrdinalIgnoreCase)));
 
         private bool SelectUnitByScannedBarcode(BeginningInventoryItemLookup item, string barcode)
         {

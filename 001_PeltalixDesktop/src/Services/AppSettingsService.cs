@@ -71,6 +71,22 @@ public sealed class AppSettingsService
         File.WriteAllText(_settingsFilePath, json);
     }
 
+    /// <summary>
+    /// Reads a scanned scale label while UseWeightBarcodeInSales is on: the first
+    /// WeightBarcodeLength characters are the item's barcode and the next WeightPortionLength
+    /// digits its weight, divided by WeightDivisionFactor. With lengths 7 and 5 and factor 1000,
+    /// "200001201250" is barcode "2000012", quantity 1.25. Any other code gives null.
+    /// </summary>
+    public static (string Barcode, decimal Quantity)? ReadWeightBarcode(AppSettings settings, string code)
+    {
+        if (!settings.UseWeightBarcodeInSales || settings.WeightBarcodeLength <= 0 || settings.WeightPortionLength <= 0
+            || code.Length != settings.WeightBarcodeLength + settings.WeightPortionLength
+            || !code[settings.WeightBarcodeLength..].All(char.IsAsciiDigit))
+            return null;
+
+        return (code[..settings.WeightBarcodeLength], decimal.Parse(code[settings.WeightBarcodeLength..]) / settings.WeightDivisionFactor);
+    }
+
     private static void ForceInstallerDatabasePath(AppSettings settings)
     {
         string installerPath = AppPathsService.DatabasePath;

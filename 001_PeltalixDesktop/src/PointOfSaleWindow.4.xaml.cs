@@ -387,6 +387,10 @@ namespace Peltalix.Desktop
                 DeliveryEmployeeId = (DeliveryEmployeeComboBox.SelectedItem as EmployeeRecord)?.Id ?? string.Empty,
                 DeliveryEmployeeName = (DeliveryEmployeeComboBox.SelectedItem as EmployeeRecord)?.ArabicName ?? string.Empty,
                 DeliveryValue = GetSelectedCustomerDeliveryValue(),
+                SalesRepresentativeId = (SalesRepresentativeComboBox?.SelectedItem as EmployeeRecord)?.Id ?? string.Empty,
+                SalesRepresentativeName = (SalesRepresentativeComboBox?.SelectedItem as EmployeeRecord)?.ArabicName ?? string.Empty,
+                DriverId = (DriverComboBox?.SelectedItem as EmployeeRecord)?.Id ?? string.Empty,
+                DriverName = (DriverComboBox?.SelectedItem as EmployeeRecord)?.ArabicName ?? string.Empty,
                 RestaurantOrderMode = IsRestaurantScreen ? _restaurantOrderMode : string.Empty,
                 HallServicePercent = IsRestaurantScreen && string.Equals(_restaurantOrderMode, "صالة", StringComparison.OrdinalIgnoreCase)
                     ? Math.Max(0, _defaultDataSettingsService.Load().Restaurant.HallServicePercent)

@@ -83,6 +83,7 @@ public sealed class ManufacturingRecipesWindow : Window
         var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left };
         actions.Children.Add(ManufacturingUi.Action("حفظ التركيبة", SaveRecipe, width: 140));
         actions.Children.Add(ManufacturingUi.Action("جديد", (_, _) => Clear(), ManufacturingUi.Navy, 100));
+        actions.Children.Add(ManufacturingUi.Action("حذف التركيبة", DeleteRecipe, ManufacturingUi.Red, 130));
         form.Children.Add(actions);
         return form;
     }
@@ -284,6 +285,16 @@ public sealed class ManufacturingRecipesWindow : Window
         _service.SaveRecipe(recipe);
         MessageBox.Show("تم حفظ تركيبة التصنيع بنجاح.");
         // Reloads the list from the service so new codes and edits show up after saving.
+        _recipesGrid.ItemsSource = _service.LoadRecipes();
+        Clear();
+    }
+
+    private void DeleteRecipe(object s, RoutedEventArgs e)
+    {
+        // Deletes the recipe selected in the list; the service refuses one that an order uses.
+        if (_recipesGrid.SelectedItem is not ManufacturingRecipeRecord recipe) { MessageBox.Show("اختر تركيبة من القائمة."); return; }
+        if (MessageBox.Show("هل أنت متأكد من حذف التركيبة؟", "تأكيد الحذف", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+        if (!_service.DeleteRecipe(recipe)) { MessageBox.Show("لا يمكن حذف التركيبة لأنها مستخدمة في أمر تصنيع."); return; }
         _recipesGrid.ItemsSource = _service.LoadRecipes();
         Clear();
     }

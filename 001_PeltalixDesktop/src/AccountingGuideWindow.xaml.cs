@@ -392,6 +392,9 @@ namespace Peltalix.Desktop
 
             try
             {
+                // The rename is written to the chart as it is now, so accounts added elsewhere
+                // since this screen was filled are not dropped.
+                _accounts = _chartService.Load();
                 _chartService.UpdateAccountNames(
                     _accounts,
                     selectedAccount.Id,
@@ -465,6 +468,9 @@ namespace Peltalix.Desktop
                 return;
             }
 
+            // The delete is written to the chart as it is now, so accounts added elsewhere since
+            // this screen was filled are not dropped.
+            _accounts = _chartService.Load();
             _chartService.DeleteAccountAndChildren(_accounts, selectedAccount.Id);
 
             RefreshScreen();

@@ -221,7 +221,7 @@ public partial class CashTransferWindow : Window
         };
 
         _transfers.Add(transfer);
-        _storeService.SaveList(TransfersFileName, _transfers);
+        _storeService.AppendItem(TransfersFileName, transfer);
 
         var dailyRecord = new DailyJournalRecord
         {
@@ -270,10 +270,12 @@ public partial class CashTransferWindow : Window
         };
 
         _dailyRecords.Add(dailyRecord);
-        _storeService.SaveList(DailyFileName, _dailyRecords);
+        _storeService.AppendItem(DailyFileName, dailyRecord);
 
         // One ledger row per journal line, each carrying the daily record's Id so ledger rows can
-        // be traced back to their entry. Both accounts are also flagged as having transactions.
+        // be traced back to their entry. Both accounts are also flagged as having transactions,
+        // in the chart as it stands now, so accounts added since the window opened are kept.
+        var accounts = _chartService.Load();
         foreach (var line in dailyRecord.Lines)
         {
             _generalRows.Add(new GeneralJournalRowRecord
@@ -294,12 +296,12 @@ public partial class CashTransferWindow : Window
                 AddedBy = dailyRecord.AddedBy
             });
 
-            _chartService.MarkAccountHasTransactions(_accounts, line.AccountId);
+            _chartService.MarkAccountHasTransactions(accounts, line.AccountId);
         }
 
         // Ledger rows are saved only after both lines are added, so the file gets both sides of
         // the entry in one write.
-        _storeService.SaveList(GeneralFileName, _generalRows);
+        _storeService.AppendItems(GeneralFileName, _generalRows.Where(row => row.DailyJournalId == dailyRecord.Id));
 
         // Printing happens after all saves, so a print failure cannot stop the transfer from being
         // stored.

@@ -223,7 +223,7 @@ public partial class CommercialPaperWindow : Window
         // The papers, daily and general files are each saved in turn with no rollback. If a later
         // save throws, the paper stays stored without its journal rows.
         _papers.Add(paper);
-        _storeService.SaveList(PapersFileName, _papers);
+        _storeService.AppendItem(PapersFileName, paper);
 
         // Only "شيك صادر" debits the party and credits the notes-payable account; every other
         // paper type debits notes receivable and credits the party. The summary text and
@@ -258,10 +258,11 @@ public partial class CommercialPaperWindow : Window
         };
 
         _dailyRecords.Add(dailyRecord);
-        _storeService.SaveList(DailyFileName, _dailyRecords);
+        _storeService.AppendItem(DailyFileName, dailyRecord);
 
         // Each daily line becomes one general journal row linked by DailyJournalId, so the general
         // journal gets one debit and one credit row per save.
+        var accounts = _chartService.Load();
         foreach (var line in dailyRecord.Lines)
         {
             _generalRows.Add(new GeneralJournalRowRecord
@@ -281,11 +282,12 @@ public partial class CommercialPaperWindow : Window
                 AddedTime = dailyRecord.AddedTime,
                 AddedBy = dailyRecord.AddedBy
             });
-            // Both accounts are marked as having transactions; each call saves the chart.
-            _chartService.MarkAccountHasTransactions(_accounts, line.AccountId);
+            // Both accounts are marked as having transactions in the chart loaded at this save;
+            // each call saves the chart.
+            _chartService.MarkAccountHasTransactions(accounts, line.AccountId);
         }
 
-        _storeService.SaveList(GeneralFileName, _generalRows);
+        _storeService.AppendItems(GeneralFileName, _generalRows.Where(row => row.DailyJournalId == dailyRecord.Id));
         // Printing happens only after all three files are saved, so a print failure never undoes
         // the posting.
         if (!string.IsNullOrWhiteSpace(printMode))

@@ -323,12 +323,6 @@ public partial class DailyJournalWindow : Window
                 AddedDate = record.AddedDate,
                 AddedTime = record.AddedTime
             });
-
-            // Every account posted to gets DeleteState 2. The chart is saved along with the entry
-            // below. Account ids that are not in the loaded chart are skipped without error.
-            var accountToMark = _accounts.FirstOrDefault(a => a.Id == line.AccountId);
-            if (accountToMark != null)
-                accountToMark.DeleteState = 2;
         }
 
         // The three writes are sequential and not transactional. If a later write throws, the
@@ -341,7 +335,12 @@ public partial class DailyJournalWindow : Window
                 // حفظ في الملفات المنفصلة
                 _storeService.AppendItem(DailyFileName, record);
                 _storeService.AppendItems(GeneralFileName, newGeneralRows);
-                _chartService.Save(_accounts);
+                // Every account posted to gets DeleteState 2 in the chart loaded now, so accounts
+                // added since the screen was filled are kept. Ids not in the chart are skipped.
+                var accounts = _chartService.Load();
+                foreach (var account in accounts.Where(a => record.Lines.Any(line => line.AccountId == a.Id)))
+                    account.DeleteState = 2;
+                _chartService.Save(accounts);
             });
         }
         catch (Exception ex)

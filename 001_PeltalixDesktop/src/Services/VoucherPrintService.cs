@@ -153,11 +153,14 @@ public static class VoucherPrintService
             }
         }
 
-        // Outgoing cheques, incoming cheques and trust receipts are all kept in one file, so the
-        // three types share a single lookup.
+        // Outgoing cheques, incoming cheques and trust receipts are all kept in one file, and
+        // their voucher codes restart for each type, so the lookup matches the paper type as well
+        // as the voucher or entry code.
         if (voucherType == "شيك صادر" || voucherType == "شيك وارد" || voucherType == "وصل أمانة")
         {
-            var record = FindRecord<CommercialPaperRecord>("commercial-papers.json", journalRecord);
+            var record = Store.LoadList<CommercialPaperRecord>("commercial-papers.json").FirstOrDefault(paper => paper.PaperType == voucherType &&
+                ((!string.IsNullOrWhiteSpace(journalRecord.VoucherCode) && paper.VoucherCode == journalRecord.VoucherCode) ||
+                 (!string.IsNullOrWhiteSpace(journalRecord.EntryCode) && paper.EntryCode == journalRecord.EntryCode)));
             if (record != null)
             {
                 Print(record, printMode);

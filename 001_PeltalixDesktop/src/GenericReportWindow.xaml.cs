@@ -194,6 +194,16 @@ public partial class GenericReportWindow : Window
     /// </summary>
     private bool InDate(DateTime d) { return !(FromDatePicker.SelectedDate is { } f && d.Date < f.Date) && !(ToDatePicker.SelectedDate is { } t && d.Date > t.Date); }
     private HashSet<string> SelectedIds<T>(ListBox list, Func<T, string> id) => list.SelectedItems.Cast<T>().Select(id).Where(x => !string.IsNullOrWhiteSpace(x)).ToHashSet();
+    /// <summary>
+    /// A cash box is linked to its chart account by AccountCode, while documents and journal lines
+    /// hold the account's Id. A box whose code is not in the chart keeps the code, which matches
+    /// nothing.
+    /// </summary>
+    private HashSet<string> SelectedCashAccountIds()
+    {
+        var accounts = new ChartOfAccountsService().Load();
+        return SelectedIds<CashBankRecord>(CashListBox, x => x.AccountCode).Select(code => accounts.FirstOrDefault(a => a.AccountCode == code)?.Id ?? code).ToHashSet();
+    }
     private HashSet<string> SelectedStrings(ListBox list) => list.SelectedItems.Cast<object>().Select(x => x.ToString() ?? string.Empty).Where(x => !string.IsNullOrWhiteSpace(x)).ToHashSet();
     /// <summary>
     /// A chosen store matches on any of its Id, code, account code or names, case-insensitively,
@@ -293,7 +303,7 @@ public partial class GenericReportWindow : Window
 
     private void BuildDailyClosingRows()
     {
-        var cashIds = SelectedIds<CashBankRecord>(CashListBox, x => x.Id);
+        var cashIds = SelectedCashAccountIds();
         // Each document set is filtered by date and its own cash account. Journals and transfers
         // are filtered by date only here; the cash box test for them is applied later.
         var sales = _store.LoadList<SalesInvoiceRecord>("sales-invoices.json").Where(x => InDate(x.MovementDate) && Match(x.CashAccountId, cashIds)).ToList();
@@ -364,7 +374,7 @@ public partial class GenericReportWindow : Window
     private void BuildBestItemRows()
     {
         var stores = SelectedStoreKeys();
-        var cashIds = SelectedIds<CashBankRecord>(CashListBox, x => x.Id);
+        var cashIds = SelectedCashAccountIds();
         var group = GroupComboBox.SelectedValue?.ToString() ?? string.Empty;
         var brand = BrandComboBox.SelectedValue?.ToString() ?? string.Empty;
         var itemSearch = ItemSearchTextBox.Text.Trim();

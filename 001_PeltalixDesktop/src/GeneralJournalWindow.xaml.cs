@@ -20,6 +20,7 @@ namespace Peltalix.Desktop
         ];
 
         private readonly LocalDataStoreService _storeService = new();
+        private readonly CostCentersService _costCentersService = new();
         private List<GeneralJournalRowRecord> _rows = [];
         private List<DailyJournalRecord> _dailyRecords = [];
 
@@ -62,6 +63,7 @@ namespace Peltalix.Desktop
             .Select(group => group.First())
             .OrderBy(item => item.AccountCode)
             .ToList();
+            CostCenterFilterComboBox.ItemsSource = _costCentersService.GetAll(_costCentersService.Load());
             UserFilterComboBox.ItemsSource = _rows.Select(row => row.AddedBy)
                 .Where(name => !string.IsNullOrWhiteSpace(name))
                 .Distinct()
@@ -86,6 +88,8 @@ namespace Peltalix.Desktop
             AccountFilterComboBox.Text = string.Empty;
             VoucherTypeComboBox.SelectedItem = null;
             VoucherTypeComboBox.Text = string.Empty;
+            CostCenterFilterComboBox.SelectedItem = null;
+            CostCenterFilterComboBox.Text = string.Empty;
             UserFilterComboBox.SelectedItem = null;
             UserFilterComboBox.Text = string.Empty;
             VoucherCodeFilterPanel.Visibility = Visibility.Collapsed;
@@ -147,6 +151,17 @@ namespace Peltalix.Desktop
                 !string.IsNullOrWhiteSpace(VoucherCodeFilterTextBox.Text))
             {
                 filtered = filtered.Where(row => row.VoucherCode.Contains(VoucherCodeFilterTextBox.Text.Trim(), StringComparison.OrdinalIgnoreCase));
+            }
+
+            // The cost center is read from the row's daily journal, as in the ledger.
+            if (CostCenterFilterComboBox.SelectedItem is CostCenterRecord costCenter)
+            {
+                filtered = filtered.Where(row => LedgerWindow.HasMatchingCostCenter(row, _dailyRecords, costCenter.Id, null));
+            }
+            else if (!string.IsNullOrWhiteSpace(CostCenterFilterComboBox.Text))
+            {
+                var costCenterText = CostCenterFilterComboBox.Text.Trim();
+                filtered = filtered.Where(row => LedgerWindow.HasMatchingCostCenter(row, _dailyRecords, null, costCenterText));
             }
 
             if (UserFilterComboBox.SelectedItem is string userName)

@@ -420,7 +420,7 @@ public partial class LedgerWindow : Window
         return _dailyRecords.FirstOrDefault(record => record.Id == id);
     }
 
-    private static bool HasMatchingCostCenter(
+    internal static bool HasMatchingCostCenter(
         GeneralJournalRowRecord row,
         List<DailyJournalRecord> dailyRecords,
         string? costCenterId,

@@ -310,23 +310,28 @@ public partial class CustomerDetailedStatementWindow : Window
         var costCenterId = CostCenterFilterComboBox.SelectedValue?.ToString() ?? string.Empty;
         var addedBy = UserFilterComboBox.SelectedItem?.ToString() ?? "الكل";
 
-        var rows = _generalRows.Where(row =>
-            (string.IsNullOrWhiteSpace(accountId) || row.AccountId == accountId) &&
-            (!FromDatePicker.SelectedDate.HasValue || row.MovementDate.Date >= FromDatePicker.SelectedDate.Value.Date) &&
-            (!ToDatePicker.SelectedDate.HasValue || row.MovementDate.Date <= ToDatePicker.SelectedDate.Value.Date) &&
-            (string.IsNullOrWhiteSpace(entryCode) || row.EntryCode.Contains(entryCode, StringComparison.OrdinalIgnoreCase)) &&
-            (string.Equals(voucherType, "الكل", StringComparison.OrdinalIgnoreCase) || string.Equals(row.VoucherType, voucherType, StringComparison.OrdinalIgnoreCase)) &&
-            (string.IsNullOrWhiteSpace(voucherCode) || row.VoucherCode.Contains(voucherCode, StringComparison.OrdinalIgnoreCase))
-        ).ToList();
-
+        // The period rows and the previous-balance rows pass the same non-date filters and the
+        // same one-row-per-voucher reduction, as in the ledger; only the date test differs.
         // Cost center and user are filtered only after duplicates are removed, since both are read
         // from the daily journal record. The user test falls back to the row's own AddedBy when no
         // daily record matches. With a cost center chosen, a row with no daily record never
         // matches.
-        rows = RemoveRepeatedVoucherRows(rows).Where(row =>
-            (string.IsNullOrWhiteSpace(costCenterId) || GetDaily(row.DailyJournalId)?.CostCenterId == costCenterId) &&
-            (string.Equals(addedBy, "الكل", StringComparison.OrdinalIgnoreCase) || string.Equals(GetDaily(row.DailyJournalId)?.AddedBy ?? row.AddedBy, addedBy, StringComparison.OrdinalIgnoreCase))
-        ).ToList();
+        List<GeneralJournalRowRecord> FilterRows(Func<DateTime, bool> inDates) =>
+            RemoveRepeatedVoucherRows(_generalRows.Where(row =>
+                (string.IsNullOrWhiteSpace(accountId) || row.AccountId == accountId) &&
+                inDates(row.MovementDate.Date) &&
+                (string.IsNullOrWhiteSpace(entryCode) || row.EntryCode.Contains(entryCode, StringComparison.OrdinalIgnoreCase)) &&
+                (string.Equals(voucherType, "الكل", StringComparison.OrdinalIgnoreCase) || string.Equals(row.VoucherType, voucherType, StringComparison.OrdinalIgnoreCase)) &&
+                (string.IsNullOrWhiteSpace(voucherCode) || row.VoucherCode.Contains(voucherCode, StringComparison.OrdinalIgnoreCase))
+            )).Where(row =>
+                (string.IsNullOrWhiteSpace(costCenterId) || GetDaily(row.DailyJournalId)?.CostCenterId == costCenterId) &&
+                (string.Equals(addedBy, "الكل", StringComparison.OrdinalIgnoreCase) || string.Equals(GetDaily(row.DailyJournalId)?.AddedBy ?? row.AddedBy, addedBy, StringComparison.OrdinalIgnoreCase))
+            ).ToList();
+
+        var rows = FilterRows(date =>
+            (!FromDatePicker.SelectedDate.HasValue || date >= FromDatePicker.SelectedDate.Value.Date) &&
+            (!ToDatePicker.SelectedDate.HasValue || date <= ToDatePicker.SelectedDate.Value.Date));
+        var previousRows = FilterRows(date => FromDatePicker.SelectedDate.HasValue && date < FromDatePicker.SelectedDate.Value.Date);
 
         // Columns are rebuilt after the new source is set, so the columns match the current
         // choices.
@@ -334,7 +339,7 @@ public partial class CustomerDetailedStatementWindow : Window
         RecordsDataGrid.ItemsSource = _displayRows;
 
         BuildGridColumns();
-        UpdateSummary(rows);
+        UpdateSummary(previousRows, rows);
     }
 
     /// <summary>
@@ -616,16 +621,13 @@ public partial class CustomerDetailedStatementWindow : Window
     }
 
     /// <summary>
-    /// Period totals are summed over the rows already filtered; the previous totals over the
-    /// account's rows before the From date. The debit and credit balance boxes split the net
+    /// Period totals are summed over the rows already filtered; the previous totals over the rows
+    /// before the From date that pass the same filters. The debit and credit balance boxes split the net
     /// debit-minus-credit of both by sign. For example, a net of -250 shows 0 as debit and 250 as
     /// credit.
     /// </summary>
-    private void UpdateSummary(List<GeneralJournalRowRecord> rows)
+    private void UpdateSummary(List<GeneralJournalRowRecord> previousRows, List<GeneralJournalRowRecord> rows)
     {
-        var accountId = ResolveAccountFilterId();
-        var previousRows = _generalRows.Where(row => (string.IsNullOrWhiteSpace(accountId) || row.AccountId == accountId) && FromDatePicker.SelectedDate.HasValue && row.MovementDate.Date < FromDatePicker.SelectedDate.Value.Date).ToList();
-
         var previousDebit = previousRows.Sum(x => x.Debit);
         var previousCredit = previousRows.Sum(x => x.Credit);
         var periodDebit = rows.Sum(x => x.Debit);

@@ -229,30 +229,31 @@ public partial class SupplierDetailedStatementWindow : Window
         var costCenterId = CostCenterFilterComboBox.SelectedValue?.ToString() ?? string.Empty;
         var addedBy = UserFilterComboBox.SelectedItem?.ToString() ?? "الكل";
 
-        var filteredRows = _generalRows
+        // The grid, the period totals and the previous balance pass the same non-date filters, as
+        // in the ledger; only the date test differs. Cost center and user come from the daily
+        // journal record, the user falling back to the row's own AddedBy as BuildRow does.
+        List<GeneralJournalRowRecord> FilterRows(Func<DateTime, bool> inDates) => _generalRows
             .Where(row =>
                 string.IsNullOrWhiteSpace(accountId) ||
                 row.AccountId == accountId)
-            .Where(row => !FromDatePicker.SelectedDate.HasValue || row.MovementDate.Date >= FromDatePicker.SelectedDate.Value.Date)
-            .Where(row => !ToDatePicker.SelectedDate.HasValue || row.MovementDate.Date <= ToDatePicker.SelectedDate.Value.Date)
+            .Where(row => inDates(row.MovementDate.Date))
             .Where(row => string.IsNullOrWhiteSpace(entryCode) || row.EntryCode.Contains(entryCode, StringComparison.OrdinalIgnoreCase))
             .Where(row => string.Equals(voucherType, "الكل", StringComparison.OrdinalIgnoreCase) || string.Equals(row.VoucherType, voucherType, StringComparison.OrdinalIgnoreCase))
             .Where(row => string.IsNullOrWhiteSpace(voucherCode) || row.VoucherCode.Contains(voucherCode, StringComparison.OrdinalIgnoreCase))
+            .Where(row => string.IsNullOrWhiteSpace(costCenterId) || GetDaily(row.DailyJournalId)?.CostCenterId == costCenterId)
+            .Where(row => string.Equals(addedBy, "الكل", StringComparison.OrdinalIgnoreCase) || string.Equals(GetDaily(row.DailyJournalId)?.AddedBy ?? row.AddedBy, addedBy, StringComparison.OrdinalIgnoreCase))
             .ToList();
 
-        // Cost center and user can only be filtered after BuildRow, because both come from the
-        // daily journal record. Summary totals are taken from filteredRows, which has already
-        // passed the account, date, code and type filters. Those totals therefore still include
-        // rows that these last two filters drop from the grid.
-        _displayRows = filteredRows
-            .Select(BuildRow)
-            .Where(row => string.IsNullOrWhiteSpace(costCenterId) || GetDaily(row.DailyJournalId)?.CostCenterId == costCenterId)
-            .Where(row => string.Equals(addedBy, "الكل", StringComparison.OrdinalIgnoreCase) || string.Equals(row.AddedBy, addedBy, StringComparison.OrdinalIgnoreCase))
-            .ToList();
+        var filteredRows = FilterRows(date =>
+            (!FromDatePicker.SelectedDate.HasValue || date >= FromDatePicker.SelectedDate.Value.Date) &&
+            (!ToDatePicker.SelectedDate.HasValue || date <= ToDatePicker.SelectedDate.Value.Date));
+        var previousRows = FilterRows(date => FromDatePicker.SelectedDate.HasValue && date < FromDatePicker.SelectedDate.Value.Date);
+
+        _displayRows = filteredRows.Select(BuildRow).ToList();
 
         RecordsDataGrid.ItemsSource = _displayRows;
         BuildGridColumns();
-        UpdateSummary(filteredRows);
+        UpdateSummary(previousRows, filteredRows);
     }
 
     /// <summary>
@@ -554,11 +555,9 @@ public partial class SupplierDetailedStatementWindow : Window
         VoucherPrintService.Print(daily, paperSize);
     }
 
-    private void UpdateSummary(List<GeneralJournalRowRecord> rows)
+    private void UpdateSummary(List<GeneralJournalRowRecord> previousRows, List<GeneralJournalRowRecord> rows)
     {
-        // The previous totals count the account's rows before the From date, when one is set.
-        var accountId = AccountFilterComboBox.SelectedValue?.ToString() ?? string.Empty;
-        var previousRows = _generalRows.Where(row => (string.IsNullOrWhiteSpace(accountId) || row.AccountId == accountId) && FromDatePicker.SelectedDate.HasValue && row.MovementDate.Date < FromDatePicker.SelectedDate.Value.Date).ToList();
+        // The previous totals count the filtered rows before the From date, when one is set.
         var previousDebit = previousRows.Sum(x => x.Debit);
         var previousCredit = previousRows.Sum(x => x.Credit);
         var debit = rows.Sum(x => x.Debit);

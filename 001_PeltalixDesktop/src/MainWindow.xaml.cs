@@ -50,7 +50,7 @@ public partial class MainWindow : Window
     {
         AddEntry(AccountsMenu, "الدليل المحاسبي", () => ShowOwned(new AccountingGuideWindow()));
         AddEntry(AccountsMenu, "القيود اليومية", () => ShowOwned(new DailyJournalWindow(JournalEntryMode.DailyJournal)));
-        AddEntry(AccountsMenu, "جدول القيود اليومية", () => ShowOwned(new DailyJournalTableWindow()), inPermissionTree: false);
+        AddEntry(AccountsMenu, "جدول القيود اليومية", () => ShowOwned(new DailyJournalTableWindow()), permissionScreen: "القيود اليومية");
         AddEntry(AccountsMenu, "سند قبض", () => ShowOwned(new DailyJournalWindow(JournalEntryMode.ReceiptVoucher)));
         AddEntry(AccountsMenu, "سند صرف", () => ShowOwned(new DailyJournalWindow(JournalEntryMode.PaymentVoucher)));
         AddEntry(AccountsMenu, "اليومية العامة", () => ShowOwned(new GeneralJournalWindow()));
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
         AddEntry(AccountsMenu, "النقدية", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.CashBanks)));
         AddEntry(AccountsMenu, "أنواع المصاريف", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.ExpenseTypes)));
         AddEntry(AccountsMenu, "الضرائب", () => ShowOwned(new TaxesWindow()));
-        AddEntry(AccountsMenu, "الضرائب المرتبطة بالحسابات", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.Taxes)), inPermissionTree: false);
+        AddEntry(AccountsMenu, "الضرائب المرتبطة بالحسابات", () => ShowOwned(new LinkedEntityWindow(LinkedEntityMode.Taxes)), permissionScreen: "الضرائب");
         AddEntry(AccountsMenu, "حذف ضريبة", OpenTaxDelete, inPermissionTree: false);
         AddEntry(AccountsMenu, "مراكز التكلفة", () => ShowOwned(new CostCentersWindow()));
         AddEntry(AccountsMenu, "الشيكات الصادرة", () => ShowOwned(new CommercialPaperWindow("شيك صادر")), inPermissionTree: false);
@@ -199,14 +199,15 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// An entry that the permission tree does not name (inPermissionTree false) opens for every
-    /// user; the others open only when the user may view the screen.
+    /// user; the others open only when the user may view the screen, or the screen named by
+    /// permissionScreen that the entry stands for.
     /// </summary>
-    private void AddEntry(MenuItem module, string screen, Action open, bool inPermissionTree = true)
+    private void AddEntry(MenuItem module, string screen, Action open, bool inPermissionTree = true, string? permissionScreen = null)
     {
         var item = new MenuItem { Header = screen };
         item.Click += (_, _) =>
         {
-            if (inPermissionTree && !_permissionService.CanAccessCurrentUser((string)module.Header, screen))
+            if (inPermissionTree && !_permissionService.CanAccessCurrentUser((string)module.Header, permissionScreen ?? screen))
             {
                 MessageBox.Show($"غير مسموح لك بفتح شاشة {screen}.", "الصلاحيات", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;

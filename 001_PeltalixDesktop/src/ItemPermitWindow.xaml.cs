@@ -193,9 +193,9 @@ namespace Peltalix.Desktop
             var paymentStatus = PaymentStatusComboBox.SelectedItem as string ?? "كاش";
             var cash = CashAccountComboBox.SelectedItem as AccountingAccount;
             var paid = ParseDecimal(PaidAmountTextBox.Text);
-            // A paid amount is carried into the invoice of a cash permit, so it needs the cash
-            // account it is paid from or into.
-            if (paymentStatus == "كاش" && paid > 0 && cash is null)
+            // A cash permit turns into a cash invoice, which both invoice services refuse without
+            // the cash account it is paid from or into, even when nothing is paid yet.
+            if (paymentStatus == "كاش" && cash is null)
             {
                 MessageBox.Show("اختر حساب النقدية أولاً.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;

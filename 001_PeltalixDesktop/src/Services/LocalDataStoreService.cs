@@ -474,23 +474,7 @@ public sealed class LocalDataStoreService
         {
             AcquireApplicationWriteLock(connection, transaction, "Peltalix.Desktop.GlobalWriteLock");
 
-            var textColumns = new List<(string TableName, string ColumnName)>();
-            using (var columnCommand = connection.CreateCommand())
-            {
-                columnCommand.Transaction = transaction;
-                columnCommand.CommandText = @"
-SELECT TABLE_NAME, COLUMN_NAME
-FROM INFORMATION_SCHEMA.COLUMNS
-WHERE TABLE_SCHEMA = 'dbo'
-  AND DATA_TYPE IN ('nvarchar','varchar','nchar','char')
-  AND TABLE_NAME NOT IN ('DataSaveAudit', 'AppJsonDocuments')";
-
-                using var reader = columnCommand.ExecuteReader();
-                while (reader.Read())
-                {
-                    textColumns.Add((reader.GetString(0), reader.GetString(1)));
-                }
-            }
+            var textColumns = ReadTextColumns(connection, transaction);
 
             foreach (var replacement in replacements)
             {
@@ -537,6 +521,59 @@ WHERE TABLE_SCHEMA = 'dbo'
             transaction.Rollback();
             throw;
         }
+    }
+
+    /// <summary>
+    /// Tells whether an exact text is stored in any dbo string column, apart from the audit and
+    /// JSON-archive tables and the tables of excludedFileNames. A column that holds a list or an
+    /// object as JSON counts when the text is one of its string values.
+    /// </summary>
+    public bool ExactTextValueExistsAnywhere(string value, params string[] excludedFileNames)
+    {
+        using var connection = new SqlConnection(_connectionString);
+        connection.Open();
+
+        var excludedTables = excludedFileNames.Select(GetTableName).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        // The JSON form of the value has its LIKE wildcards bracketed, so they match only
+        // themselves.
+        var jsonValue = JsonSerializer.Serialize(value, JsonOptions).Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]");
+        foreach (var table in ReadTextColumns(connection, null).Where(column => !excludedTables.Contains(column.TableName)).GroupBy(column => column.TableName))
+        {
+            using var command = connection.CreateCommand();
+            command.CommandText = $"SELECT TOP 1 1 FROM {QuoteName(table.Key)} WHERE "
+                + string.Join(" OR ", table.Select(column => $"{QuoteName(column.ColumnName)} = @value OR {QuoteName(column.ColumnName)} LIKE @likeValue"));
+            command.CommandTimeout = DefaultReadCommandTimeoutSeconds;
+            command.Parameters.Add(new SqlParameter("@value", SqlDbType.NVarChar, -1) { Value = value });
+            command.Parameters.Add(new SqlParameter("@likeValue", SqlDbType.NVarChar, -1) { Value = $"%{jsonValue}%" });
+            if (command.ExecuteScalar() is not null)
+                return true;
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// Lists every dbo string column, apart from the audit and JSON-archive tables.
+    /// </summary>
+    private static List<(string TableName, string ColumnName)> ReadTextColumns(SqlConnection connection, SqlTransaction? transaction)
+    {
+        var textColumns = new List<(string TableName, string ColumnName)>();
+        using var columnCommand = connection.CreateCommand();
+        columnCommand.Transaction = transaction;
+        columnCommand.CommandText = @"
+SELECT TABLE_NAME, COLUMN_NAME
+FROM INFORMATION_SCHEMA.COLUMNS
+WHERE TABLE_SCHEMA = 'dbo'
+  AND DATA_TYPE IN ('nvarchar','varchar','nchar','char')
+  AND TABLE_NAME NOT IN ('DataSaveAudit', 'AppJsonDocuments')";
+
+        using var reader = columnCommand.ExecuteReader();
+        while (reader.Read())
+        {
+            textColumns.Add((reader.GetString(0), reader.GetString(1)));
+        }
+
+        return textColumns;
     }
 
     public void SaveList<T>(string fileName, List<T> items)

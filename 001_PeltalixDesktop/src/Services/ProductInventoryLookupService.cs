@@ -13,13 +13,7 @@ public sealed class ProductInventoryLookupService
     private const string VariantsFileName = "item-variants.json";
     private const string VariantValuesFileName = "item-variant-values.json";
     private const string ItemsFileName = "items.json";
-    private readonly string _dataFolder;
     private readonly LocalDataStoreService _storeService = new();
-
-    public ProductInventoryLookupService()
-    {
-        _dataFolder = AppPathsService.DataFolder;
-    }
 
     /// <summary>
     /// Every list is ordered by Code on load and on save, so files keep a stable order.
@@ -193,8 +187,8 @@ public sealed class ProductInventoryLookupService
     public bool CanDeleteVariantValue(string valueId) => !IsReferencedOutsideLookup(valueId, VariantValuesFileName);
 
     /// <summary>
-    /// A group that is a parent in the given list is refused before any file scan. The check uses
-    /// the caller's list, not the saved file, so unsaved children also count.
+    /// A group that is a parent in the given list is refused before any table search. The check
+    /// uses the caller's list, not the saved file, so unsaved children also count.
     /// </summary>
     public bool CanDeleteGroup(List<ProductGroupRecord> groups, string groupId)
     {
@@ -207,36 +201,18 @@ public sealed class ProductInventoryLookupService
     }
 
     /// <summary>
-    /// Scans every JSON file under the data folder, the items file included, for a string equal to
-    /// the barcode ignoring case. The barcode is compared as given, without trimming. Values listed
-    /// in ignoredValues, such as the barcodes being edited, do not count, and unreadable files are
-    /// skipped.
+    /// Looks in every stored table, the items table included, for a text equal to the barcode. The
+    /// barcode is compared as given, without trimming. A barcode listed in ignoredValues, such as
+    /// the barcodes being edited, does not count.
     /// </summary>
     public bool BarcodeExistsAnywhere(string barcode, IEnumerable<string>? ignoredValues = null)
     {
-        if (string.IsNullOrWhiteSpace(barcode) || !Directory.Exists(_dataFolder))
+        if (string.IsNullOrWhiteSpace(barcode) || (ignoredValues?.Contains(barcode, StringComparer.OrdinalIgnoreCase) ?? false))
         {
             return false;
         }
 
-        var ignored = new HashSet<string>((ignoredValues ?? Enumerable.Empty<string>()).Where(value => !string.IsNullOrWhiteSpace(value)), StringComparer.OrdinalIgnoreCase);
-
-        foreach (var file in Directory.GetFiles(_dataFolder, "*.json", SearchOption.AllDirectories))
-        {
-            try
-            {
-                using var doc = JsonDocument.Parse(File.ReadAllText(file));
-                if (ContainsValue(doc.RootElement, barcode, ignored))
-                {
-                    return true;
-                }
-            }
-            catch
-            {
-            }
-        }
-
-        return false;
+        return _storeService.ExactTextValueExistsAnywhere(barcode);
     }
 
     /// <summary>
@@ -392,57 +368,12 @@ public sealed class ProductInventoryLookupService
     }
 
     /// <summary>
-    /// Any string anywhere in another JSON file equal to the id counts as a reference, whatever
-    /// property holds it. The lookup's own file is skipped so the record's own Id does not block
-    /// its deletion. Files that fail to read or parse are passed over, and a blank id or a missing
-    /// folder gives false.
+    /// Any text in another stored table equal to the id counts as a reference, whatever column
+    /// holds it. The lookup's own table is skipped so the record's own Id does not block its
+    /// deletion, and a blank id gives false.
     /// </summary>
     private bool IsReferencedOutsideLookup(string id, string excludedFileName)
-    {
-        if (string.IsNullOrWhiteSpace(id) || !Directory.Exists(_dataFolder))
-        {
-            return false;
-        }
-
-        foreach (var file in Directory.GetFiles(_dataFolder, "*.json", SearchOption.AllDirectories))
-        {
-            if (string.Equals(Path.GetFileName(file), excludedFileName, StringComparison.OrdinalIgnoreCase))
-            {
-                continue;
-            }
-
-            try
-            {
-                using var doc = JsonDocument.Parse(File.ReadAllText(file));
-                if (ContainsValue(doc.RootElement, id))
-                {
-                    return true;
-                }
-            }
-            catch
-            {
-            }
-        }
-
-        return false;
-    }
-
-    /// <summary>
-    /// Walks the whole JSON tree and matches only string values, case-insensitively, so numbers and
-    /// booleans never count. A match whose text is in ignoredValues is skipped, which lets a caller
-    /// exclude values it already owns.
-    /// </summary>
-    private static bool ContainsValue(JsonElement element, string value, HashSet<string>? ignoredValues = null)
-    {
-        return element.ValueKind switch
-        {
-            JsonValueKind.Object => element.EnumerateObject().Any(property => ContainsValue(property.Value, value, ignoredValues)),
-            JsonValueKind.Array => element.EnumerateArray().Any(item => ContainsValue(item, value, ignoredValues)),
-            JsonValueKind.String => string.Equals(element.GetString(), value, StringComparison.OrdinalIgnoreCase)
-                && !(ignoredValues?.Contains(element.GetString() ?? string.Empty) ?? false),
-            _ => false
-        };
-    }
+        => !string.IsNullOrWhiteSpace(id) && _storeService.ExactTextValueExistsAnywhere(id, excludedFileName);
 
     private static void AssignLevels(ProductGroupTreeItem node, Dictionary<string, ProductGroupTreeItem> nodes, List<ProductGroupRecord> groups, int level)
     {

@@ -20,6 +20,7 @@ namespace Peltalix.Desktop
         private readonly string _permitType;
         private readonly ItemPermitRecord? _record;
         private readonly ItemPermitService _service = new();
+        private readonly FieldVisibilitySettingsService _fieldVisibilitySettingsService = new();
         private readonly ObservableCollection<ItemPermitLineRecord> _lines = new();
 
         private bool IsReceipt => _permitType == "استلام";
@@ -37,7 +38,34 @@ namespace Peltalix.Desktop
             LoadLookups();
             LoadRecord();
             RecalculateTotals();
+            ApplyFieldVisibility();
         }
+
+        /// <summary>
+        /// A receipt follows the goods-receipt section of the field-visibility settings and an
+        /// issue the goods-issue section, for the fields this window has.
+        /// </summary>
+        private void ApplyFieldVisibility()
+        {
+            var settings = _fieldVisibilitySettingsService.Load();
+            var receipt = settings.GoodsReceipt;
+            var issue = settings.GoodsIssue;
+            // The goods-receipt section has no voucher code or gross total to hide.
+            VoucherCodePanel.Visibility = GetPanelVisibility(IsReceipt ? null : issue.VoucherCode);
+            MovementDatePanel.Visibility = GetPanelVisibility(IsReceipt ? receipt.MovementDate : issue.MovementDate);
+            PaymentStatusPanel.Visibility = GetPanelVisibility(IsReceipt ? receipt.PaymentStatus : issue.PaymentStatus);
+            TaxPanel.Visibility = GetPanelVisibility(IsReceipt ? receipt.Tax : issue.Tax);
+            NotesPanel.Visibility = GetPanelVisibility(IsReceipt ? receipt.Notes : issue.Notes);
+            GrossTotalColumn.Visibility = GetPanelVisibility(IsReceipt ? null : issue.GrossTotal);
+            TaxColumn.Visibility = TaxPanel.Visibility;
+            TaxValueColumn.Visibility = GetPanelVisibility(IsReceipt ? receipt.TaxValue : issue.TaxValue);
+            LayoutCompactionHelper.CompactGridColumns(HeaderGrid);
+            LayoutCompactionHelper.CompactGridColumns(EntryGrid);
+            LayoutCompactionHelper.CompactGridColumns(FooterGrid);
+        }
+
+        private static Visibility GetPanelVisibility(string? value)
+            => FieldVisibilitySettingsService.IsVisible(value) ? Visibility.Visible : Visibility.Collapsed;
 
         private void LoadLookups()
         {

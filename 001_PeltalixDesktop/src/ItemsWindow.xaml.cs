@@ -65,6 +65,7 @@ namespace Peltalix.Desktop
                 Variant1ComboBox.ItemsSource = variants;
                 Variant2ComboBox.ItemsSource = variants;
                 TaxComboBox.ItemsSource = new TaxesService().LoadTaxes();
+                ApplyFieldVisibility();
             }
             catch (Exception ex)
             {
@@ -89,6 +90,22 @@ namespace Peltalix.Desktop
 
             ShowItem(item);
         }
+
+        /// <summary>
+        /// Applies the items section of the field-visibility settings to the fields this window
+        /// has; the barcodes of a unit share one column, so they are not hidden one by one.
+        /// </summary>
+        private void ApplyFieldVisibility()
+        {
+            var settings = new FieldVisibilitySettingsService().Load().Items;
+            EnglishNameLabel.Visibility = GetFieldVisibility(settings.EnglishName);
+            EnglishNameTextBox.Visibility = EnglishNameLabel.Visibility;
+            SuggestedPriceColumn.Visibility = GetFieldVisibility(settings.SuggestedPrice);
+            WeightColumn.Visibility = GetFieldVisibility(settings.Weight);
+        }
+
+        private static Visibility GetFieldVisibility(string? value)
+            => FieldVisibilitySettingsService.IsVisible(value) ? Visibility.Visible : Visibility.Collapsed;
 
         private void LoadGroups(string? selectedId)
         {

@@ -63,14 +63,6 @@ namespace Peltalix.Desktop
             EnteredQuantityText.Text = SalesTrackingSelection.SelectedTotal(_itemType, _rows).ToString("N2");
         }
 
-        private void SplitButton_Click(object sender, RoutedEventArgs e)
-        {
-            TrackingDataGrid.CancelEdit();
-            var uncovered = SalesTrackingSelection.Split(_itemType, _requiredQuantity, _rows);
-            if (uncovered > 0)
-                MessageBox.Show($"الرصيد المتاح لا يكفي، ينقص {uncovered:N2}.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-        }
-
         private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
             // A quantity still being typed in the grid is committed (cell, then row) before it is

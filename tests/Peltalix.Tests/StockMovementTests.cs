@@ -19,27 +19,12 @@ public class StockMovementTests
         new() { TrackingType = Serial, SerialNumber = serial, AvailableQuantity = 1m };
 
     [Fact]
-    public void Split_TakesEarliestExpiryFirst_UpToEachBalance_AndReportsWhatIsNotCovered()
-    {
-        var options = new[] { ExpiryOption(2026, 5, 5m), ExpiryOption(2025, 1, 2m), ExpiryOption(2025, 6, 4m) };
-        var rows = SalesTrackingSelection.BuildRows(Expiry, options, null);
-
-        var uncovered = SalesTrackingSelection.Split(Expiry, 7m, rows);
-
-        Assert.Equal(0m, uncovered);
-        Assert.Equal(new DateTime?[] { new(2025, 1, 1), new(2025, 6, 1), new(2026, 5, 1) }, rows.Select(r => r.Option.ExpiryDate));
-        Assert.Equal(new[] { 2m, 4m, 1m }, rows.Select(r => r.SelectedQuantity));
-
-        Assert.Equal(9m, SalesTrackingSelection.Split(Expiry, 20m, rows));
-        Assert.Equal(new[] { 2m, 4m, 5m }, rows.Select(r => r.SelectedQuantity));
-    }
-
-    [Fact]
-    public void Split_OfSerials_PicksOnePiecePerSerial_AndEntriesHoldOneEach()
+    public void TickedSerials_CountOnePieceEach_AndEntriesHoldOneEach()
     {
         var rows = SalesTrackingSelection.BuildRows(Serial, new[] { SerialOption("A1"), SerialOption("A2"), SerialOption("A3") }, null);
 
-        SalesTrackingSelection.Split(Serial, 2m, rows);
+        rows[0].IsSelected = true;
+        rows[1].IsSelected = true;
         var entries = SalesTrackingSelection.ToEntries(Serial, rows);
 
         Assert.Equal(2m, SalesTrackingSelection.SelectedTotal(Serial, rows));

@@ -5,9 +5,9 @@ using System.Linq;
 namespace Peltalix.Desktop.Models
 {
     /// <summary>
-    /// The rules of the sales tracking window: which available values a quantity is taken from,
-    /// how it is split over them, and whether a choice may be saved. A serial always counts as one
-    /// piece; other types count the quantity picked from each value.
+    /// The rules of the sales tracking window: which available values a quantity is taken from
+    /// and whether a choice may be saved. A serial always counts as one piece; other types count
+    /// the quantity picked from each value.
     /// </summary>
     public static class SalesTrackingSelection
     {
@@ -49,27 +49,6 @@ namespace Peltalix.Desktop.Models
             => TrackingTypeHelper.IsSerial(itemType)
                 ? rows.Count(row => row.IsSelected)
                 : rows.Sum(row => row.SelectedQuantity);
-
-        /// <summary>
-        /// Clears the rows and takes the required quantity from them in order (earliest expiry
-        /// first, as BuildRows lists them), each up to what it holds; a serial gives one piece.
-        /// Returns the part of the quantity the available values could not cover.
-        /// </summary>
-        public static decimal Split(string itemType, decimal requiredQuantity, IEnumerable<SalesTrackingSelectionRow> rows)
-        {
-            var serial = TrackingTypeHelper.IsSerial(itemType);
-            var remaining = Math.Max(0m, requiredQuantity);
-            foreach (var row in rows)
-            {
-                var take = serial
-                    ? (remaining > 0 && row.AvailableQuantity > 0 ? 1m : 0m)
-                    : Math.Min(Math.Max(0m, row.AvailableQuantity), remaining);
-                row.SelectedQuantity = take;
-                remaining = Math.Max(0m, remaining - take);
-            }
-
-            return remaining;
-        }
 
         /// <summary>
         /// Returns the reason the choice cannot be saved, or null when it can. No value may give

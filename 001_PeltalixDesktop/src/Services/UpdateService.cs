@@ -144,8 +144,9 @@ public sealed class UpdateService
     }
 
     /// <summary>
-    /// Starts the updater beside the program's exe with the zip, install folder, exe, version and
-    /// this process id, then shuts the program down so the updater can replace its files.
+    /// Copies the updater's files from beside the program's exe into the zip's temporary folder and
+    /// starts that copy with the zip, install folder, exe, version and this process id, then shuts
+    /// the program down so the updater can replace its files, its own included.
     /// </summary>
     public void StartInstallerAndExit(string zipPath, string version)
     {
@@ -164,10 +165,16 @@ public sealed class UpdateService
             exePath = Path.Combine(appDirectory, ProgramExeFileName);
         }
 
-        var startInfo = new ProcessStartInfo(updaterPath)
+        var updaterDirectory = Path.GetDirectoryName(Path.GetFullPath(zipPath))!;
+        foreach (var file in Directory.GetFiles(appDirectory, Path.GetFileNameWithoutExtension(UpdaterFileName) + ".*"))
+        {
+            File.Copy(file, Path.Combine(updaterDirectory, Path.GetFileName(file)), overwrite: true);
+        }
+
+        var startInfo = new ProcessStartInfo(Path.Combine(updaterDirectory, UpdaterFileName))
         {
             UseShellExecute = false,
-            WorkingDirectory = appDirectory
+            WorkingDirectory = updaterDirectory
         };
         foreach (var argument in BuildUpdaterArguments(zipPath, appDirectory, exePath, version, Environment.ProcessId))
         {

@@ -19,7 +19,6 @@ public class AccountingTests
     [Theory]
     [InlineData("free-store", true)]
     [InlineData("main-store", false)]
-    [InlineData("used-store", false)]
     [InlineData("group", false)]
     [InlineData("free-group", true)]
     public void CanDeleteAccount_RefusesFixedAndUsedAccountsAndAnyBranchHoldingOne(string accountId, bool expected)

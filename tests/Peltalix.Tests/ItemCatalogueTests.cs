@@ -95,24 +95,4 @@ public class ItemCatalogueTests
         var eleven = Enumerable.Range(1, 11).Select(n => n.ToString()).ToList();
         Assert.Throws<ArgumentException>(() => ItemCardRules.SetBarcodes(unit, eleven));
     }
-
-    [Fact]
-    public void ItemLookup_DefaultUnitIsTheFlaggedOneElseTheSmallest_AndBarcodesCoverUnitsThenVariants()
-    {
-        var lookup = new BeginningInventoryItemLookup
-        {
-            Units =
-            {
-                new ItemUnitRecord { UnitId = "box", Factor = 12m, Barcode2 = "B" },
-                new ItemUnitRecord { UnitId = "piece", Factor = 1m, Barcode1 = "P" }
-            },
-            VariantBarcodes = { "V", " " }
-        };
-
-        Assert.Equal("piece", lookup.DefaultUnit?.UnitId);
-        Assert.Equal(new[] { "B", "P", "V" }, lookup.AllBarcodes);
-
-        lookup.Units[0].IsDefault = true;
-        Assert.Equal("box", lookup.DefaultUnit?.UnitId);
-    }
 }

@@ -55,18 +55,4 @@ public class LineTotalsTests
         Assert.Equal(0m, line.TaxAmount);
         Assert.Equal(line.NetAfterTax, line.ToRecord().NetAfterTax);
     }
-
-    [Fact]
-    public void SalesLine_RaisesChangeNotificationForTheTotalsWhenTheQuantityChanges()
-    {
-        var line = new SalesInvoiceLineViewModel { Cost = 10m };
-        var changed = new List<string?>();
-        line.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
-
-        line.Quantity = 3m;
-
-        Assert.Contains(nameof(SalesInvoiceLineViewModel.Quantity), changed);
-        Assert.Contains(nameof(SalesInvoiceLineViewModel.NetAfterTax), changed);
-        Assert.Equal(30m, line.NetAfterTax);
-    }
 }

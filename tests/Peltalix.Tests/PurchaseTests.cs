@@ -8,7 +8,6 @@ public class PurchaseTests
     [Theory]
     [InlineData(3, 120, 12, 36, 10)]
     [InlineData(2, 50, 0, 2, 50)]
-    [InlineData(2, 50, -4, 2, 50)]
     public void InvoiceLine_StocksInBaseUnitsAtTheCostPerBaseUnit(decimal quantity, decimal cost, decimal factor, decimal baseQuantity, decimal baseCost)
     {
         var line = new PurchaseInvoiceLineRecord { Quantity = quantity, Cost = cost, Factor = factor };

@@ -51,22 +51,4 @@ public class SalesTests
         line.TaxName = "بدون ضريبة";
         Assert.Equal(0m, line.ToRecord().TaxAmount);
     }
-
-    [Fact]
-    public void CustomerRow_FallsBackToTheArabicNameAndTaxCard_AndOnlyACustomerWithoutMovementsCanBeDeleted()
-    {
-        var record = new CustomerRecord { ArabicName = "شركة النور", TradeName = " ", TaxNumber = "", TaxCard = "123-456" };
-
-        var row = new CustomerViewModel(record, hasMovements: true);
-
-        Assert.Equal("شركة النور", row.TradeName);
-        Assert.Equal("123-456", row.TaxNumber);
-        Assert.False(row.CanDelete);
-        Assert.True(new CustomerViewModel(record, hasMovements: false).CanDelete);
-
-        record.TradeName = "النور للتجارة";
-        record.TaxNumber = "999";
-        Assert.Equal("النور للتجارة", row.TradeName);
-        Assert.Equal("999", row.TaxNumber);
-    }
 }

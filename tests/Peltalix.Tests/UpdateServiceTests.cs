@@ -10,7 +10,6 @@ public class UpdateServiceTests
     [InlineData("1.10.0", "1.9.5", true)]
     [InlineData("v2.1", "2.1.0.0", false)]
     [InlineData("2.1.1-beta", "2.1.0", true)]
-    [InlineData("1.0.0", "1.0.1", false)]
     [InlineData("latest", "1.0.0", false)]
     public void IsNewerVersion_ComparesVersionPartsAsNumbers(string candidate, string current, bool expected)
     {

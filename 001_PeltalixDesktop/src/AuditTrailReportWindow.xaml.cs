@@ -45,7 +45,8 @@ public partial class AuditTrailReportWindow : Window
         if (op != "الكل") query = query.Where(x => string.Equals(x.OperationType, op, StringComparison.OrdinalIgnoreCase));
 
         var entity = (EntityTypeComboBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "الكل";
-        if (entity != "الكل") query = query.Where(x => string.Equals(x.EntityType, entity, StringComparison.OrdinalIgnoreCase));
+        // The log writes the kind in full ("فاتورة مبيعات", "فاتورة مشتريات"), so the filter's "فاتورة" matches its start.
+        if (entity != "الكل") query = query.Where(x => x.EntityType.StartsWith(entity, StringComparison.OrdinalIgnoreCase));
 
         var voucher = VoucherCodeTextBox.Text.Trim();
         if (!string.IsNullOrWhiteSpace(voucher))

@@ -154,7 +154,8 @@ public sealed class BeginningInventoryService
     /// Tracked lines are split to one line per tracking entry and the totals are taken from the
     /// split lines. Then the voucher, its journal (store debited, capital credited with the total
     /// cost) with the general-journal rows, and one incoming movement per line are written one
-    /// file after another with no rollback, as the damaged-items save does.
+    /// file after another with no rollback, as the damaged-items save does. Each is appended, so
+    /// rows that other screens write meanwhile are kept.
     /// </summary>
     public void Save(BeginningInventoryRecord record)
     {
@@ -163,18 +164,12 @@ public sealed class BeginningInventoryService
         record.TotalQuantity = record.Lines.Sum(line => line.Quantity);
         record.TotalCost = record.Lines.Sum(line => line.Total);
 
-        var records = LoadBeginningInventory();
-        records.Add(record);
-        _storeService.SaveList(BeginningInventoryFileName, records);
+        _storeService.AppendItem(BeginningInventoryFileName, record);
         var accounts = _chartService.Load();
         // First throws when the store or the capital account is missing from the chart, after the
         // voucher itself has been saved.
         var storeAccount = accounts.First(account => account.Id == record.StoreAccountId);
         var capitalAccount = accounts.First(account => account.Id == CapitalAccountId);
-
-        var dailyJournals = _storeService.LoadList<DailyJournalRecord>(DailyFileName);
-        var generalRows = _storeService.LoadList<GeneralJournalRowRecord>(GeneralFileName);
-        var movements = LoadItemMovements();
 
         var daily = new DailyJournalRecord
         {
@@ -215,9 +210,9 @@ public sealed class BeginningInventoryService
                 }
             }
         };
-        dailyJournals.Add(daily);
-        _storeService.SaveList(DailyFileName, dailyJournals);
+        _storeService.AppendItem(DailyFileName, daily);
 
+        var generalRows = new List<GeneralJournalRowRecord>();
         foreach (var line in daily.Lines)
         {
             generalRows.Add(new GeneralJournalRowRecord
@@ -240,10 +235,11 @@ public sealed class BeginningInventoryService
             _chartService.MarkAccountHasTransactions(accounts, line.AccountId);
         }
 
-        _storeService.SaveList(GeneralFileName, generalRows);
+        _storeService.AppendItems(GeneralFileName, generalRows);
 
         // Stock is held in base units: a line of 2 boxes of 12 at 24 each comes in as 24 pieces
         // at 2. A factor of zero or less counts as 1.
+        var movements = new List<ItemMovementRecord>();
         foreach (var line in record.Lines)
         {
             var factor = line.Factor <= 0 ? 1m : line.Factor;
@@ -291,7 +287,7 @@ public sealed class BeginningInventoryService
             });
         }
 
-        _storeService.SaveList(ItemMovementFileName, movements);
+        _storeService.AppendItems(ItemMovementFileName, movements);
     }
 
     /// <summary>

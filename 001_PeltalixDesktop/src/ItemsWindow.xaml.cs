@@ -161,9 +161,7 @@ namespace Peltalix.Desktop
             Title = isNew ? "إضافة الأصناف" : "تعديل صنف";
             WindowTitleText.Text = isNew ? "إضافة صنف جديد" : $"تعديل الصنف - {item.ArabicName}";
             // Opening stock is taken only when adding, and only where the items field shows it.
-            OpeningBalancePanel.Visibility = isNew && FieldVisibilitySettingsService.IsVisible(new FieldVisibilitySettingsService().Load().Items.OpeningBalanceWithItemAdd)
-                ? Visibility.Visible
-                : Visibility.Collapsed;
+            OpeningBalancePanel.Visibility = isNew ? GetFieldVisibility(new FieldVisibilitySettingsService().Load().Items.OpeningBalanceWithItemAdd) : Visibility.Collapsed;
             OpeningQuantityTextBox.Clear();
             OpeningCostTextBox.Clear();
 

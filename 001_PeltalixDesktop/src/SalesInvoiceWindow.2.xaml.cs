@@ -209,12 +209,15 @@ namespace Peltalix.Desktop
             _pendingQuickBarcode = string.Empty;
             var search = EnglishDigitsService.NormalizeDigits(ItemSearchComboBox.Text).Trim();
             var filtered = FilterItemsForPicker();
+            // Settings are read fresh on each Enter, not taken from the cached flag the timer
+            // uses.
+            var settings = new AppSettingsService().Load();
             // An exact barcode match comes before the current selection and text search, so a scan
             // wins over whatever the dropdown had highlighted.
             var exactBarcodeItem = FindItemByBarcode(filtered, search);
             // A scale label whose item barcode part is found is added below with its weight as the
             // quantity.
-            var weightLabel = exactBarcodeItem is null ? AppSettingsService.ReadWeightBarcode(new AppSettingsService().Load(), search) : null;
+            var weightLabel = exactBarcodeItem is null ? AppSettingsService.ReadWeightBarcode(settings, search) : null;
             if (weightLabel is not null && FindItemByBarcode(filtered, weightLabel.Value.Barcode) is { } weighedItem)
             {
                 exactBarcodeItem = weighedItem;
@@ -237,9 +240,7 @@ namespace Peltalix.Desktop
             ApplySelectedItem(item);
             var unitMatchedBarcode = SelectUnitByScannedBarcode(item, search);
             var trackingMatchedBarcode = TrySelectVariantTrackingByBarcode(search);
-            // Settings are read fresh on each Enter, not taken from the cached flag the timer
-            // uses.
-            var autoAddEnabled = new AppSettingsService().Load().QuickAddSales;
+            var autoAddEnabled = settings.QuickAddSales;
             // A variant barcode match always adds a line with quantity 1. A plain barcode match
             // adds only when quick add is on. A scale label always adds, with its weight as the
             // quantity. A name search moves focus to quantity instead.

@@ -116,16 +116,9 @@ public partial class BeginningInventoryWindow : Window
         CostTextBox.Text = unit.Cost.ToString("0.####", EnglishDigitsService.Culture);
     }
 
-    /// <summary>
-    /// Serial, operation-number and expiry items get their entries from the tracking editor, which
-    /// has no mode for variant items.
-    /// </summary>
-    internal static bool UsesTrackingWindow(string itemType)
-        => TrackingTypeHelper.RequiresTracking(itemType) && !TrackingTypeHelper.IsVariant(itemType);
-
     private void TrackItemButton_Click(object sender, RoutedEventArgs e)
     {
-        if (_selectedItem is null || !UsesTrackingWindow(_selectedItem.ItemType))
+        if (_selectedItem is null || !TrackingTypeHelper.RequiresTracking(_selectedItem.ItemType))
         {
             MessageBox.Show("اختر صنفاً يحتاج إلى تتبع أولاً.", Caption, MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -143,10 +136,21 @@ public partial class BeginningInventoryWindow : Window
 
     /// <summary>
     /// The previous entries are passed in so the user edits them rather than starting over. A
-    /// cancel keeps them and returns false.
+    /// cancel keeps them and returns false. Variant items enter a quantity per variant value, as in
+    /// the purchase invoice; the other tracked items use the tracking editor.
     /// </summary>
     private bool EditTracking(decimal quantity)
     {
+        if (TrackingTypeHelper.IsVariant(_selectedItem!.ItemType))
+        {
+            var variantEntries = PurchaseInvoiceWindow.OpenVariantQuantityWindow(this, _selectedItem, quantity, _pendingTracking);
+            if (variantEntries == null)
+                return false;
+
+            _pendingTracking = variantEntries;
+            return true;
+        }
+
         var window = new InventoryTrackingWindow(TrackingTypeHelper.Normalize(_selectedItem!.ItemType), quantity, _pendingTracking.Count == 0 ? null : _pendingTracking) { Owner = this };
         if (window.ShowDialog() != true)
             return false;
@@ -174,7 +178,7 @@ public partial class BeginningInventoryWindow : Window
         // The tracking entries must add up to the quantity (one per serial); otherwise the editor
         // opens, and a cancel stops the add.
         var itemType = TrackingTypeHelper.Normalize(_selectedItem.ItemType);
-        if (UsesTrackingWindow(itemType) && _pendingTracking.Sum(entry => entry.Quantity) != quantity && !EditTracking(quantity))
+        if (TrackingTypeHelper.RequiresTracking(itemType) && _pendingTracking.Sum(entry => entry.Quantity) != quantity && !EditTracking(quantity))
             return;
 
         var line = new BeginningInventoryLineViewModel
@@ -199,7 +203,7 @@ public partial class BeginningInventoryWindow : Window
             Quantity = quantity,
             Cost = cost
         };
-        if (UsesTrackingWindow(itemType))
+        if (TrackingTypeHelper.RequiresTracking(itemType))
         {
             foreach (var tracking in _pendingTracking)
                 line.TrackingEntries.Add(tracking);

@@ -399,7 +399,14 @@ namespace Peltalix.Desktop
             }
 
             var tracking = new List<BeginningInventoryTrackingRecord>();
-            if (BeginningInventoryWindow.UsesTrackingWindow(item.ItemType))
+            if (TrackingTypeHelper.IsVariant(item.ItemType))
+            {
+                var variantEntries = PurchaseInvoiceWindow.OpenVariantQuantityWindow(this, MapToLookup(item), quantity);
+                if (variantEntries == null)
+                    return false;
+                tracking = variantEntries;
+            }
+            else if (TrackingTypeHelper.RequiresTracking(item.ItemType))
             {
                 var trackingWindow = new InventoryTrackingWindow(TrackingTypeHelper.Normalize(item.ItemType), quantity) { Owner = this };
                 if (trackingWindow.ShowDialog() != true)
@@ -582,6 +589,10 @@ namespace Peltalix.Desktop
             GroupName = item.GroupName,
             BrandId = item.BrandId,
             BrandName = item.BrandName,
+            Variant1Id = item.Variant1Id,
+            Variant1Name = item.Variant1Name,
+            Variant2Id = item.Variant2Id,
+            Variant2Name = item.Variant2Name,
             ImagePath = item.ImagePath,
             Units = item.Units
         };

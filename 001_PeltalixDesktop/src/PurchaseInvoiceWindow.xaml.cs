@@ -596,7 +596,7 @@ public partial class PurchaseInvoiceWindow : Window
 
         if (TrackingTypeHelper.IsVariant(_selectedItem.ItemType))
         {
-            var variantResult = OpenVariantQuantityWindow(_selectedItem, quantity, _pendingTracking);
+            var variantResult = OpenVariantQuantityWindow(this, _selectedItem, quantity, _pendingTracking);
 
             if (variantResult == null)
             {
@@ -656,7 +656,7 @@ public partial class PurchaseInvoiceWindow : Window
 
             if (!hasManuallyTrackedRows)
             {
-                var variantResult = OpenVariantQuantityWindow(_selectedItem, quantity, _pendingTracking);
+                var variantResult = OpenVariantQuantityWindow(this, _selectedItem, quantity, _pendingTracking);
                 if (variantResult == null)
                 {
                     return;
@@ -814,11 +814,11 @@ public partial class PurchaseInvoiceWindow : Window
     /// Opens the variant quantity dialog for the item. It returns null when the variant values
     /// cannot be found, when the dialog is cancelled, or when the result is empty or its quantities
     /// do not sum to requiredQuantity within 0.0001. The result records are stamped with the item's
-    /// normalized tracking type.
+    /// normalized tracking type. The beginning-inventory entry and the items screen call it too.
     /// </summary>
-    private List<BeginningInventoryTrackingRecord>? OpenVariantQuantityWindow(BeginningInventoryItemLookup item, decimal requiredQuantity, IEnumerable<BeginningInventoryTrackingRecord>? existingEntries = null)
+    internal static List<BeginningInventoryTrackingRecord>? OpenVariantQuantityWindow(Window owner, BeginningInventoryItemLookup item, decimal requiredQuantity, IEnumerable<BeginningInventoryTrackingRecord>? existingEntries = null)
     {
-        var allValues = _lookupService.LoadVariantValues();
+        var allValues = new ProductInventoryLookupService().LoadVariantValues();
         var firstValues = ResolveVariantValues(allValues, item.Variant1Id, item.Variant1Name);
         var secondValues = TrackingTypeHelper.IsVariantTwo(item.ItemType)
             ? ResolveVariantValues(allValues, item.Variant2Id, item.Variant2Name)
@@ -829,7 +829,7 @@ public partial class PurchaseInvoiceWindow : Window
 
         if (firstValues.Count == 0 || (TrackingTypeHelper.IsVariantTwo(item.ItemType) && secondValues.Count == 0))
         {
-            MessageBox.Show(BuildVariantMissingMessage(item, allValues), Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(BuildVariantMissingMessage(item, allValues), owner.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
             return null;
         }
 
@@ -849,7 +849,7 @@ public partial class PurchaseInvoiceWindow : Window
 
         var window = new ItemVariantQuantityWindow(itemForWindow, firstValues, secondValues, existingEntries)
         {
-            Owner = this
+            Owner = owner
         };
 
         if (window.ShowDialog() != true)
@@ -861,7 +861,7 @@ public partial class PurchaseInvoiceWindow : Window
 
         if (result.Count == 0 || Math.Abs(result.Sum(x => x.Quantity) - requiredQuantity) > 0.0001m)
         {
-            MessageBox.Show("إجمالي كميات المتغيرات يجب أن يساوي كمية السطر.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show("إجمالي كميات المتغيرات يجب أن يساوي كمية السطر.", owner.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
             return null;
         }
 

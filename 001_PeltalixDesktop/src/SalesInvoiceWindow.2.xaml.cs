@@ -28,13 +28,13 @@ namespace Peltalix.Desktop
                 return;
             var filtered = FilterItemsForPicker();
             var item = FindItemByBarcode(filtered, scannedBarcode);
-            // A scale label is found by its item barcode part and added with its weight as the
-            // quantity.
+            // A scale label is found by its item barcode part among the chosen group's and brand's
+            // items and added with its weight as the quantity.
             var weightLabel = item is null ? AppSettingsService.ReadWeightBarcode(new AppSettingsService().Load(), scannedBarcode) : null;
             if (weightLabel is not null)
             {
                 scannedBarcode = weightLabel.Value.Barcode;
-                item = FindItemByBarcode(filtered, scannedBarcode);
+                item = FindItemByBarcode(FilterItemsForPicker(string.Empty), scannedBarcode);
             }
             if (item is null)
                 return;
@@ -215,10 +215,10 @@ namespace Peltalix.Desktop
             // An exact barcode match comes before the current selection and text search, so a scan
             // wins over whatever the dropdown had highlighted.
             var exactBarcodeItem = FindItemByBarcode(filtered, search);
-            // A scale label whose item barcode part is found is added below with its weight as the
-            // quantity.
+            // A scale label whose item barcode part is found among the chosen group's and brand's
+            // items is added below with its weight as the quantity.
             var weightLabel = exactBarcodeItem is null ? AppSettingsService.ReadWeightBarcode(settings, search) : null;
-            if (weightLabel is not null && FindItemByBarcode(filtered, weightLabel.Value.Barcode) is { } weighedItem)
+            if (weightLabel is not null && FindItemByBarcode(FilterItemsForPicker(string.Empty), weightLabel.Value.Barcode) is { } weighedItem)
             {
                 exactBarcodeItem = weighedItem;
                 search = weightLabel.Value.Barcode;

@@ -121,11 +121,12 @@ public partial class SalesInvoiceWindow
     }
 
     /// <summary>
-    /// Items of the chosen group and brand whose name, code or barcode contains the search text.
+    /// Items of the chosen group and brand whose name, code or barcode contains the search text:
+    /// the box's text unless another is given; an empty one keeps all the group's and brand's items.
     /// </summary>
-    private List<BeginningInventoryItemLookup> FilterItemsForPicker()
+    private List<BeginningInventoryItemLookup> FilterItemsForPicker(string? searchText = null)
     {
-        var search = EnglishDigitsService.NormalizeDigits(ItemSearchComboBox.Text).Trim();
+        var search = searchText ?? EnglishDigitsService.NormalizeDigits(ItemSearchComboBox.Text).Trim();
         var groupId = ItemGroupComboBox.SelectedValue?.ToString() ?? string.Empty;
         var brandId = ItemBrandComboBox.SelectedValue?.ToString() ?? string.Empty;
 

@@ -298,7 +298,7 @@ public partial class GenericReportWindow : Window
     private void BuildDelegateSalesRows()
     {
         var delegateIds = SelectedIds<EmployeeRecord>(DelegateListBox, x => x.Id);
-        foreach (var x in _store.LoadList<SalesInvoiceRecord>("sales-invoices.json").Where(x => InDate(x.MovementDate) && Match(x.DeliveryEmployeeId, delegateIds))) _rows.Add(ReportRow.FromSalesInvoice(x));
+        foreach (var x in _store.LoadList<SalesInvoiceRecord>("sales-invoices.json").Where(x => InDate(x.MovementDate) && Match(x.SalesRepresentativeId, delegateIds))) _rows.Add(ReportRow.FromSalesInvoice(x));
     }
 
     private void BuildDailyClosingRows()

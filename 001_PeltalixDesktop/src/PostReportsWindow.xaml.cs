@@ -147,7 +147,7 @@ public sealed class ReportRow
     };
 
     /// <summary>
-    /// Same shape as FromPurchaseInvoice, plus the delivery employee, which only sales invoices
+    /// Same shape as FromPurchaseInvoice, plus the sales representative, which only sales invoices
     /// carry.
     /// </summary>
     public static ReportRow FromSalesInvoice(SalesInvoiceRecord inv) => new()
@@ -159,7 +159,7 @@ public sealed class ReportRow
         InvoiceTotal = inv.NetInvoice.ToString("N2"),
         TotalCostValue = inv.NetInvoice,
         PaymentStatus = inv.PaymentStatus,
-        DelegateName = inv.DeliveryEmployeeName,
+        DelegateName = inv.SalesRepresentativeName,
         Items = inv.Lines.Select(x => new ReportItemRow
         {
             Name = x.DisplayArabicName,

@@ -268,9 +268,9 @@ namespace Peltalix.Desktop
             // stored instead of the original. This keeps the logo usable after the source file
             // moves, provided the copy succeeds. A cancelled dialog leaves LogoPath unchanged.
             Settings.Company.LogoPath = AppPathsService.CopyImageToImagesFolder(dialog.FileName, "company-logo");
-            // LogoPath is set on the model directly, so rebinding is what updates the text box.
-            DataContext = null;
-            DataContext = this;
+            // LogoPath is set on the model directly, so only the text box's binding is refreshed;
+            // clearing the DataContext would write the emptied combo selections back into Settings.
+            CompanyLogoPathTextBox.GetBindingExpression(TextBox.TextProperty)?.UpdateTarget();
         }
 
         private void SaveButton_Click(object sender, RoutedEventArgs e)

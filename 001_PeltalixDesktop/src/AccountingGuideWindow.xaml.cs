@@ -443,7 +443,9 @@ namespace Peltalix.Desktop
             }
 
             // The delete rule is checked before asking for confirmation, so the user is never
-            // asked to confirm a delete that will be refused.
+            // asked to confirm a delete that will be refused. It is checked on the chart as it is
+            // now, so postings and sub-accounts added elsewhere since this screen was filled count.
+            _accounts = _chartService.Load();
             if (!_chartService.CanDeleteAccount(_accounts, selectedAccount.Id))
             {
                 MessageBox.Show(

@@ -136,27 +136,30 @@ public partial class BeginningInventoryWindow : Window
 
     /// <summary>
     /// The previous entries are passed in so the user edits them rather than starting over. A
-    /// cancel keeps them and returns false. Variant items enter a quantity per variant value, as in
-    /// the purchase invoice; the other tracked items use the tracking editor.
+    /// cancel keeps them and returns false.
     /// </summary>
     private bool EditTracking(decimal quantity)
     {
-        if (TrackingTypeHelper.IsVariant(_selectedItem!.ItemType))
-        {
-            var variantEntries = PurchaseInvoiceWindow.OpenVariantQuantityWindow(this, _selectedItem, quantity, _pendingTracking);
-            if (variantEntries == null)
-                return false;
-
-            _pendingTracking = variantEntries;
-            return true;
-        }
-
-        var window = new InventoryTrackingWindow(TrackingTypeHelper.Normalize(_selectedItem!.ItemType), quantity, _pendingTracking.Count == 0 ? null : _pendingTracking) { Owner = this };
-        if (window.ShowDialog() != true)
+        var entries = EditOpeningTracking(this, _selectedItem!, quantity, _pendingTracking);
+        if (entries == null)
             return false;
 
-        _pendingTracking = window.SavedEntries.ToList();
+        _pendingTracking = entries;
         return true;
+    }
+
+    /// <summary>
+    /// The opening stock's tracking entries of a tracked item: variant items enter a quantity per
+    /// variant value, as in the purchase invoice; the other tracked items use the tracking editor.
+    /// Null when cancelled. The items screen calls it for a new item's opening stock.
+    /// </summary>
+    internal static List<BeginningInventoryTrackingRecord>? EditOpeningTracking(Window owner, BeginningInventoryItemLookup item, decimal quantity, List<BeginningInventoryTrackingRecord> existing)
+    {
+        if (TrackingTypeHelper.IsVariant(item.ItemType))
+            return PurchaseInvoiceWindow.OpenVariantQuantityWindow(owner, item, quantity, existing);
+
+        var window = new InventoryTrackingWindow(TrackingTypeHelper.Normalize(item.ItemType), quantity, existing.Count == 0 ? null : existing) { Owner = owner };
+        return window.ShowDialog() == true ? window.SavedEntries.ToList() : null;
     }
 
     private void AddLineButton_Click(object sender, RoutedEventArgs e)

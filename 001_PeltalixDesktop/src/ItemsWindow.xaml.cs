@@ -399,19 +399,12 @@ namespace Peltalix.Desktop
             }
 
             var tracking = new List<BeginningInventoryTrackingRecord>();
-            if (TrackingTypeHelper.IsVariant(item.ItemType))
+            if (TrackingTypeHelper.RequiresTracking(item.ItemType))
             {
-                var variantEntries = PurchaseInvoiceWindow.OpenVariantQuantityWindow(this, MapToLookup(item), quantity);
-                if (variantEntries == null)
+                var entries = BeginningInventoryWindow.EditOpeningTracking(this, MapToLookup(item), quantity, tracking);
+                if (entries == null)
                     return false;
-                tracking = variantEntries;
-            }
-            else if (TrackingTypeHelper.RequiresTracking(item.ItemType))
-            {
-                var trackingWindow = new InventoryTrackingWindow(TrackingTypeHelper.Normalize(item.ItemType), quantity) { Owner = this };
-                if (trackingWindow.ShowDialog() != true)
-                    return false;
-                tracking = trackingWindow.SavedEntries.ToList();
+                tracking = entries;
             }
 
             record = beginningService.CreateItemOpeningBalance(item, store, quantity, cost, tracking);

@@ -48,6 +48,7 @@ namespace Peltalix.Desktop
             // employee id, or the order-type marker in its notes. Newest movement date first;
             // same-day ties go by added time.
             _records = _salesService.LoadRecords()
+                .Where(r => !r.IsCancelled)
                 .Where(r => r.IsDelivery || !string.IsNullOrWhiteSpace(r.DeliveryEmployeeId) || (r.Notes ?? string.Empty).Contains("نوع الطلب: توصيل"))
                 .OrderByDescending(r => r.MovementDate)
                 .ThenByDescending(r => r.AddedTime)

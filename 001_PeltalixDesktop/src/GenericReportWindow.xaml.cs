@@ -239,7 +239,7 @@ public partial class GenericReportWindow : Window
     {
         var suppliers = SelectedIds<SupplierRecord>(SupplierListBox, x => x.Id); var stores = SelectedStoreKeys(); var users = SelectedStrings(UserListBox); var cc = CostCenterComboBox.SelectedValue?.ToString() ?? string.Empty; var group = GroupComboBox.SelectedValue?.ToString() ?? string.Empty; var brand = BrandComboBox.SelectedValue?.ToString() ?? string.Empty; var itemSearch = ItemSearchTextBox.Text.Trim();
         var returns = _store.LoadList<PurchaseReturnRecord>("purchase-returns.json");
-        foreach (var inv in _store.LoadList<PurchaseInvoiceRecord>("purchase-invoices.json").Where(x => InDate(x.MovementDate) && Match(x.SupplierId, suppliers) && MatchStore(x.StoreAccountId, x.StoreAccountCode, x.StoreAccountName, stores) && Match(x.AddedBy, users)))
+        foreach (var inv in _store.LoadList<PurchaseInvoiceRecord>("purchase-invoices.json").Where(x => !x.IsCancelled && InDate(x.MovementDate) && Match(x.SupplierId, suppliers) && MatchStore(x.StoreAccountId, x.StoreAccountCode, x.StoreAccountName, stores) && Match(x.AddedBy, users)))
         {
             // A blank cost center means no filter; otherwise only invoices with exactly that id
             // are kept.
@@ -265,7 +265,7 @@ public partial class GenericReportWindow : Window
     {
         var customers = SelectedIds<CustomerRecord>(CustomerListBox, x => x.Id); var stores = SelectedStoreKeys(); var users = SelectedStrings(UserListBox); var cc = CostCenterComboBox.SelectedValue?.ToString() ?? string.Empty; var group = GroupComboBox.SelectedValue?.ToString() ?? string.Empty; var brand = BrandComboBox.SelectedValue?.ToString() ?? string.Empty; var itemSearch = ItemSearchTextBox.Text.Trim();
         var returns = _store.LoadList<SalesReturnRecord>("sales-returns.json");
-        foreach (var inv in _store.LoadList<SalesInvoiceRecord>("sales-invoices.json").Where(x => InDate(x.MovementDate) && Match(x.CustomerId, customers) && MatchStore(x.StoreAccountId, x.StoreAccountCode, x.StoreAccountName, stores) && Match(x.AddedBy, users)))
+        foreach (var inv in _store.LoadList<SalesInvoiceRecord>("sales-invoices.json").Where(x => !x.IsCancelled && InDate(x.MovementDate) && Match(x.CustomerId, customers) && MatchStore(x.StoreAccountId, x.StoreAccountCode, x.StoreAccountName, stores) && Match(x.AddedBy, users)))
         {
             if (!string.IsNullOrWhiteSpace(cc) && inv.CostCenterId != cc) continue;
             foreach (var line in inv.Lines)
@@ -286,19 +286,19 @@ public partial class GenericReportWindow : Window
     private void BuildSupplierPurchasesRows()
     {
         var supplierIds = SelectedIds<SupplierRecord>(SupplierListBox, x => x.Id);
-        foreach (var x in _store.LoadList<PurchaseInvoiceRecord>("purchase-invoices.json").Where(x => InDate(x.MovementDate) && Match(x.SupplierId, supplierIds))) _rows.Add(ReportRow.FromPurchaseInvoice(x));
+        foreach (var x in _store.LoadList<PurchaseInvoiceRecord>("purchase-invoices.json").Where(x => !x.IsCancelled && InDate(x.MovementDate) && Match(x.SupplierId, supplierIds))) _rows.Add(ReportRow.FromPurchaseInvoice(x));
     }
 
     private void BuildCustomerSalesRows()
     {
         var customerIds = SelectedIds<CustomerRecord>(CustomerListBox, x => x.Id);
-        foreach (var x in _store.LoadList<SalesInvoiceRecord>("sales-invoices.json").Where(x => InDate(x.MovementDate) && Match(x.CustomerId, customerIds))) _rows.Add(ReportRow.FromSalesInvoice(x));
+        foreach (var x in _store.LoadList<SalesInvoiceRecord>("sales-invoices.json").Where(x => !x.IsCancelled && InDate(x.MovementDate) && Match(x.CustomerId, customerIds))) _rows.Add(ReportRow.FromSalesInvoice(x));
     }
 
     private void BuildDelegateSalesRows()
     {
         var delegateIds = SelectedIds<EmployeeRecord>(DelegateListBox, x => x.Id);
-        foreach (var x in _store.LoadList<SalesInvoiceRecord>("sales-invoices.json").Where(x => InDate(x.MovementDate) && Match(x.SalesRepresentativeId, delegateIds))) _rows.Add(ReportRow.FromSalesInvoice(x));
+        foreach (var x in _store.LoadList<SalesInvoiceRecord>("sales-invoices.json").Where(x => !x.IsCancelled && InDate(x.MovementDate) && Match(x.SalesRepresentativeId, delegateIds))) _rows.Add(ReportRow.FromSalesInvoice(x));
     }
 
     private void BuildDailyClosingRows()
@@ -306,9 +306,9 @@ public partial class GenericReportWindow : Window
         var cashIds = SelectedCashAccountIds();
         // Each document set is filtered by date and its own cash account. Journals and transfers
         // are filtered by date only here; the cash box test for them is applied later.
-        var sales = _store.LoadList<SalesInvoiceRecord>("sales-invoices.json").Where(x => InDate(x.MovementDate) && Match(x.CashAccountId, cashIds)).ToList();
+        var sales = _store.LoadList<SalesInvoiceRecord>("sales-invoices.json").Where(x => !x.IsCancelled && InDate(x.MovementDate) && Match(x.CashAccountId, cashIds)).ToList();
         var returns = _store.LoadList<SalesReturnRecord>("sales-returns.json").Where(x => InDate(x.MovementDate) && Match(x.CashAccountId, cashIds)).ToList();
-        var purchases = _store.LoadList<PurchaseInvoiceRecord>("purchase-invoices.json").Where(x => InDate(x.MovementDate) && Match(x.CashAccountId, cashIds)).ToList();
+        var purchases = _store.LoadList<PurchaseInvoiceRecord>("purchase-invoices.json").Where(x => !x.IsCancelled && InDate(x.MovementDate) && Match(x.CashAccountId, cashIds)).ToList();
         var purchaseReturns = _store.LoadList<PurchaseReturnRecord>("purchase-returns.json").Where(x => InDate(x.MovementDate) && Match(x.CashAccountId, cashIds)).ToList();
         // Journals and transfers take no cash filter here; it is applied later per voucher line or
         // per transfer side.
@@ -397,7 +397,7 @@ public partial class GenericReportWindow : Window
         var output = new List<ReportRow>();
         foreach (var inv in _store.LoadList<SalesInvoiceRecord>("sales-invoices.json"))
         {
-            if (!InDate(inv.MovementDate) || !MatchStore(inv.StoreAccountId, inv.StoreAccountCode, inv.StoreAccountName, stores) || !Match(inv.CashAccountId, cashIds)) continue;
+            if (inv.IsCancelled || !InDate(inv.MovementDate) || !MatchStore(inv.StoreAccountId, inv.StoreAccountCode, inv.StoreAccountName, stores) || !Match(inv.CashAccountId, cashIds)) continue;
             foreach (var line in inv.Lines)
             {
                 if (!string.IsNullOrWhiteSpace(group) && line.GroupId != group) continue;
@@ -446,7 +446,7 @@ public partial class GenericReportWindow : Window
         var output = new List<ReportRow>();
         foreach (var inv in _store.LoadList<SalesInvoiceRecord>("sales-invoices.json"))
         {
-            if (!InDate(inv.MovementDate)) continue;
+            if (inv.IsCancelled || !InDate(inv.MovementDate)) continue;
             foreach (var line in inv.Lines)
             {
                 // The group filter applies only to the group report and the brand filter only to

@@ -17,10 +17,10 @@ public sealed class RestaurantHallSalesReportWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         FlowDirection = FlowDirection.RightToLeft;
 
-        // Only invoices whose order mode is the hall mode count. The match ignores case. These are
+        // Only uncancelled invoices whose order mode is the hall mode count. The match ignores case. These are
         // the closed-table sales.
         var salesInvoices = new SalesInvoiceService().LoadRecords()
-            .Where(x => string.Equals(x.RestaurantOrderMode, "صالة", StringComparison.OrdinalIgnoreCase))
+            .Where(x => !x.IsCancelled && string.Equals(x.RestaurantOrderMode, "صالة", StringComparison.OrdinalIgnoreCase))
             .ToList();
         var openOrders = new RestaurantOpenOrdersService().Load();
         var closedHallSales = salesInvoices.Sum(x => x.NetInvoice);

@@ -42,7 +42,7 @@ public partial class SalesPricesReportWindow : Window
         // Invoices with a blank type count as sales invoices; other types are dropped. Newest
         // movement first, then by added date and time.
         _invoices = _salesInvoiceService.LoadRecords()
-            .Where(x => string.Equals(string.IsNullOrWhiteSpace(x.InvoiceType) ? "فاتورة مبيعات" : x.InvoiceType, "فاتورة مبيعات", StringComparison.OrdinalIgnoreCase))
+            .Where(x => !x.IsCancelled && string.Equals(string.IsNullOrWhiteSpace(x.InvoiceType) ? "فاتورة مبيعات" : x.InvoiceType, "فاتورة مبيعات", StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(x => x.MovementDate)
             .ThenByDescending(x => x.AddedDate)
             .ThenByDescending(x => x.AddedTime)

@@ -343,31 +343,33 @@ public partial class ItemMovementWindow : Window
     /// Classifies a movement as incoming or outgoing by substring match on its trimmed type name
     /// and moves its amounts onto that side. Each amount is taken from its own side when non-zero,
     /// otherwise from the opposite column, so a type stored with figures in the wrong column still
-    /// lands on the correct side. Types that match neither list are returned unchanged, with both
-    /// sides as stored.
+    /// lands on the correct side. Types that match neither list, and the reversals that cancel an
+    /// invoice (already stored with incoming and outgoing swapped), are returned unchanged, with
+    /// both sides as stored.
     /// </summary>
     private static (decimal IncomingQuantityUnit, decimal IncomingCostUnit, decimal IncomingTotalUnit, decimal IncomingQuantityBase, decimal IncomingCostBase, decimal IncomingTotalBase, decimal OutgoingQuantityUnit, decimal OutgoingCostUnit, decimal OutgoingTotalUnit, decimal OutgoingQuantityBase, decimal OutgoingCostBase, decimal OutgoingTotalBase) NormalizeMovementAmounts(ItemMovementRecord row, string movementTypeName)
     {
         var typeName = movementTypeName.Trim();
         var isSalesReturn = typeName.Contains("مرتجع مبيعات", StringComparison.OrdinalIgnoreCase);
         var isPurchaseReturn = typeName.Contains("مرتجع مشتريات", StringComparison.OrdinalIgnoreCase);
+        var isCancellation = typeName.StartsWith("إلغاء", StringComparison.OrdinalIgnoreCase);
 
         // Incoming is tested first, so a name matching both lists is treated as incoming. The
         // return types contain the plain purchases and sales words, so they are excluded from
         // those plain matches by the explicit return flags.
-        var isIncomingMovement = isSalesReturn
+        var isIncomingMovement = !isCancellation && (isSalesReturn
                                  || typeName.Contains("بداية", StringComparison.OrdinalIgnoreCase)
                                  || (typeName.Contains("مشتريات", StringComparison.OrdinalIgnoreCase) && !isPurchaseReturn)
-                                 || typeName.Contains("تحويل وارد", StringComparison.OrdinalIgnoreCase);
+                                 || typeName.Contains("تحويل وارد", StringComparison.OrdinalIgnoreCase));
 
-        var isOutgoingMovement = isPurchaseReturn
+        var isOutgoingMovement = !isCancellation && (isPurchaseReturn
                                  || typeName.Contains("تالف", StringComparison.OrdinalIgnoreCase)
                                  || (typeName.Contains("مبيعات", StringComparison.OrdinalIgnoreCase) && !isSalesReturn)
                                  || typeName.Contains("نقطة البيع", StringComparison.OrdinalIgnoreCase)
                                  || typeName.Contains("مطاعم", StringComparison.OrdinalIgnoreCase)
                                  || typeName.Contains("تحويل مخازن صادر", StringComparison.OrdinalIgnoreCase)
                                  || typeName.Contains("تحويل صادر", StringComparison.OrdinalIgnoreCase)
-                                 || typeName.Contains("تحويلات مخازن من", StringComparison.OrdinalIgnoreCase);
+                                 || typeName.Contains("تحويلات مخازن من", StringComparison.OrdinalIgnoreCase));
 
         if (isIncomingMovement)
         {

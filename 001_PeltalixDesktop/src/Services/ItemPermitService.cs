@@ -13,6 +13,7 @@ public sealed class ItemPermitService
     private readonly LocalDataStoreService _store = new();
     private readonly PurchaseInvoiceService _purchaseService = new();
     private readonly SalesInvoiceService _salesService = new();
+    private readonly ProductInventoryLookupService _inventoryLookupService = new();
 
     /// <summary>
     /// Any permit type other than the receipt value is stored in the issues file.
@@ -62,6 +63,7 @@ public sealed class ItemPermitService
         // A permit turns into at most one invoice. The flag is checked here and set only after the
         // invoice is saved.
         if (permit.ConvertedToInvoice) throw new InvalidOperationException("تم تحويل الإذن إلى فاتورة بالفعل.");
+        var items = _inventoryLookupService.LoadItems();
         var invoice = new PurchaseInvoiceRecord
         {
             VoucherCode = _purchaseService.NextVoucherCode(),
@@ -84,7 +86,7 @@ public sealed class ItemPermitService
             AddedDate = DateTime.Now.ToString("yyyy-MM-dd"),
             AddedTime = DateTime.Now.ToString("HH:mm:ss"),
             AddedBy = UserSessionService.CurrentUserName,
-            Lines = permit.Lines.Select(ToPurchaseLine).ToList()
+            Lines = permit.Lines.Select(line => ToPurchaseLine(line, items.FirstOrDefault(x => x.Id == line.ItemId))).ToList()
         };
         // Totals are rebuilt from the converted lines. A permit carries no discount, so
         // TotalDiscount is zero.
@@ -111,6 +113,7 @@ public sealed class ItemPermitService
     {
         // Same one-time rule as purchase conversion.
         if (permit.ConvertedToInvoice) throw new InvalidOperationException("تم تحويل الإذن إلى فاتورة بالفعل.");
+        var items = _inventoryLookupService.LoadItems();
         var invoice = new SalesInvoiceRecord
         {
             InvoiceType = "فاتورة مبيعات",
@@ -134,7 +137,7 @@ public sealed class ItemPermitService
             AddedDate = DateTime.Now.ToString("yyyy-MM-dd"),
             AddedTime = DateTime.Now.ToString("HH:mm:ss"),
             AddedBy = UserSessionService.CurrentUserName,
-            Lines = permit.Lines.Select(ToSalesLine).ToList()
+            Lines = permit.Lines.Select(line => ToSalesLine(line, items.FirstOrDefault(x => x.Id == line.ItemId))).ToList()
         };
         invoice.TotalCost = invoice.Lines.Sum(x => x.Gross);
         invoice.TotalTax = invoice.Lines.Sum(x => x.TaxAmount);
@@ -153,13 +156,18 @@ public sealed class ItemPermitService
 
     /// <summary>
     /// A factor of zero or less becomes 1, so unit-to-base conversion never multiplies by zero or a
-    /// negative. The permit price becomes the line cost.
+    /// negative. The permit price becomes the line cost. The group and brand come from the item's
+    /// record.
     /// </summary>
-    private static PurchaseInvoiceLineRecord ToPurchaseLine(ItemPermitLineRecord line) => new()
+    private static PurchaseInvoiceLineRecord ToPurchaseLine(ItemPermitLineRecord line, ItemRecord? item) => new()
     {
         ItemId = line.ItemId,
         ItemCode = line.ItemCode,
         ItemType = line.ItemType,
+        GroupId = item?.GroupId ?? string.Empty,
+        GroupName = item?.GroupName ?? string.Empty,
+        BrandId = item?.BrandId ?? string.Empty,
+        BrandName = item?.BrandName ?? string.Empty,
         ArabicName = line.ArabicName,
         Barcode = line.Barcode,
         UnitId = line.UnitId,
@@ -179,11 +187,15 @@ public sealed class ItemPermitService
     /// Same mapping as purchase lines. The permit price goes into Cost here too, and the factor
     /// gets the same zero-or-less guard.
     /// </summary>
-    private static SalesInvoiceLineRecord ToSalesLine(ItemPermitLineRecord line) => new()
+    private static SalesInvoiceLineRecord ToSalesLine(ItemPermitLineRecord line, ItemRecord? item) => new()
     {
         ItemId = line.ItemId,
         ItemCode = line.ItemCode,
         ItemType = line.ItemType,
+        GroupId = item?.GroupId ?? string.Empty,
+        GroupName = item?.GroupName ?? string.Empty,
+        BrandId = item?.BrandId ?? string.Empty,
+        BrandName = item?.BrandName ?? string.Empty,
         ArabicName = line.ArabicName,
         Barcode = line.Barcode,
         UnitId = line.UnitId,

@@ -19,6 +19,7 @@ public sealed class PurchaseReturnService
 
     private readonly LocalDataStoreService _storeService = new();
     private readonly ChartOfAccountsService _chartService = new();
+    private readonly ProductInventoryLookupService _inventoryLookupService = new();
 
     public List<PurchaseReturnRecord> LoadRecords() => _storeService.LoadList<PurchaseReturnRecord>(PurchaseReturnsFileName);
 
@@ -256,9 +257,11 @@ public sealed class PurchaseReturnService
         _storeService.SaveList(PurchaseReturnsFileName, returns);
 
         // Each line becomes an outgoing stock movement in base units. A factor of zero or below
-        // counts as 1.
+        // counts as 1. The item's type, group and brand come from its record.
+        var items = _inventoryLookupService.LoadItems();
         foreach (var line in record.Lines)
         {
+            var item = items.FirstOrDefault(x => x.Id == line.ItemId);
             // Example: 2 cartons with factor 12 at cost 60 give 24 base units at 5 each, for a
             // base total of 120.
             var factor = line.Factor <= 0 ? 1m : line.Factor;
@@ -270,6 +273,7 @@ public sealed class PurchaseReturnService
                 MovementDate = record.MovementDate,
                 ItemId = line.ItemId,
                 ItemCode = line.ItemCode,
+                ItemType = item?.ItemType ?? string.Empty,
                 ArabicName = line.ArabicName,
                 Barcode = line.Barcode,
                 UnitId = line.UnitId,
@@ -283,6 +287,10 @@ public sealed class PurchaseReturnService
                 CostCenterId = record.CostCenterId,
                 CostCenterCode = record.CostCenterCode,
                 CostCenterName = record.CostCenterName,
+                GroupId = item?.GroupId ?? string.Empty,
+                GroupName = item?.GroupName ?? string.Empty,
+                BrandId = item?.BrandId ?? string.Empty,
+                BrandName = item?.BrandName ?? string.Empty,
                 OutgoingQuantityUnit = line.ReturnedQuantity,
                 OutgoingCostUnit = line.Cost,
                 OutgoingTotalUnit = line.ReturnLineTotal,

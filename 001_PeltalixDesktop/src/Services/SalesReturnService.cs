@@ -315,8 +315,11 @@ public sealed class SalesReturnService
         records.Add(record);
         _storeService.SaveList(SalesReturnsFileName, records);
 
+        // The item's type, group and brand come from its record.
+        var items = _inventoryLookupService.LoadItems();
         foreach (var line in record.Lines)
         {
+            var item = items.FirstOrDefault(x => x.Id == line.ItemId);
             // A factor of zero or less is treated as 1, so the base quantity and cost never divide
             // by zero. The stored Factor keeps the raw value.
             var factor = line.Factor <= 0m ? 1m : line.Factor;
@@ -331,6 +334,7 @@ public sealed class SalesReturnService
                 MovementDate = record.MovementDate,
                 ItemId = line.ItemId,
                 ItemCode = line.ItemCode,
+                ItemType = item?.ItemType ?? string.Empty,
                 ArabicName = line.ArabicName,
                 Barcode = line.Barcode,
                 UnitId = line.UnitId,
@@ -344,6 +348,10 @@ public sealed class SalesReturnService
                 CostCenterId = record.CostCenterId,
                 CostCenterCode = record.CostCenterCode,
                 CostCenterName = record.CostCenterName,
+                GroupId = item?.GroupId ?? string.Empty,
+                GroupName = item?.GroupName ?? string.Empty,
+                BrandId = item?.BrandId ?? string.Empty,
+                BrandName = item?.BrandName ?? string.Empty,
                 IncomingQuantityUnit = line.ReturnedQuantity,
                 IncomingCostUnit = line.InventoryCostPerUnit,
                 IncomingTotalUnit = line.InventoryReturnTotal,

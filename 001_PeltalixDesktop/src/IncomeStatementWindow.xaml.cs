@@ -128,9 +128,9 @@ public partial class IncomeStatementWindow : Window
         DateTime? toDate,
         string zeroBalanceMode)
     {
-        // Main mode lists only main accounts directly under the section. Each one's balance rolls
+        // Main mode lists the accounts directly under the section: a main account's balance rolls
         // up all leaf accounts beneath it, so main accounts nested deeper are counted through
-        // their parent.
+        // their parent, and a sub-account there is listed as itself.
         var accounts = showMainAccounts
             ? GetImmediateMainAccounts(rootId)
             : GetDescendantSubAccounts(rootId);
@@ -191,7 +191,7 @@ public partial class IncomeStatementWindow : Window
     private List<AccountingAccount> GetImmediateMainAccounts(string rootId)
     {
         return _accounts
-            .Where(account => account.ParentId == rootId && account.AccountType == "رئيسي")
+            .Where(account => account.ParentId == rootId && account.AccountType is "رئيسي" or "فرعي")
             .OrderBy(account => account.AccountCode)
             .ToList();
     }

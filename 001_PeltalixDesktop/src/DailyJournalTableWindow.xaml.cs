@@ -9,7 +9,7 @@ namespace Peltalix.Desktop
     public partial class DailyJournalTableWindow
     {
         private const string FileName = "daily-journals.json";
-        private static readonly string[] VoucherTypes = ["قيد يومي", "سند قبض", "سند صرف", "تحويل نقدية", "أصناف بداية فترة", "مشتريات", "مرتجع مشتريات", "مبيعات", "مرتجع مبيعات", "تحويلات مخازن", "تسوية جرد", "تالف", "سلفة موظف", "راتب موظف"];
+        private static readonly string[] VoucherTypes = ["قيد يومي", "سند قبض", "سند صرف", "تحويل نقدية", "أصناف بداية فترة", "مشتريات", "مرتجع مشتريات", "مبيعات", "مرتجع مبيعات", "تحويل مخازن", "تسوية جرد", "تالف", "سلفة موظف", "راتب موظف"];
         private readonly string? _fixedVoucherType;
         private readonly string _headingText;
         private readonly LocalDataStoreService _storeService = new();

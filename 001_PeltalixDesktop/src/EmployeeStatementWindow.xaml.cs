@@ -12,7 +12,7 @@ public partial class EmployeeStatementWindow : Window
     private const string GeneralFileName = "general-journal.json";
     private const string DailyFileName = "daily-journals.json";
     private const string EmployeesAccountId = "salaries";
-    private static readonly string[] VoucherTypes = ["قيد يومي", "سند قبض", "سند صرف", "تحويل نقدية", "أصناف بداية فترة", "مشتريات", "مرتجع مشتريات", "مبيعات", "مرتجع مبيعات", "تحويلات مخازن", "تسوية جرد", "تالف", "سلفة موظف", "راتب موظف"];
+    private static readonly string[] VoucherTypes = ["قيد يومي", "سند قبض", "سند صرف", "تحويل نقدية", "أصناف بداية فترة", "مشتريات", "مرتجع مشتريات", "مبيعات", "مرتجع مبيعات", "تحويل مخازن", "تسوية جرد", "تالف", "سلفة موظف", "راتب موظف"];
 
     private readonly LocalDataStoreService _storeService = new();
     private readonly CostCentersService _costCentersService = new();

@@ -272,20 +272,42 @@ public partial class CustomerDetailedStatementWindow : Window
     /// <summary>
     /// Collapses rows that belong to one voucher so each voucher appears once. Rows are grouped by
     /// DailyJournalId, or by the trimmed "voucher|entry" key when that id is blank, ignoring case.
-    /// From each group the row with the largest absolute debit plus credit is kept, with earlier
-    /// movement date and time breaking ties. For example, rows of 0/500 and 200/0 in one group keep
-    /// the 0/500 row. The result is re-sorted by date, time and entry code, because grouping loses
-    /// the input order.
+    /// Each group gives one copy of its row with the largest absolute debit plus credit (earlier
+    /// movement date and time breaking ties), carrying the sums of the group's debits and credits,
+    /// so the rows and totals agree with the ledger. For example, rows of 1000/0 and 0/300 in one
+    /// group give one row of 1000/300. The result is re-sorted by date, time and entry code,
+    /// because grouping loses the input order.
     /// </summary>
     private static List<GeneralJournalRowRecord> RemoveRepeatedVoucherRows(IEnumerable<GeneralJournalRowRecord> rows) =>
         rows.GroupBy(row => string.IsNullOrWhiteSpace(row.DailyJournalId)
                 ? MakeVoucherEntryKey(row.VoucherCode, row.EntryCode)
                 : row.DailyJournalId, StringComparer.OrdinalIgnoreCase)
-            .Select(group => group
-                .OrderByDescending(row => Math.Abs(row.Debit) + Math.Abs(row.Credit))
-                .ThenBy(row => row.MovementDate)
-                .ThenBy(row => row.AddedTime)
-                .First())
+            .Select(group =>
+            {
+                var kept = group
+                    .OrderByDescending(row => Math.Abs(row.Debit) + Math.Abs(row.Credit))
+                    .ThenBy(row => row.MovementDate)
+                    .ThenBy(row => row.AddedTime)
+                    .First();
+                return new GeneralJournalRowRecord
+                {
+                    Id = kept.Id,
+                    DailyJournalId = kept.DailyJournalId,
+                    VoucherCode = kept.VoucherCode,
+                    EntryCode = kept.EntryCode,
+                    VoucherType = kept.VoucherType,
+                    MovementDate = kept.MovementDate,
+                    AccountId = kept.AccountId,
+                    AccountCode = kept.AccountCode,
+                    AccountName = kept.AccountName,
+                    Debit = group.Sum(row => row.Debit),
+                    Credit = group.Sum(row => row.Credit),
+                    Statement = kept.Statement,
+                    AddedDate = kept.AddedDate,
+                    AddedTime = kept.AddedTime,
+                    AddedBy = kept.AddedBy
+                };
+            })
             .OrderBy(row => row.MovementDate)
             .ThenBy(row => row.AddedTime)
             .ThenBy(row => row.EntryCode)

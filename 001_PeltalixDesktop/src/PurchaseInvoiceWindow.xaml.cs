@@ -1578,7 +1578,7 @@ public partial class PurchaseInvoiceWindow : Window
         _service.Save(toSave);
         if (_editingOriginalRecord != null)
         {
-            new InvoiceAuditService().LogEdit("فاتورة مشتريات", _editingOriginalRecord.Id, toSave.VoucherCode, toSave.EntryCode, toSave.SupplierName, toSave.NetInvoice, System.Text.Json.JsonSerializer.Serialize(_editingOriginalRecord), System.Text.Json.JsonSerializer.Serialize(toSave));
+            new InvoiceAuditService().LogEdit("فاتورة مشتريات", _editingOriginalRecord.Id, _editingOriginalRecord.VoucherCode, _editingOriginalRecord.EntryCode, toSave.SupplierName, toSave.NetInvoice, System.Text.Json.JsonSerializer.Serialize(_editingOriginalRecord), System.Text.Json.JsonSerializer.Serialize(toSave));
         }
         // Clearing this makes the next save on the refreshed screen a plain new invoice. Without
         // it, a second save would cancel the same original again.

@@ -268,7 +268,7 @@ public partial class SalesInvoiceWindow : Window
         _service.Save(invoice);
         if (isEditing)
         {
-            new InvoiceAuditService().LogEdit("فاتورة مبيعات", _editingOriginalRecord!.Id, invoice.VoucherCode, invoice.EntryCode, invoice.CustomerName, invoice.NetInvoice, System.Text.Json.JsonSerializer.Serialize(_editingOriginalRecord), System.Text.Json.JsonSerializer.Serialize(invoice));
+            new InvoiceAuditService().LogEdit("فاتورة مبيعات", _editingOriginalRecord!.Id, _editingOriginalRecord.VoucherCode, _editingOriginalRecord.EntryCode, invoice.CustomerName, invoice.NetInvoice, System.Text.Json.JsonSerializer.Serialize(_editingOriginalRecord), System.Text.Json.JsonSerializer.Serialize(invoice));
         }
         // Clearing the edit reference right after saving means a second save from the same screen
         // creates a new invoice instead of cancelling the original again.

@@ -203,9 +203,13 @@ public partial class SalesInvoiceWindow : Window
             return;
         }
 
+        // An edit keeps the edited invoice's type, restaurant order mode and hall service, so a
+        // point-of-sale or restaurant invoice stays one.
         var invoice = new SalesInvoiceRecord
         {
-            InvoiceType = "فاتورة مبيعات",
+            InvoiceType = _editingOriginalRecord?.InvoiceType ?? "فاتورة مبيعات",
+            RestaurantOrderMode = _editingOriginalRecord?.RestaurantOrderMode ?? string.Empty,
+            HallServicePercent = _editingOriginalRecord?.HallServicePercent ?? 0m,
             ShiftId = shift.Id,
             VoucherCode = VoucherCodeTextBox.Text,
             EntryCode = EntryCodeTextBox.Text,

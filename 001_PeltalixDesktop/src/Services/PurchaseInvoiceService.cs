@@ -271,14 +271,17 @@ public sealed class PurchaseInvoiceService
         }
 
         // The store is debited with gross before discounts and the supplier is credited net, with
-        // the discount credited separately. Example: gross 1000, discounts 50, tax 140 gives store
-        // 1000, tax 140, supplier credit 1090, discount credit 50, so both sides total 1140.
+        // the discount and the withholding tax credited together to the earned-discount account,
+        // as the sales side carries withholding with its discounts. Example: gross 1000, discounts
+        // 50, withholding 10, tax 140 gives store 1000, tax 140, supplier credit 1080, discount
+        // credit 60, so both sides total 1140.
         var netCost = record.Lines.Sum(x => x.Gross);
         var lineDiscount = record.Lines.Sum(x => x.LineDiscount);
         var invoiceDiscount = record.InvoiceDiscount;
         var discountTotal = lineDiscount + invoiceDiscount;
         var taxTotal = record.Lines.Sum(x => x.TaxAmount);
-        var netInvoice = netCost - discountTotal + taxTotal;
+        var withholdingTotal = record.Lines.Sum(x => x.WithholdingTaxAmount);
+        var netInvoice = netCost - discountTotal - withholdingTotal + taxTotal;
         // For a cash invoice the paid amount is forced to the full net invoice, whatever was
         // entered. For other invoices a negative amount is clamped to zero, and overpayment is not
         // capped, so RemainingAmount bottoms out at zero.
@@ -300,6 +303,7 @@ public sealed class PurchaseInvoiceService
 
         record.TotalCost = netCost;
         record.TotalTax = taxTotal;
+        record.TotalWithholdingTax = withholdingTotal;
         record.TotalDiscount = discountTotal;
         record.NetInvoice = netInvoice;
         record.PaidAmount = paidAmount;
@@ -364,16 +368,16 @@ public sealed class PurchaseInvoiceService
         // When the earned-discount account is missing, the discount line is dropped while the
         // store is still debited at gross, so the debit and credit totals differ by the discount.
         // Difference is still written as zero.
-        if (discountTotal > 0m && discountAccount != null)
+        if (discountTotal + withholdingTotal > 0m && discountAccount != null)
         {
             voucherLines.Add(new DailyJournalLineRecord
             {
                 AccountId = discountAccount.Id,
                 AccountCode = discountAccount.AccountCode,
                 AccountName = discountAccount.ArabicName,
-                Statement = "فاتورة مشتريات - خصم مكتسب",
+                Statement = withholdingTotal > 0m ? "فاتورة مشتريات - خصم مكتسب شامل ضريبة الخصم" : "فاتورة مشتريات - خصم مكتسب",
                 Debit = 0m,
-                Credit = discountTotal
+                Credit = discountTotal + withholdingTotal
             });
         }
 

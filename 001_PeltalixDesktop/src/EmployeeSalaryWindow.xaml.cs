@@ -126,6 +126,7 @@ public partial class EmployeeSalaryWindow : Window
 
         _dispensed = false;
         SetFormEnabled(true);
+        DispenseSalaryButton.IsEnabled = true;
         SetSaveButtonsEnabled(false);
 
         UpdateSalaryInfo();

@@ -83,10 +83,10 @@ namespace Peltalix.Desktop
 
         private void NewGroupButton_Click(object sender, RoutedEventArgs e)
         {
+            GroupsComboBox.SelectedItem = null;
             _currentGroup = new PermissionGroupRecord { Name = "مجموعة جديدة", Permissions = UserPermissionService.CreateAllPermissions(false) };
             GroupNameTextBox.Text = _currentGroup.Name;
             GroupNameTextBox.IsEnabled = true;
-            GroupsComboBox.SelectedItem = null;
             BuildTabsFromPermissions(_currentGroup.Permissions);
         }
 

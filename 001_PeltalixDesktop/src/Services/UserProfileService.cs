@@ -34,6 +34,19 @@ public sealed class UserProfileService
     public void Save(UserProfileRecord profile)
     {
         _store.SaveList(FileName, new List<UserProfileRecord> { profile });
+        // Sign-in and the permission checks read app-users.json, so the signed-in user's own
+        // account there takes the changed user name, password and display name. A blank value
+        // keeps the account's own, as the session values below do.
+        var permissionService = new UserPermissionService();
+        var users = permissionService.LoadUsers();
+        var account = users.FirstOrDefault(u => string.Equals(u.UserName, UserSessionService.CurrentUserLogin, StringComparison.OrdinalIgnoreCase));
+        if (account != null)
+        {
+            account.UserName = string.IsNullOrWhiteSpace(profile.UserName) ? account.UserName : profile.UserName.Trim();
+            account.Password = string.IsNullOrEmpty(profile.Password) ? account.Password : profile.Password;
+            account.DisplayName = string.IsNullOrWhiteSpace(profile.DisplayName) ? account.DisplayName : profile.DisplayName.Trim();
+            permissionService.SaveUsers(users);
+        }
         UserSessionService.CurrentUserName = string.IsNullOrWhiteSpace(profile.DisplayName)
             ? UserSessionService.CurrentUserName
             : profile.DisplayName.Trim();

@@ -140,7 +140,9 @@ public partial class MainWindow : Window
                             excludedFolders: new[]
                             {
                                 Path.Combine(dataRoot, "Backup"),
-                                Path.Combine(dataRoot, "Backups")
+                                Path.Combine(dataRoot, "Backups"),
+                                // The live database files that SQL Server keeps open after a restore.
+                                Path.Combine(dataRoot, "SqlServerData")
                             });
                     }
                 }

@@ -128,10 +128,10 @@ namespace Peltalix.Desktop
             var previousCredit = previousRows.Sum(row => row.Credit);
             var totalDebit = currentRows.Sum(row => row.Debit);
             var totalCredit = currentRows.Sum(row => row.Credit);
-            // The closing balance is taken over every row of the account, not just rows up to
-            // toDate, so movements dated after the range still count. Example: debits 500 and
-            // credits 200 in total give BalanceDebit 300 and BalanceCredit 0.
-            var previousBalance = accountRows.Sum(row => row.Debit) - accountRows.Sum(row => row.Credit);
+            // The closing balance is taken over the rows of the account up to toDate, so movements
+            // dated after the range do not count. Example: debits 500 and credits 200 in total
+            // give BalanceDebit 300 and BalanceCredit 0.
+            var previousBalance = (previousDebit + totalDebit) - (previousCredit + totalCredit);
 
             return new TrialBalanceRow
             {

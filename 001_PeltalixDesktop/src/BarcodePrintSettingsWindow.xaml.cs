@@ -208,7 +208,7 @@ public partial class BarcodePrintSettingsWindow : Window
             return;
         }
 
-        _records.Remove(record);
+        _records.RemoveAll(x => x.Id == record.Id);
         _store.SaveList(FileName, _records);
         ResetForm();
         RefreshGrid();

@@ -128,6 +128,7 @@ public partial class BrandsWindow : Window
         }
 
         _records.Remove(record);
+        if (record.Id == _editingId) ClearForm();
         _service.SaveBrands(_records);
         RefreshGrid();
     }

@@ -363,7 +363,9 @@ public partial class CashReceiptsReportWindow : Window
             .Where(row => string.IsNullOrWhiteSpace(entryCode) || row.EntryCode.Contains(entryCode, StringComparison.OrdinalIgnoreCase))
             .Where(row => string.IsNullOrWhiteSpace(voucherCode) || row.VoucherCode.Contains(voucherCode, StringComparison.OrdinalIgnoreCase))
             .Where(row => string.IsNullOrWhiteSpace(costCenterId) || string.Equals(row.CostCenterId, costCenterId, StringComparison.OrdinalIgnoreCase))
-            .Where(row => selectedUserIds.Contains(row.AddedBy))
+            .Where(row => string.IsNullOrWhiteSpace(row.AddedBy)
+                ? selectedUserIds.Count >= _userItems.Count
+                : selectedUserIds.Contains(row.AddedBy, StringComparer.OrdinalIgnoreCase))
             .SelectMany(BuildRows)
             .Where(row => selectedCashIds.Contains(row.CashAccountId))
             .Where(row => string.IsNullOrWhiteSpace(row.MainAccountId) || selectedMainIds.Contains(row.MainAccountId))

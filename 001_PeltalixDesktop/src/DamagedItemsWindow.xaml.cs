@@ -510,6 +510,7 @@ public partial class DamagedItemsWindow : Window
     private void SetSelectedItem(BeginningInventoryItemLookup item)
     {
         _selectedItem = item;
+        _pendingTracking = [];
         SelectedItemSummaryTextBox.Text = $"{item.Code} - {item.ArabicName}";
         // Units are listed from the smallest factor up. The item's default unit is selected, or
         // the first unit when there is no default.

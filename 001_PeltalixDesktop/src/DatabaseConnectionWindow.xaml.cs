@@ -482,12 +482,6 @@ namespace Peltalix.Desktop
                 DialogResult = true;
                 Close();
             }
-            catch (SqlException sqlEx) when (string.Equals(_settings.AppName, "PeltalixOwner", StringComparison.OrdinalIgnoreCase) && sqlEx.Message.Contains("لا يمكن الاتصال بالخادم", StringComparison.OrdinalIgnoreCase))
-            {
-                NavigateToLoginAfterCreateIfNeeded();
-                DialogResult = true;
-                Close();
-            }
             catch (Exception ex)
             {
                 SetError("تعذر إنشاء أو تجهيز قاعدة البيانات: " + ex.Message);

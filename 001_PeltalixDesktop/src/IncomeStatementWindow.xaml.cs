@@ -241,7 +241,7 @@ public partial class IncomeStatementWindow : Window
         string detailKey)
     {
         decimal net = GetNormalNet(details, normalCredit);
-        return BuildSignedRow(accountName, net, detailKey: detailKey, hasDetails: true);
+        return BuildSignedRow(accountName, normalCredit ? net : -net, detailKey: detailKey, hasDetails: true);
     }
 
     private static FinancialStatementRow BuildSignedRow(

@@ -138,6 +138,7 @@ public partial class ItemGuideWindow : Window
             return;
         }
 
+        var pendingBarcodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var row in _rows)
         {
             if (row.SelectedUnit == null)
@@ -161,7 +162,7 @@ public partial class ItemGuideWindow : Window
             var barcode = row.Barcode.Trim();
 
             if (row.IsBarcodeModified && !string.IsNullOrWhiteSpace(barcode)
-                && _lookupService.BarcodeExistsAnywhere(barcode, row.IgnoredBarcodes))
+                && (_lookupService.BarcodeExistsAnywhere(barcode, row.IgnoredBarcodes) || !pendingBarcodes.Add(barcode)))
             {
                 System.Windows.MessageBox.Show($"الباركود المستخدم في الصنف {row.ArabicName} موجود بالفعل مع صنف أو وحدة أخرى.", "دليل الأصناف", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                 return;
@@ -341,7 +342,7 @@ public partial class ItemGuideWindow : Window
         public IEnumerable<string> IgnoredBarcodes => UnitOptions
             .SelectMany(option => option.AllBarcodes)
             .Where(barcode => !string.IsNullOrWhiteSpace(barcode)
-                && (SelectedUnit == null || !string.Equals(barcode, SelectedUnit.Barcode1, StringComparison.OrdinalIgnoreCase)));
+                && SelectedUnit != null && string.Equals(barcode, SelectedUnit.Barcode1, StringComparison.OrdinalIgnoreCase));
         public bool IsBarcodeModified => _isBarcodeModified;
 
         public static ItemGuideRowViewModel FromItem(ItemRecord item)

@@ -224,12 +224,12 @@ public partial class ItemMovementWindow : Window
         var costCenterId = CostCenterComboBox.SelectedValue?.ToString() ?? string.Empty;
         var costCenterText = CostCenterComboBox.Text.Trim();
 
-        // Re-resolves the typed text on every filter, so an item chosen in the picker is replaced
-        // whenever the text now matches zero or several items.
-        ResolveItemSearch();
+        // Re-resolves the typed text unless it still shows the selected item's name, so an item
+        // chosen in the picker is kept until the text is changed.
+        if (_selectedItem == null || !string.Equals(ItemSearchTextBox.Text.Trim(), _selectedItem.ArabicName.Trim(), StringComparison.Ordinal))
+            ResolveItemSearch();
 
         var filtered = _movements
-            .Where(row => !fromDate.HasValue || row.MovementDate.Date >= fromDate.Value.Date)
             .Where(row => !toDate.HasValue || row.MovementDate.Date <= toDate.Value.Date)
             .Where(row => string.IsNullOrWhiteSpace(groupId) || row.GroupId == groupId)
             .Where(row => string.IsNullOrWhiteSpace(groupId) && !string.IsNullOrWhiteSpace(groupText)
@@ -275,9 +275,8 @@ public partial class ItemMovementWindow : Window
             // label.
             var movementTypeName = row.MovementType == "????" ? "تالف" : row.MovementType;
             var displayMovement = NormalizeMovementAmounts(row, movementTypeName);
-            // Running balance per item. It starts at zero for an item's first row inside the
-            // filtered range, so movements before the From date are not carried in and the opening
-            // balance depends on the date filter.
+            // Running balance per item. Movements before the From date are carried into the
+            // balance but are not shown as rows.
             var lastBalance = balances.TryGetValue(row.ItemId, out var bal) ? bal : (QtyUnit: 0m, QtyBase: 0m, CostUnit: 0m, CostBase: 0m);
             var balanceQtyUnit = lastBalance.QtyUnit + displayMovement.IncomingQuantityUnit - displayMovement.OutgoingQuantityUnit;
             var balanceQtyBase = lastBalance.QtyBase + displayMovement.IncomingQuantityBase - displayMovement.OutgoingQuantityBase;
@@ -287,6 +286,12 @@ public partial class ItemMovementWindow : Window
             // with a total of 84. Then 14 out gives 0 at 0.
             var balanceCostUnit = balanceQtyUnit == 0 ? 0 : (displayMovement.IncomingCostUnit > 0 ? displayMovement.IncomingCostUnit : lastBalance.CostUnit);
             var balanceCostBase = balanceQtyBase == 0 ? 0 : (displayMovement.IncomingCostBase > 0 ? displayMovement.IncomingCostBase : lastBalance.CostBase);
+
+            if (fromDate.HasValue && row.MovementDate.Date < fromDate.Value.Date)
+            {
+                balances[row.ItemId] = (balanceQtyUnit, balanceQtyBase, balanceCostUnit, balanceCostBase);
+                continue;
+            }
 
             rows.Add(new ItemMovementReportRow
             {

@@ -130,7 +130,7 @@ public partial class LedgerWindow : Window
         // period rows.
         var filtered = ApplyFilters(_rows, _dailyRecords, criteria, true, false).ToList();
         var previous = ApplyFilters(_rows, _dailyRecords, criteria, false, true).ToList();
-        var displayRows = BuildLedgerRows(filtered, _dailyRecords);
+        var displayRows = BuildLedgerRows(previous.Concat(filtered).ToList(), _dailyRecords).Skip(previous.Count).ToList();
 
         RecordsDataGrid.ItemsSource = displayRows;
         UpdateSummary(previous, filtered, displayRows);
@@ -295,10 +295,10 @@ public partial class LedgerWindow : Window
 
         foreach (var row in ordered)
         {
-            // The running balance starts at zero for every view and counts only rows inside the
-            // period, so the opening balance is left out of the per-row balances. Example: period
-            // rows with debit 100 then credit 150 show a debit balance of 100, then a credit
-            // balance of 50, whatever came before the start date.
+            // The running balance starts at zero and counts every row passed in; the caller passes
+            // the opening rows too, so the per-row balances carry the opening balance. Example:
+            // with no earlier rows, debit 100 then credit 150 show a debit balance of 100, then a
+            // credit balance of 50.
             runningBalance += row.Debit - row.Credit;
             result.Add(new LedgerRow
             {

@@ -120,6 +120,7 @@ namespace Peltalix.Desktop
             if (result != MessageBoxResult.Yes) return;
 
             _records.Remove(item);
+            if (_editingId == item.Id) ClearForm();
             _service.SaveUnits(_records);
             RefreshGrid();
         }

@@ -24,6 +24,7 @@ public sealed class ManufacturingExecutionWindow : Window
     /// without copying.
     /// </summary>
     private List<ManufacturingMaterialPreviewRow> _rows = new();
+    private ManufacturingOrderRecord? _rowsOrder;
 
     public ManufacturingExecutionWindow()
     {
@@ -78,6 +79,7 @@ public sealed class ManufacturingExecutionWindow : Window
     {
         if (_order.SelectedItem is not ManufacturingOrderRecord order) return;
         _rows = _service.BuildMaterialPreview(order);
+        _rowsOrder = order;
         _materials.ItemsSource = _rows;
         // A produced quantity already recorded takes precedence. Otherwise the planned quantity is
         // suggested, e.g. planned 50 with nothing produced shows 50.
@@ -96,9 +98,15 @@ public sealed class ManufacturingExecutionWindow : Window
             MessageBox.Show("اختر أمر تصنيع.");
             return;
         }
-        // Completing without pressing Load first still builds the rows from the order, so issued
-        // quantities are the preview defaults.
-        if (_rows.Count == 0) LoadOrder(sender, e);
+        // Completing without pressing Load first, or for an order other than the loaded one, still
+        // builds the rows from the order, so issued quantities are the preview defaults.
+        if (_rows.Count == 0 || !ReferenceEquals(_rowsOrder, order))
+        {
+            var (noRows, typedProduced, typedRejected) = (_rows.Count == 0, _produced.Text, _rejected.Text);
+            LoadOrder(sender, e);
+            if (noRows && !string.IsNullOrWhiteSpace(typedProduced)) _produced.Text = typedProduced;
+            if (noRows && !string.IsNullOrWhiteSpace(typedRejected)) _rejected.Text = typedRejected;
+        }
         // Unparseable text becomes 0 rather than an error. Judging a zero produced quantity is
         // left to CompleteOrder and its result message.
         _ = decimal.TryParse(_produced.Text, out var produced);
@@ -113,6 +121,8 @@ public sealed class ManufacturingExecutionWindow : Window
             _order.ItemsSource = orders;
             _materials.ItemsSource = null;
             _rows = new();
+            _produced.Text = "";
+            _rejected.Text = "";
             _summary.Text = "";
         }
     }

@@ -435,11 +435,15 @@ namespace Peltalix.Desktop
             var okButton = new System.Windows.Controls.Button { Content = "حفظ", Width = 120, Height = 38, Background = System.Windows.Media.Brushes.DarkGreen, Foreground = System.Windows.Media.Brushes.White, BorderThickness = new Thickness(0), Margin = new Thickness(0, 0, 10, 0) };
             okButton.Click += (_, _) =>
             {
-                // Rate is set only when the text parses. If it does not, Rate keeps its last
-                // value, which is 0 until a save click succeeds. The dialog still closes with
-                // true, so callers cannot tell a bad rate from a typed 0.
-                if (decimal.TryParse(_rateBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var rate))
-                    Rate = rate;
+                // An empty rate box means 0, as when a tax is added. Other text that does not parse
+                // keeps the dialog open with focus on the rate box so the value can be corrected.
+                var rate = 0m;
+                if (!string.IsNullOrWhiteSpace(_rateBox.Text) && !decimal.TryParse(_rateBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out rate))
+                {
+                    _rateBox.Focus();
+                    return;
+                }
+                Rate = rate;
                 DialogResult = true;
             };
             var cancelButton = new System.Windows.Controls.Button { Content = "إلغاء", Width = 100, Height = 38, BorderThickness = new Thickness(1) };

@@ -198,6 +198,7 @@ namespace Peltalix.Desktop
             if (!IsRestaurantScreen)
             {
                 DeliveryEmployeePanel.Visibility = DeliveryCheckBox.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+                ReflowHeaderFields();
                 // Unchecking clears the chosen delivery employee, so the saved invoice does not
                 // carry an employee for a non-delivery sale.
                 if (DeliveryCheckBox.IsChecked != true) DeliveryEmployeeComboBox.SelectedItem = null;

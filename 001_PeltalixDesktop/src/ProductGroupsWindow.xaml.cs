@@ -67,9 +67,9 @@ public partial class ProductGroupsWindow : Window
             // Look the record up by Id rather than keeping a reference, because RefreshScreen
             // replaces _records with freshly loaded objects after every save.
             var existing = _records.First(x => x.Id == _editingId);
-            // Only rejects picking the group itself as its own parent; an empty parent selection
-            // leaves the group at the top level.
-            if (parent?.Id == existing.Id)
+            // Rejects picking the group itself or one of its descendants as its parent; an empty
+            // parent selection leaves the group at the top level.
+            if (IsSelfOrDescendant(parent?.Id, existing.Id))
             {
                 MessageBox.Show("لا يمكن ربط المجموعة بنفسها.", "المجموعات", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -160,7 +160,21 @@ public partial class ProductGroupsWindow : Window
         // allows it and the user confirms.
         _records.Remove(record);
         _service.SaveGroups(_records);
+        if (record.Id == _editingId)
+            ClearForm();
         RefreshScreen();
+    }
+
+    private bool IsSelfOrDescendant(string? candidateId, string groupId)
+    {
+        var seen = new HashSet<string>();
+        while (!string.IsNullOrEmpty(candidateId) && seen.Add(candidateId))
+        {
+            if (candidateId == groupId)
+                return true;
+            candidateId = _records.FirstOrDefault(x => x.Id == candidateId)?.ParentGroupId;
+        }
+        return false;
     }
 
     private void ClearForm()

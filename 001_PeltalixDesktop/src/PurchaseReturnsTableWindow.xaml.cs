@@ -144,7 +144,7 @@ namespace Peltalix.Desktop
 
             // " || " separates items, while " | " separates fields within one item.
             string itemDetails = lines.Count == 0 ? "-" : string.Join(" || ", lines);
-            return $"نوع الدفع: {row.ReturnPaymentStatus} | عدد الأصناف: {row.Record.Lines.Count} | إجمالي المرتجع: {row.Record.TotalReturnAmount:N2} | ملاحظات: {row.Record.Notes} | الأصناف: {itemDetails}";
+            return $"نوع الدفع: {row.ReturnPaymentStatus} | عدد الأصناف: {lines.Count} | إجمالي المرتجع: {row.Record.TotalReturnAmount:N2} | ملاحظات: {row.Record.Notes} | الأصناف: {itemDetails}";
         }
     }
     /// <summary>

@@ -273,8 +273,7 @@ public partial class SalesInvoiceWindow : Window
 
     /// <summary>
     /// Restores a held invoice onto the current screen. Unlike LoadInvoiceForEdit, it leaves the
-    /// voucher code, entry code, dates, time, payment status, due date and delivery fields as they
-    /// are, and it does not copy variant fields onto the rows.
+    /// voucher code, entry code, dates and time as they are.
     /// </summary>
     private void LoadSuspendedInvoice(SalesInvoiceRecord invoice)
     {
@@ -288,6 +287,18 @@ public partial class SalesInvoiceWindow : Window
         ReferenceNumberTextBox.Text = invoice.ReferenceNumber;
         InvoiceDiscountTextBox.Text = invoice.InvoiceDiscount.ToString(CultureInfo.InvariantCulture);
         PaidAmountTextBox.Text = invoice.PaidAmount.ToString(CultureInfo.InvariantCulture);
+        DueDatePicker.SelectedDate = invoice.DueDate;
+        DeliveryCheckBox.IsChecked = invoice.IsDelivery;
+        DeliveryEmployeeComboBox.SelectedValue = invoice.DeliveryEmployeeId;
+
+        var paymentStatus = PaymentStatusComboBox.Items
+            .OfType<ComboBoxItem>()
+            .FirstOrDefault(item => string.Equals(item.Content?.ToString(), invoice.PaymentStatus, StringComparison.OrdinalIgnoreCase));
+
+        if (paymentStatus is not null)
+        {
+            PaymentStatusComboBox.SelectedItem = paymentStatus;
+        }
 
         // The grid is cleared before rebuilding, so a resumed invoice replaces any lines already
         // on screen rather than merging with them.
@@ -318,7 +329,15 @@ public partial class SalesInvoiceWindow : Window
                 TaxName = line.TaxName,
                 TaxType = line.TaxType,
                 TaxRate = line.TaxRate,
-                TaxAmount = line.TaxAmount
+                TaxAmount = line.TaxAmount,
+                Variant1Id = line.Variant1Id,
+                Variant1Name = line.Variant1Name,
+                Variant1ValueId = line.Variant1ValueId,
+                Variant1ValueName = line.Variant1ValueName,
+                Variant2Id = line.Variant2Id,
+                Variant2Name = line.Variant2Name,
+                Variant2ValueId = line.Variant2ValueId,
+                Variant2ValueName = line.Variant2ValueName
             };
 
             foreach (var tax in _taxes)

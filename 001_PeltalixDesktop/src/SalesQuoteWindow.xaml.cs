@@ -738,7 +738,7 @@ public partial class SalesQuoteWindow : Window
             return;
         }
 
-        textBox.Clear();
+        textBox.SelectAll();
         e.Handled = true;
     }
 
@@ -1891,7 +1891,7 @@ public partial class SalesQuoteWindow : Window
             NetInvoice = ParseDecimal(NetInvoiceTextBox.Text),
             PaidAmount = string.Equals(paymentStatus, "كاش", StringComparison.OrdinalIgnoreCase)
                 ? ParseDecimal(NetInvoiceTextBox.Text)
-                : ParseDecimal(PaidAmountTextBox.Text),
+                : Math.Min(ParseDecimal(NetInvoiceTextBox.Text), Math.Max(0, ParseDecimal(PaidAmountTextBox.Text))),
             RemainingAmount = ParseDecimal(RemainingAmountTextBox.Text),
             AddedDate = IsEditMode && _editingRecord is not null && !string.IsNullOrWhiteSpace(_editingRecord.AddedDate)
                 ? _editingRecord.AddedDate

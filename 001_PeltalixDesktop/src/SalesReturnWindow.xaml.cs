@@ -208,10 +208,13 @@ public partial class SalesReturnWindow : Window
         }
 
         // تحديث مربع المبلغ المسدد دون استخدام MessageBox أثناء TextChanged
-        if (PaidAmountTextBox.Text != paid.ToString("N2"))
+        if (PaidAmountTextBox.IsReadOnly
+                ? PaidAmountTextBox.Text != paid.ToString("N2")
+                : ParseDecimal(PaidAmountTextBox.Text) != paid)
         {
             // Assigning Text raises TextChanged again, which re-enters this method. The second
-            // pass computes the same "N2" string, so this inequality check is what stops the
+            // pass computes the same "N2" string (or, for a typed partial amount, reads back the
+            // same value), so this inequality check is what stops the
             // recursion. For example, if paid is 1500, the text becomes "1,500.00". ParseDecimal
             // reads that back as 1500 because NumberStyles.Any allows thousands separators.
             PaidAmountTextBox.Text = paid.ToString("N2");

@@ -29,7 +29,7 @@ public sealed class BackupService
         }
 
         Directory.CreateDirectory(backupFolder);
-        // The folder is opened to local users before the server is asked to write into it. If
+        // The folder is opened to service accounts before the server is asked to write into it. If
         // granting fails, the BACKUP statement reports the real error.
         TryGrantModifyToFolder(backupFolder);
         var connStr = ResolveConfiguredConnectionString();
@@ -501,7 +501,7 @@ ORDER BY c.column_id;";
             var psi = new System.Diagnostics.ProcessStartInfo
             {
                 FileName = "icacls",
-                Arguments = "\"" + folder + "\" /grant *S-1-5-32-545:(OI)(CI)M /T /C",
+                Arguments = "\"" + folder + "\" /grant *S-1-5-6:(OI)(CI)M /T /C",
                 CreateNoWindow = true,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

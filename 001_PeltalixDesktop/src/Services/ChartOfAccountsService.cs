@@ -263,6 +263,15 @@ public sealed class ChartOfAccountsService
 
         var codeOrIdAliasMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var duplicateIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var duplicateCodeKeepers = new Dictionary<string, AccountingAccount>(StringComparer.OrdinalIgnoreCase);
+        var oldCodesById = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var account in accounts)
+        {
+            if (!string.IsNullOrWhiteSpace(account.Id) && !string.IsNullOrWhiteSpace(account.AccountCode))
+            {
+                oldCodesById[account.Id] = account.AccountCode;
+            }
+        }
         var duplicateGroups = accounts
             .Where(a => string.Equals(a.AccountType, "فرعي", StringComparison.OrdinalIgnoreCase))
             .GroupBy(BuildDuplicateKey, StringComparer.OrdinalIgnoreCase)
@@ -298,7 +307,7 @@ public sealed class ChartOfAccountsService
 
                 if (!string.IsNullOrWhiteSpace(duplicate.AccountCode) && !string.IsNullOrWhiteSpace(keeper.AccountCode))
                 {
-                    codeOrIdAliasMap[duplicate.AccountCode] = keeper.AccountCode;
+                    duplicateCodeKeepers[duplicate.AccountCode] = keeper;
                 }
 
                 foreach (var child in accounts.Where(a => string.Equals(a.ParentId, duplicate.Id, StringComparison.OrdinalIgnoreCase)))
@@ -322,10 +331,40 @@ public sealed class ChartOfAccountsService
             return;
         }
 
-        // History has to be rewritten before the duplicates are removed from the list. The aliases
-        // point at the keeper's current code, which Save then recomputes.
-        _storeService.ReplaceExactTextValuesEverywhere(codeOrIdAliasMap);
+        // The duplicates are removed and codes recomputed first, so the aliases point at the
+        // codes that Save will store, for the keeper and for every renumbered account.
         accounts.RemoveAll(a => duplicateIds.Contains(a.Id));
+        EnsureAccountCodes(accounts);
+        foreach (var pair in duplicateCodeKeepers)
+        {
+            if (!string.IsNullOrWhiteSpace(pair.Value.AccountCode))
+            {
+                codeOrIdAliasMap[pair.Key] = pair.Value.AccountCode;
+            }
+        }
+
+        foreach (var account in accounts)
+        {
+            if (!string.IsNullOrWhiteSpace(account.Id)
+                && oldCodesById.TryGetValue(account.Id, out var oldCode)
+                && !string.IsNullOrWhiteSpace(account.AccountCode)
+                && !string.Equals(oldCode, account.AccountCode, StringComparison.OrdinalIgnoreCase))
+            {
+                codeOrIdAliasMap[oldCode] = account.AccountCode;
+            }
+        }
+
+        // The replacements run one after another, and a new code can be another account's old
+        // code. Each old value therefore goes to a placeholder of its own first and only then to
+        // its new value, in the same pass, so no history is moved twice.
+        var placeholders = codeOrIdAliasMap.ToDictionary(pair => pair.Key, _ => Guid.NewGuid().ToString("N"), StringComparer.OrdinalIgnoreCase);
+        var staged = new Dictionary<string, string>(placeholders, StringComparer.OrdinalIgnoreCase);
+        foreach (var pair in codeOrIdAliasMap)
+        {
+            staged[placeholders[pair.Key]] = pair.Value;
+        }
+
+        _storeService.ReplaceExactTextValuesEverywhere(staged);
     }
 
     private static AccountingAccount? FindDuplicateAccount(List<AccountingAccount> accounts, string arabicName, string englishName, string accountType, string? parentId)

@@ -105,12 +105,12 @@ public sealed class CostCentersService
     /// <summary>
     /// Codes are rebuilt from scratch on every load and save: roots get "1", "2", … and each child
     /// appends a two-digit index, so a second child of "1" is "102" and its first child "10201".
-    /// Ordering by the current code first keeps existing positions stable; new records sort by
-    /// whatever code they carry.
+    /// Ordering by the current code first keeps existing positions stable; records without a code
+    /// sort after those that have one.
     /// </summary>
     private static void EnsureCodes(List<CostCenterRecord> items)
     {
-        var roots = items.Where(x => string.IsNullOrWhiteSpace(x.ParentId)).OrderBy(x => x.Code).ThenBy(x => x.ArabicName).ToList();
+        var roots = items.Where(x => string.IsNullOrWhiteSpace(x.ParentId)).OrderBy(x => string.IsNullOrWhiteSpace(x.Code)).ThenBy(x => x.Code?.Length ?? 0).ThenBy(x => x.Code).ThenBy(x => x.ArabicName).ToList();
         for (var i = 0; i < roots.Count; i++)
         {
             roots[i].Code = (i + 1).ToString();
@@ -120,7 +120,7 @@ public sealed class CostCentersService
 
     private static void AssignChildrenCodes(List<CostCenterRecord> items, string parentId, string parentCode)
     {
-        var children = items.Where(x => x.ParentId == parentId).OrderBy(x => x.Code).ThenBy(x => x.ArabicName).ToList();
+        var children = items.Where(x => x.ParentId == parentId).OrderBy(x => string.IsNullOrWhiteSpace(x.Code)).ThenBy(x => x.Code?.Length ?? 0).ThenBy(x => x.Code).ThenBy(x => x.ArabicName).ToList();
         for (var i = 0; i < children.Count; i++)
         {
             // With D2 padding, more than 99 siblings yields a three-digit suffix and the codes

@@ -143,7 +143,19 @@ public sealed class ElectronicInvoiceSettingsService
             settings.Egypt.SubmitEndpoint = "https://api.invoicing.eta.gov.eg/api/v1/documentsubmissions";
             settings.Egypt.EnableRealSubmit = true;
         }
-        else if (string.IsNullOrWhiteSpace(settings.Egypt.ApiBaseUrl)) settings.Egypt.ApiBaseUrl = "https://api.preprod.invoicing.eta.gov.eg";
+        else
+        {
+            if (settings.Egypt.ApiBaseUrl == "https://api.invoicing.eta.gov.eg")
+            {
+                settings.Egypt.ApiBaseUrl = string.Empty;
+                settings.Egypt.IdentityBaseUrl = string.Empty;
+                settings.Egypt.TokenEndpoint = string.Empty;
+                settings.Egypt.SubmitEndpoint = string.Empty;
+                settings.Egypt.EnableRealSubmit = false;
+            }
+
+            if (string.IsNullOrWhiteSpace(settings.Egypt.ApiBaseUrl)) settings.Egypt.ApiBaseUrl = "https://api.preprod.invoicing.eta.gov.eg";
+        }
 
         if (string.IsNullOrWhiteSpace(settings.Egypt.SubmitEndpoint)) settings.Egypt.SubmitEndpoint = settings.Egypt.ApiBaseUrl.TrimEnd('/') + "/api/v1/documentsubmissions";
         if (string.IsNullOrWhiteSpace(settings.Egypt.IdentityBaseUrl)) settings.Egypt.IdentityBaseUrl = settings.Egypt.Environment == "حقيقي" ? "https://id.eta.gov.eg" : "https://id.preprod.eta.gov.eg";

@@ -1733,7 +1733,7 @@ END";
 
         if (type.FullName is "System.DateOnly" or "System.TimeOnly")
         {
-            return value.ToString() ?? string.Empty;
+            return (value as IFormattable)?.ToString("O", CultureInfo.InvariantCulture) ?? value.ToString() ?? string.Empty;
         }
 
         return value;

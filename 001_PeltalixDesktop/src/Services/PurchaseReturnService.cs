@@ -111,6 +111,16 @@ public sealed class PurchaseReturnService
             throw new InvalidOperationException("تعذر تحديد حساب الخزينة المرتبط بفاتورة المشتريات الأصلية.");
         }
 
+        if (discountTotal > 0 && earnedDiscountAccount == null)
+        {
+            throw new InvalidOperationException("تعذر تحديد حساب الخصم المكتسب.");
+        }
+
+        if (taxBuckets.Any(x => x.Account == null && x.Amount > 0))
+        {
+            throw new InvalidOperationException("تعذر تحديد حساب الضريبة.");
+        }
+
         // These writes change the caller's record, and the record is saved in that state further
         // down.
         record.TotalDiscount = discountTotal;
@@ -136,8 +146,7 @@ public sealed class PurchaseReturnService
             }
         };
 
-        // With no earned-discount account in the chart, no discount line is posted and debits
-        // exceed credits by the discount.
+        // A discount with no earned-discount account in the chart has already been rejected above.
         if (discountTotal > 0 && earnedDiscountAccount != null)
         {
             lines.Add(new DailyJournalLineRecord
@@ -161,8 +170,7 @@ public sealed class PurchaseReturnService
             Credit = subtotal
         });
 
-        // A tax whose account code matches no account is left out of the entry, yet it stays in
-        // taxTotal and in the supplier debit.
+        // A tax amount whose account code matches no account has already been rejected above.
         foreach (var bucket in taxBuckets.Where(x => x.Account != null && x.Amount > 0))
         {
             lines.Add(new DailyJournalLineRecord

@@ -88,6 +88,13 @@ public static class SearchableComboBoxService
             return;
         }
 
+        // Text that only mirrors the selected item comes from a selection, not from typing.
+        if (comboBox.SelectedItem is not null && GetDisplayText(comboBox, comboBox.SelectedItem) == textBox.Text)
+        {
+            ClearFilter(comboBox);
+            return;
+        }
+
         ApplyFilter(comboBox, textBox.Text);
     }
 
@@ -175,7 +182,7 @@ public static class SearchableComboBoxService
     /// </summary>
     private static void ApplyFilter(ComboBox comboBox, string? searchText)
     {
-        if (comboBox.Items.Count == 0)
+        if (comboBox.Items.Count == 0 && (comboBox.ItemsSource is null ? comboBox.Items.Filter is null : !comboBox.ItemsSource.Cast<object>().Any()))
         {
             return;
         }

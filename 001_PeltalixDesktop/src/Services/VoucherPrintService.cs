@@ -1777,7 +1777,7 @@ public static class VoucherPrintService
             return null;
         }
 
-        return TryCreateImageFromUri(new Uri(path, UriKind.Absolute).AbsoluteUri, width, height);
+        return TryCreateImageFromUri(new Uri(Path.GetFullPath(path), UriKind.Absolute).AbsoluteUri, width, height);
     }
 
     /// <summary>

@@ -178,9 +178,12 @@ public partial class StockBalancesWindow : Window
 
     private void ApplyFilters()
     {
-        // The selection is re-resolved from the current text. An item chosen with the picker stays
-        // selected only if its name still gives exactly one match.
-        ResolveItemSearch();
+        // The selection is re-resolved from the current text. An item that is already selected
+        // stays selected while the text still shows its name.
+        if (_selectedItem == null || ItemSearchTextBox.Text != _selectedItem.ArabicName)
+        {
+            ResolveItemSearch();
+        }
 
         var groupId = GroupComboBox.SelectedValue?.ToString() ?? string.Empty;
         var brandId = BrandComboBox.SelectedValue?.ToString() ?? string.Empty;

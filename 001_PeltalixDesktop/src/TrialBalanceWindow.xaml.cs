@@ -159,9 +159,9 @@ public partial class TrialBalanceWindow : Window
         var previousCredit = previousRows.Sum(row => row.Credit);
         var totalDebit = currentRows.Sum(row => row.Debit);
         var totalCredit = currentRows.Sum(row => row.Credit);
-        // The closing balance uses every row of the account, including those after toDate, so it
-        // can differ from opening plus period amounts when later entries exist.
-        var periodDebitCredit = allRows.Sum(row => row.Debit) - allRows.Sum(row => row.Credit);
+        // The closing balance is the opening amounts plus the period amounts, so rows after toDate
+        // are not included.
+        var periodDebitCredit = (previousDebit + totalDebit) - (previousCredit + totalCredit);
 
         var balance = periodDebitCredit;
         return new TrialBalanceRow

@@ -166,7 +166,7 @@ public partial class WarehouseTransferTableWindow : Window
         };
 
         // Blank barcodes are shown as "-" so the cell is never empty.
-        var rows = record.Lines
+        var rows = (record.Lines ?? new List<WarehouseTransferLineRecord>())
             .Select(line => new WarehouseTransferItemDetailRow
             {
                 ArabicName = line.DisplayArabicName,

@@ -88,7 +88,7 @@ public partial class BalanceSheetWindow : Window
 
         var rows = new List<FinancialStatementRow>
         {
-            BuildSignedRow("الأصول", assets, "assets", hasDetails: true),
+            BuildSignedRow("الأصول", -assets, "assets", hasDetails: true),
             BuildSignedRow("الخصوم", liabilities, "liabilities", hasDetails: true),
             BuildSignedRow("حقوق الملكية", equity, "equity", hasDetails: true),
             BuildSignedRow("صافي الربح / الخسارة", netIncome),

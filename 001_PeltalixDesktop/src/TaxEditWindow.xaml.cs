@@ -36,7 +36,7 @@ public partial class TaxEditWindow : Window
     {
         get
         {
-            // Text that fails to parse is not rejected, because Save checks only the Arabic name.
+            // Save refuses text that fails to parse, so only an empty box gives 0 here.
             // Rounding is away from zero, so 0.125 becomes 0.13 rather than 0.12.
             EnglishDigitsService.TryParseDecimal(this.RateTextBox.Text, out decimal rate);
             return Math.Round(rate, 2, MidpointRounding.AwayFromZero);
@@ -77,6 +77,11 @@ public partial class TaxEditWindow : Window
         if (string.IsNullOrWhiteSpace(this.ArabicName))
         {
             MessageBox.Show("الاسم العربي مطلوب.", "تعديل ضريبة", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        if (!string.IsNullOrWhiteSpace(this.RateTextBox.Text) && !EnglishDigitsService.TryParseDecimal(this.RateTextBox.Text, out _))
+        {
+            MessageBox.Show("معدل الضريبة غير صحيح.", "تعديل ضريبة", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         this.DialogResult = true;

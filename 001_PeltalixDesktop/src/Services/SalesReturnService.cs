@@ -147,6 +147,11 @@ public sealed class SalesReturnService
             throw new InvalidOperationException("تعذر تحديد حساب الخصم المسموح به.");
         }
 
+        if (taxBuckets.Any(x => x.Account is null && x.Amount > 0m))
+        {
+            throw new InvalidOperationException("تعذر تحديد حساب الضريبة.");
+        }
+
         record.TotalDiscount = totalDiscount;
         record.TotalBeforeTax = grossBeforeDiscount - totalDiscount;
         record.TotalTax = totalTax;
@@ -217,9 +222,7 @@ public sealed class SalesReturnService
             });
         }
 
-        // Buckets with no matching account are skipped. Their tax is still counted in totalTax and
-        // in the customer credit, so such an entry will not balance, and the Difference field
-        // shows the gap.
+        // A tax amount with no matching account has already been rejected above.
         foreach (var bucket in taxBuckets.Where(x => x.Account is not null && x.Amount > 0m))
         {
             journalLines.Add(new DailyJournalLineRecord

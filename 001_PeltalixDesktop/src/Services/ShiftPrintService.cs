@@ -146,7 +146,7 @@ public static class ShiftPrintService
         {
             var image = new WpfImage
             {
-                Source = new BitmapImage(new Uri(resolvedLogo, UriKind.Absolute)),
+                Source = new BitmapImage(new Uri(Path.GetFullPath(resolvedLogo), UriKind.Absolute)),
                 Width = is80 ? 24 : 60,
                 Height = is80 ? 24 : 60,
                 Stretch = Stretch.Uniform,

@@ -1,5 +1,6 @@
 using Peltalix.Desktop;
 using Peltalix.Desktop.Models;
+using Peltalix.Desktop.Services;
 using Xunit;
 
 namespace Peltalix.Tests;
@@ -50,5 +51,22 @@ public class SalesTests
 
         line.TaxName = "بدون ضريبة";
         Assert.Equal(0m, line.ToRecord().TaxAmount);
+    }
+
+    [Fact]
+    public void ElectronicInvoiceSettings_SwitchingEgyptBackToTest_LeavesTheProductionServiceAndRealSubmission()
+    {
+        var service = new ElectronicInvoiceSettingsService();
+        var settings = service.Load();
+        settings.Egypt.Environment = "حقيقي";
+        service.Save(settings);
+
+        settings.Egypt.Environment = "تجربة";
+        service.Save(settings);
+
+        var egypt = service.Load().Egypt;
+        Assert.Equal("https://api.preprod.invoicing.eta.gov.eg/api/v1/documentsubmissions", egypt.SubmitEndpoint);
+        Assert.Equal("https://id.preprod.eta.gov.eg/connect/token", egypt.TokenEndpoint);
+        Assert.False(egypt.EnableRealSubmit);
     }
 }

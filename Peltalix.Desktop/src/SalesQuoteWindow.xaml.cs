@@ -1625,16 +1625,16 @@ public partial class SalesQuoteWindow : Window
         var payStatus = (PaymentStatusComboBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "كاش";
         // If no payment status item is selected, the status falls back to the cash text. The paid
         // amount then follows the net.
-        var isDeferred = string.Equals(payStatus, "كاش", StringComparison.OrdinalIgnoreCase);
+        var isCash = string.Equals(payStatus, "كاش", StringComparison.OrdinalIgnoreCase);
         // When the selected status is the cash option, the paid amount is forced to the whole net.
         // Otherwise the typed amount is clamped to the range 0 to net. For example, with a net of
         // 500, typing 700 gives 500 and typing -20 gives 0.
-        var paid = isDeferred ? netInvoice : Math.Min(netInvoice, Math.Max(0, ParseDecimal(PaidAmountTextBox.Text)));
+        var paid = isCash ? netInvoice : Math.Min(netInvoice, Math.Max(0, ParseDecimal(PaidAmountTextBox.Text)));
         var remaining = Math.Max(0, netInvoice - paid);
         // The paid box is rewritten only when its text differs from the formatted value. Writing
         // it fires SummaryInput_TextChanged, which calls this method again. On that second pass
         // the text already matches, so the recursion stops after one round.
-        if (isDeferred && PaidAmountTextBox.Text != paid.ToString("N2"))
+        if (isCash && PaidAmountTextBox.Text != paid.ToString("N2"))
         {
             PaidAmountTextBox.Text = paid.ToString("N2");
         }

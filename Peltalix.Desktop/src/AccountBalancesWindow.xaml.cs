@@ -131,7 +131,7 @@ namespace Peltalix.Desktop
             // The closing balance is taken over the rows of the account up to toDate, so movements
             // dated after the range do not count. Example: debits 500 and credits 200 in total
             // give BalanceDebit 300 and BalanceCredit 0.
-            var previousBalance = (previousDebit + totalDebit) - (previousCredit + totalCredit);
+            var closingBalance = (previousDebit + totalDebit) - (previousCredit + totalCredit);
 
             return new TrialBalanceRow
             {
@@ -144,8 +144,8 @@ namespace Peltalix.Desktop
                 PreviousCredit = previousCredit,
                 TotalDebit = totalDebit,
                 TotalCredit = totalCredit,
-                BalanceDebit = previousBalance > 0 ? previousBalance : 0,
-                BalanceCredit = previousBalance < 0 ? Math.Abs(previousBalance) : 0
+                BalanceDebit = closingBalance > 0 ? closingBalance : 0,
+                BalanceCredit = closingBalance < 0 ? Math.Abs(closingBalance) : 0
             };
         }
 

@@ -161,9 +161,7 @@ public partial class TrialBalanceWindow : Window
         var totalCredit = currentRows.Sum(row => row.Credit);
         // The closing balance is the opening amounts plus the period amounts, so rows after toDate
         // are not included.
-        var periodDebitCredit = (previousDebit + totalDebit) - (previousCredit + totalCredit);
-
-        var balance = periodDebitCredit;
+        var balance = (previousDebit + totalDebit) - (previousCredit + totalCredit);
         return new TrialBalanceRow
         {
             MovementDate = currentRows.Count > 0 ? currentRows.Max(row => row.MovementDate) : (fromDate ?? allRows.Max(row => row.MovementDate)),

@@ -188,92 +188,15 @@ public partial class SalesInvoiceWindow : Window
         EntryDatePicker.SelectedDate = DateTime.Today;
         MovementDatePicker.SelectedDate = DateTime.Today;
         TimeTextBox.Text = DateTime.Now.ToString("HH:mm:ss");
-        CustomerComboBox.SelectedValue = invoice.CustomerId;
-        StoreComboBox.SelectedValue = invoice.StoreAccountId;
-        CashAccountComboBox.SelectedValue = invoice.CashAccountId;
-        CostCenterComboBox.SelectedValue = invoice.CostCenterId;
-        NotesTextBox.Text = invoice.Notes;
-        ReferenceNumberTextBox.Text = invoice.ReferenceNumber;
-        InvoiceDiscountTextBox.Text = invoice.InvoiceDiscount.ToString(CultureInfo.InvariantCulture);
-        PaidAmountTextBox.Text = invoice.PaidAmount.ToString(CultureInfo.InvariantCulture);
-        DueDatePicker.SelectedDate = invoice.DueDate;
-        DeliveryCheckBox.IsChecked = invoice.IsDelivery;
-        DeliveryEmployeeComboBox.SelectedValue = invoice.DeliveryEmployeeId;
         SalesRepresentativeComboBox.SelectedValue = invoice.SalesRepresentativeId;
         DriverComboBox.SelectedValue = invoice.DriverId;
-
-        // The payment status is matched against the combo items by text, ignoring case. If no item
-        // matches, the current selection stays as it was.
-        var paymentStatus = PaymentStatusComboBox.Items
-            .OfType<ComboBoxItem>()
-            .FirstOrDefault(item => string.Equals(item.Content?.ToString(), invoice.PaymentStatus, StringComparison.OrdinalIgnoreCase));
-
-        if (paymentStatus is not null)
-        {
-            PaymentStatusComboBox.SelectedItem = paymentStatus;
-        }
-
-        _lines.Clear();
-        foreach (var line in invoice.Lines)
-        {
-            var row = new SalesInvoiceLineViewModel
-            {
-                ItemId = line.ItemId,
-                ItemCode = line.ItemCode,
-                ItemType = line.ItemType,
-                ArabicName = line.ArabicName,
-                GroupId = line.GroupId,
-                GroupName = line.GroupName,
-                BrandId = line.BrandId,
-                BrandName = line.BrandName,
-                Quantity = line.Quantity,
-                Cost = line.Cost,
-                DiscountAmount = line.DiscountAmount,
-                DiscountPercent = line.DiscountPercent,
-                Barcode = line.Barcode,
-                UnitId = line.UnitId,
-                UnitCode = line.UnitCode,
-                UnitName = line.UnitName,
-                Factor = line.Factor,
-                AvailableQuantityUnit = line.AvailableQuantityUnit,
-                TaxId = line.TaxId,
-                TaxName = line.TaxName,
-                TaxType = line.TaxType,
-                TaxRate = line.TaxRate,
-                TaxAmount = line.TaxAmount,
-                Variant1Id = line.Variant1Id,
-                Variant1Name = line.Variant1Name,
-                Variant1ValueId = line.Variant1ValueId,
-                Variant1ValueName = line.Variant1ValueName,
-                Variant2Id = line.Variant2Id,
-                Variant2Name = line.Variant2Name,
-                Variant2ValueId = line.Variant2ValueId,
-                Variant2ValueName = line.Variant2ValueName
-            };
-
-            // Each row gets its own copy of the shared tax list so its tax picker can be
-            // populated. Tracking entries are copied item by item from the stored line.
-            foreach (var tax in _taxes)
-            {
-                row.AvailableTaxes.Add(tax);
-            }
-
-            foreach (var tracking in line.TrackingEntries)
-            {
-                row.TrackingEntries.Add(tracking);
-            }
-
-            row.PropertyChanged += Line_PropertyChanged;
-            _lines.Add(row);
-        }
-
-        RecalculateSummary();
-        UpdateSaveButtonsVisibility();
+        LoadSuspendedInvoice(invoice);
     }
 
     /// <summary>
-    /// Restores a held invoice onto the current screen. Unlike LoadInvoiceForEdit, it leaves the
-    /// voucher code, entry code, dates and time as they are.
+    /// Restores a held invoice onto the current screen; LoadInvoiceForEdit uses it as well. It
+    /// leaves the voucher code, entry code, dates, time, sales representative and driver as they
+    /// are.
     /// </summary>
     private void LoadSuspendedInvoice(SalesInvoiceRecord invoice)
     {
@@ -291,6 +214,8 @@ public partial class SalesInvoiceWindow : Window
         DeliveryCheckBox.IsChecked = invoice.IsDelivery;
         DeliveryEmployeeComboBox.SelectedValue = invoice.DeliveryEmployeeId;
 
+        // The payment status is matched against the combo items by text, ignoring case. If no item
+        // matches, the current selection stays as it was.
         var paymentStatus = PaymentStatusComboBox.Items
             .OfType<ComboBoxItem>()
             .FirstOrDefault(item => string.Equals(item.Content?.ToString(), invoice.PaymentStatus, StringComparison.OrdinalIgnoreCase));
@@ -340,6 +265,8 @@ public partial class SalesInvoiceWindow : Window
                 Variant2ValueName = line.Variant2ValueName
             };
 
+            // Each row gets its own copy of the shared tax list so its tax picker can be
+            // populated. Tracking entries are copied item by item from the stored line.
             foreach (var tax in _taxes)
             {
                 row.AvailableTaxes.Add(tax);

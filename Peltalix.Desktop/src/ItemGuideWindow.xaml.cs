@@ -339,10 +339,7 @@ public partial class ItemGuideWindow : Window
             set => SetField(ref _price3, value);
         }
 
-        public IEnumerable<string> IgnoredBarcodes => UnitOptions
-            .SelectMany(option => option.AllBarcodes)
-            .Where(barcode => !string.IsNullOrWhiteSpace(barcode)
-                && SelectedUnit != null && string.Equals(barcode, SelectedUnit.Barcode1, StringComparison.OrdinalIgnoreCase));
+        public IEnumerable<string> IgnoredBarcodes => string.IsNullOrWhiteSpace(SelectedUnit?.Barcode1) ? [] : [SelectedUnit.Barcode1];
         public bool IsBarcodeModified => _isBarcodeModified;
 
         public static ItemGuideRowViewModel FromItem(ItemRecord item)

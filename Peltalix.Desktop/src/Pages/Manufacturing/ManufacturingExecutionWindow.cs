@@ -100,13 +100,15 @@ public sealed class ManufacturingExecutionWindow : Window
         }
         // Completing without pressing Load first, or for an order other than the loaded one, still
         // builds the rows from the order, so issued quantities are the preview defaults.
-        if (_rows.Count == 0 || !ReferenceEquals(_rowsOrder, order))
+        // Quantities typed before any order was loaded are kept.
+        if (_rows.Count == 0)
         {
-            var (noRows, typedProduced, typedRejected) = (_rows.Count == 0, _produced.Text, _rejected.Text);
+            var (typedProduced, typedRejected) = (_produced.Text, _rejected.Text);
             LoadOrder(sender, e);
-            if (noRows && !string.IsNullOrWhiteSpace(typedProduced)) _produced.Text = typedProduced;
-            if (noRows && !string.IsNullOrWhiteSpace(typedRejected)) _rejected.Text = typedRejected;
+            if (!string.IsNullOrWhiteSpace(typedProduced)) _produced.Text = typedProduced;
+            if (!string.IsNullOrWhiteSpace(typedRejected)) _rejected.Text = typedRejected;
         }
+        else if (!ReferenceEquals(_rowsOrder, order)) LoadOrder(sender, e);
         // Unparseable text becomes 0 rather than an error. Judging a zero produced quantity is
         // left to CompleteOrder and its result message.
         _ = decimal.TryParse(_produced.Text, out var produced);

@@ -27,14 +27,18 @@ namespace Peltalix.Desktop
 
         private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
-            _service.Save(new UserProfileRecord
+            if (!_service.Save(new UserProfileRecord
             {
                 DisplayName = DisplayNameTextBox.Text.Trim(),
                 UserName = UserNameTextBox.Text.Trim(),
                 Password = PasswordTextBox.Password,
                 Email = EmailTextBox.Text.Trim(),
                 Phone = PhoneTextBox.Text.Trim()
-            });
+            }))
+            {
+                MessageBox.Show("اسم المستخدم موجود بالفعل.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             MessageBox.Show("تم تحديث بيانات المستخدم بنجاح.", Title, MessageBoxButton.OK, MessageBoxImage.Information);
             DialogResult = true;

@@ -31,8 +31,18 @@ public sealed class UserProfileService
         };
     }
 
-    public void Save(UserProfileRecord profile)
+    /// <summary>
+    /// Returns false, and changes nothing, when the new user name belongs to another account.
+    /// </summary>
+    public bool Save(UserProfileRecord profile)
     {
+        if (!string.IsNullOrWhiteSpace(profile.UserName) && new UserPermissionService().LoadUsers().Any(u =>
+                !string.Equals(u.UserName, UserSessionService.CurrentUserLogin, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(u.UserName?.Trim(), profile.UserName.Trim(), StringComparison.OrdinalIgnoreCase)))
+        {
+            return false;
+        }
+
         _store.SaveList(FileName, new List<UserProfileRecord> { profile });
         // Sign-in and the permission checks read app-users.json, so the signed-in user's own
         // account there takes the changed user name, password and display name. A blank value
@@ -53,5 +63,6 @@ public sealed class UserProfileService
         UserSessionService.CurrentUserLogin = string.IsNullOrWhiteSpace(profile.UserName)
             ? UserSessionService.CurrentUserLogin
             : profile.UserName.Trim();
+        return true;
     }
 }

@@ -228,16 +228,16 @@ public partial class PointOfSaleWindow : Window
         var previousLines = _activeRestaurantOrder?.Invoice?.Lines ?? new List<Peltalix.Desktop.Models.SalesInvoiceLineRecord>();
         order.Invoice = invoice;
         order.WaiterDisplayName = ExtractRestaurantNoteValue("النادل:");
-        // Lines with the same kitchen key are summed. Two separate rows of the same item, unit,
-        // name and note count as one quantity.
+        // Lines with the same kitchen key, ignoring case, are summed. Two separate rows of the same
+        // item, unit, name and note count as one quantity.
         var currentKitchenQuantities = invoice.Lines
-            .GroupBy(LineKitchenKey)
+            .GroupBy(LineKitchenKey, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity), StringComparer.OrdinalIgnoreCase);
         // If nothing was sent before, every current quantity counts as new, so the first save
         // prints the whole order.
         var previousKitchenQuantities = order.LastKitchenQuantities ?? new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
         var kitchenDeltas = new List<(Peltalix.Desktop.Models.SalesInvoiceLineRecord line, decimal delta)>();
-        foreach (var group in invoice.Lines.GroupBy(LineKitchenKey).Select(g => g.First()))
+        foreach (var group in invoice.Lines.GroupBy(LineKitchenKey, StringComparer.OrdinalIgnoreCase).Select(g => g.First()))
         {
             var key = LineKitchenKey(group);
             var delta = currentKitchenQuantities.GetValueOrDefault(key) - previousKitchenQuantities.GetValueOrDefault(key);

@@ -130,8 +130,8 @@ public partial class PrintPreviewWindow : Window
     {
         var settings = new DefaultDataSettingsService().Load();
         var printing = settings.Printing;
-        var isReceiptLike = _document.PageWidth <= 320 || _jobName.Contains("8", StringComparison.OrdinalIgnoreCase) ||
-                          _jobName.Contains("80", StringComparison.OrdinalIgnoreCase);
+        var isReceiptLike = _document.PageWidth <= 320 || _jobName.Contains("8 سم", StringComparison.OrdinalIgnoreCase) ||
+                          _jobName.Contains("80mm", StringComparison.OrdinalIgnoreCase);
 
         if ((_jobName.Contains("باركود", StringComparison.OrdinalIgnoreCase) || _jobName.Contains("barcode", StringComparison.OrdinalIgnoreCase)) &&
             !string.IsNullOrWhiteSpace(printing.DefaultBarcodePrinter))
@@ -202,6 +202,11 @@ public partial class PrintPreviewWindow : Window
             var width = Math.Max(1, (int)Math.Ceiling(page.Size.Width));
             var height = Math.Max(1, (int)Math.Ceiling(page.Size.Height));
             var bitmap = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
+            // JPEG has no transparency, so the page is laid on white first.
+            var paper = new DrawingVisual();
+            using (var context = paper.RenderOpen())
+                context.DrawRectangle(Brushes.White, null, new Rect(0, 0, width, height));
+            bitmap.Render(paper);
             bitmap.Render(page.Visual);
 
             var encoder = new JpegBitmapEncoder { QualityLevel = 92 };
@@ -255,8 +260,11 @@ public partial class PrintPreviewWindow : Window
             var imageId = pageId + 1;
             var contentId = pageId + 2;
 
+            // The image is in pixels at 96 per inch; the page is in points at 72 per inch.
+            var pointWidth = (page.Width * 0.75).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var pointHeight = (page.Height * 0.75).ToString(System.Globalization.CultureInfo.InvariantCulture);
             WriteObject(pageId, () => Write(
-                $"<< /Type /Page /Parent {pagesId} 0 R /MediaBox [0 0 {page.Width} {page.Height}] /Resources << /XObject << /Im0 {imageId} 0 R >> >> /Contents {contentId} 0 R >>"));
+                $"<< /Type /Page /Parent {pagesId} 0 R /MediaBox [0 0 {pointWidth} {pointHeight}] /Resources << /XObject << /Im0 {imageId} 0 R >> >> /Contents {contentId} 0 R >>"));
             WriteObject(imageId, () =>
             {
                 Write($"<< /Type /XObject /Subtype /Image /Width {page.Width} /Height {page.Height} /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length {page.ImageBytes.Length} >>\nstream\n");
@@ -264,7 +272,7 @@ public partial class PrintPreviewWindow : Window
                 Write("\nendstream");
             });
 
-            var content = Encoding.ASCII.GetBytes($"q\n{page.Width} 0 0 {page.Height} 0 0 cm\n/Im0 Do\nQ\n");
+            var content = Encoding.ASCII.GetBytes($"q\n{pointWidth} 0 0 {pointHeight} 0 0 cm\n/Im0 Do\nQ\n");
             WriteObject(contentId, () =>
             {
                 Write($"<< /Length {content.Length} >>\nstream\n");

@@ -240,7 +240,7 @@ public partial class PointOfSaleWindow : Window
         UpdatePaymentStatusVisual();
         // Lines are cleared before defaults, group buttons and the summary are rebuilt, so the
         // totals are computed for an empty invoice.
-        _lines.Clear(); ApplyDefaultSettings(); BuildGroupButtons(); ResetItemEntry(); RecalculateSummary();
+        _lines.Clear(); ResetItemEntry(); ApplyDefaultSettings(); BuildGroupButtons(); RecalculateSummary();
         ApplyFieldVisibility();
         UpdateSaveButtonsVisibility();
     }

@@ -152,10 +152,10 @@ public partial class PurchaseInvoiceWindow : Window
         CashAccountComboBox.Text = string.Empty;
         CostCenterComboBox.SelectedItem = null;
         CostCenterComboBox.Text = string.Empty;
+        ResetItemEntry();
         ApplyDefaultSettings();
         ApplyFieldVisibility();
         _lines.Clear();
-        ResetItemEntry();
         RecalculateSummary();
         UpdateSaveButtonsVisibility();
     }

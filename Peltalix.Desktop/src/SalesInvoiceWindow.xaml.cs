@@ -171,16 +171,15 @@ public partial class SalesInvoiceWindow : Window
         if (FindName("DeliveryValuePanel") is FrameworkElement deliveryValuePanel) deliveryValuePanel.Visibility = Visibility.Collapsed;
         DeliveryEmployeeComboBox.SelectedItem = null;
         if (FindName("DeliveryValueTextBox") is TextBox deliveryValueTextBox) deliveryValueTextBox.Text = string.Empty;
+        // ResetItemEntry sets the tax box to no tax, so it runs before the defaults and the tax
+        // chosen in the sales defaults stays selected.
+        ResetItemEntry();
         // Defaults are applied after the blank values are written so that they win. The discount
         // set from the settings replaces the "0" written above, and the paid amount is forced back
         // to 0 whatever the defaults say.
         ApplyDefaultSettings();
         ApplyFieldVisibility();
         _lines.Clear();
-        // ResetItemEntry runs after ApplyDefaultSettings and sets the tax box again. The tax
-        // chosen from the sales defaults therefore ends up replaced by the tax named "بدون ضريبة",
-        // or by the first tax in the list.
-        ResetItemEntry();
         RecalculateSummary();
         UpdateSaveButtonsVisibility();
     }

@@ -115,12 +115,12 @@ public partial class SalesQuoteWindow : Window
         CashAccountComboBox.Text = string.Empty;
         CostCenterComboBox.SelectedItem = null;
         CostCenterComboBox.Text = string.Empty;
+        ResetItemEntry();
         ApplyDefaultSettings();
         ApplyFieldVisibility();
         // Lines are cleared without detaching their PropertyChanged handlers, unlike
         // DeleteLineButton_Click.
         _lines.Clear();
-        ResetItemEntry();
         RecalculateSummary();
         UpdateSaveButtonsVisibility();
     }

@@ -176,13 +176,13 @@ public static class SearchableComboBoxService
     }
 
     /// <summary>
-    /// Filters on the default collection view when ItemsSource is bound, and on Items otherwise,
-    /// because WPF rejects setting Items.Filter in one case and not the other. Blank text shows
-    /// every item.
+    /// Filters on a collection view of the box's own when ItemsSource is bound, and on Items
+    /// otherwise, because WPF rejects setting Items.Filter in one case and not the other. Blank
+    /// text shows every item.
     /// </summary>
     private static void ApplyFilter(ComboBox comboBox, string? searchText)
     {
-        if (comboBox.Items.Count == 0 && (comboBox.ItemsSource is null ? comboBox.Items.Filter is null : !comboBox.ItemsSource.Cast<object>().Any()))
+        if (comboBox.Items.Count == 0 && (comboBox.ItemsSource is null ? comboBox.Items.Filter is null : !((comboBox.ItemsSource as CollectionView)?.SourceCollection ?? comboBox.ItemsSource).Cast<object>().Any()))
         {
             return;
         }
@@ -204,12 +204,18 @@ public static class SearchableComboBoxService
 
             if (comboBox.ItemsSource is not null)
             {
-                var view = CollectionViewSource.GetDefaultView(comboBox.ItemsSource);
-                if (view is not null)
+                // The collection's default view is shared by every control bound to it, so the box
+                // filters a view of its own, which stands as its items until ClearFilter.
+                if (comboBox.ItemsSource is not CollectionView view || !ReferenceEquals(view, comboBox.GetValue(OwnViewProperty)))
                 {
-                    view.Filter = predicate;
-                    view.Refresh();
+                    view = (CollectionView)new CollectionViewSource { Source = comboBox.ItemsSource }.View;
+                    comboBox.SetValue(OwnViewProperty, view);
+                    comboBox.IsSynchronizedWithCurrentItem = false;
+                    comboBox.SetCurrentValue(ItemsControl.ItemsSourceProperty, view);
                 }
+
+                view.Filter = predicate;
+                view.Refresh();
             }
             else
             {
@@ -235,6 +241,11 @@ public static class SearchableComboBoxService
         comboBox.SetValue(IsFilteringProperty, true);
         try
         {
+            if (comboBox.ItemsSource is CollectionView own && ReferenceEquals(own, comboBox.GetValue(OwnViewProperty)))
+            {
+                comboBox.SetCurrentValue(ItemsControl.ItemsSourceProperty, own.SourceCollection);
+            }
+
             if (comboBox.ItemsSource is not null)
             {
                 var view = CollectionViewSource.GetDefaultView(comboBox.ItemsSource);
@@ -308,6 +319,13 @@ public static class SearchableComboBoxService
             typeof(bool),
             typeof(SearchableComboBoxService),
             new PropertyMetadata(false));
+
+    private static readonly DependencyProperty OwnViewProperty =
+        DependencyProperty.RegisterAttached(
+            "OwnView",
+            typeof(CollectionView),
+            typeof(SearchableComboBoxService),
+            new PropertyMetadata(null));
 
     private static readonly DependencyProperty IsFilteringProperty =
         DependencyProperty.RegisterAttached(

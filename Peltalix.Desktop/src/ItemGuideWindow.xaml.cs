@@ -11,6 +11,9 @@ public partial class ItemGuideWindow : Window
 {
     private readonly ProductInventoryLookupService _lookupService = new();
     private readonly ObservableCollection<ItemGuideRowViewModel> _rows = [];
+    // Rows already built, by item id, so that a search or filter shows them again with their
+    // unsaved edits. Refresh empties it, and a save drops the rows it has written.
+    private readonly Dictionary<string, ItemGuideRowViewModel> _builtRows = new(StringComparer.OrdinalIgnoreCase);
     private string _selectedItemId = string.Empty;
 
     public ItemGuideWindow()
@@ -35,6 +38,7 @@ public partial class ItemGuideWindow : Window
 
     private void RefreshButton_Click(object sender, RoutedEventArgs e)
     {
+        _builtRows.Clear();
         _selectedItemId = string.Empty;
         SelectedItemTextBox.Text = string.Empty;
         SearchTextBox.Text = string.Empty;
@@ -101,7 +105,7 @@ public partial class ItemGuideWindow : Window
         var filteredItems = ApplyFilter(_lookupService.LoadItems());
         foreach (var item in filteredItems)
         {
-            _rows.Add(ItemGuideRowViewModel.FromItem(item));
+            _rows.Add(_builtRows.TryGetValue(item.Id, out var row) ? row : _builtRows[item.Id] = ItemGuideRowViewModel.FromItem(item));
         }
 
         ItemsCountTextBox.Text = $"عدد الأصناف: {_rows.Count}";
@@ -200,6 +204,11 @@ public partial class ItemGuideWindow : Window
         }
 
         _lookupService.SaveItems(items);
+        foreach (var row in _rows)
+        {
+            _builtRows.Remove(row.ItemId);
+        }
+
         System.Windows.MessageBox.Show("تم تعديل بيانات الأصناف بنجاح.", "دليل الأصناف", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
         LoadItems();
     }

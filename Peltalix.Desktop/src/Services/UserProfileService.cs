@@ -36,9 +36,11 @@ public sealed class UserProfileService
     /// </summary>
     public bool Save(UserProfileRecord profile)
     {
-        if (!string.IsNullOrWhiteSpace(profile.UserName) && new UserPermissionService().LoadUsers().Any(u =>
-                !string.Equals(u.UserName, UserSessionService.CurrentUserLogin, StringComparison.OrdinalIgnoreCase) &&
-                string.Equals(u.UserName?.Trim(), profile.UserName.Trim(), StringComparison.OrdinalIgnoreCase)))
+        var permissionService = new UserPermissionService();
+        var users = permissionService.LoadUsers();
+        var account = users.FirstOrDefault(u => string.Equals(u.UserName, UserSessionService.CurrentUserLogin, StringComparison.OrdinalIgnoreCase));
+        if (!string.IsNullOrWhiteSpace(profile.UserName) &&
+            users.Any(u => u != account && string.Equals(u.UserName?.Trim(), profile.UserName.Trim(), StringComparison.OrdinalIgnoreCase)))
         {
             return false;
         }
@@ -47,9 +49,6 @@ public sealed class UserProfileService
         // Sign-in and the permission checks read app-users.json, so the signed-in user's own
         // account there takes the changed user name, password and display name. A blank value
         // keeps the account's own, as the session values below do.
-        var permissionService = new UserPermissionService();
-        var users = permissionService.LoadUsers();
-        var account = users.FirstOrDefault(u => string.Equals(u.UserName, UserSessionService.CurrentUserLogin, StringComparison.OrdinalIgnoreCase));
         if (account != null)
         {
             account.UserName = string.IsNullOrWhiteSpace(profile.UserName) ? account.UserName : profile.UserName.Trim();
